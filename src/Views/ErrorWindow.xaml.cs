@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Media.Effects;
+using Renmenia.Globals;
+
+namespace Renmenia.Views
+{
+    /// <summary>
+    /// ErrorWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class ErrorWindow : Window
+    {
+        private BlurEffect blurEffect = new BlurEffect();
+        public ErrorWindow()
+        {
+            InitializeComponent();
+
+            // Only the caption is set here. The window stays open after Support composes a report.
+            Title = Global.GetTitle();
+        }
+
+        private void GoSupport(object sender, RoutedEventArgs e)
+        {
+            FailureReport.Compose(false, null);
+        }
+    }
+}
