@@ -1,0 +1,19 @@
+using System.Management;
+
+namespace Renmenia.Globals
+{
+    public static class DeviceIdentity
+    {
+        /// <summary>
+        /// The device id: the UUID of the first Win32_ComputerSystemProduct instance. With no
+        /// instances the result is an empty string, and a null UUID value throws.
+        /// </summary>
+        public static string GetImei()
+        {
+            using var products = new ManagementClass("Win32_ComputerSystemProduct");
+            foreach (ManagementObject item in products.GetInstances())
+                return item.Properties["UUID"].Value.ToString();
+            return string.Empty;
+        }
+    }
+}
