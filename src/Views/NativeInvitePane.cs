@@ -96,6 +96,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
         refresh = Button("refresh", FontAwesomeIcon.Refresh, () => LoadSummary(false));
         DockPanel.SetDock(refresh, Dock.Right); commands.Children.Add(refresh);
         authenticate = Button("authenticate", FontAwesomeIcon.Lock, Authenticate);
+        commands.Children.Add(authenticate);
         body.Children.Add(commands);
         feedbackRow.Children.Add(feedback); feedbackRow.Children.Add(feedbackSpinner);
         body.Children.Add(feedbackRow);
@@ -373,6 +374,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
             session.NeedsAuthentication ? UiText.Get("native_share_login_required") : failure == null ? "" : Message(failure);
         if (retry) feedback.Text += "\n" + UiText.Format("account_share_retry_after",
             Math.Max(1, (session.RetryAt - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000 + 1));
+        if (session.Pending != null && visible) feedback.Text += "\n" + Message("pending");
         authenticate.IsEnabled = visible && !entering && !session.Busy && !retry && session.Configured;
         refresh.IsEnabled = visible && !session.Busy && !retry && session.Configured;
         var value = visible ? session.Summary : null;
@@ -432,7 +434,6 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
         resolve.Visibility = cancelPending.Visibility = session.Pending == null ? Visibility.Collapsed : Visibility.Visible;
         resolve.IsEnabled = cancelPending.IsEnabled = visible && ActionsAllowed && session.SummaryConfirmed && session.Configured &&
             !session.NeedsAuthentication && !session.Busy && !retry;
-        if (session.Pending != null && visible) feedback.Text += "\n" + Message("pending");
         historyFeedback.Text = !visible ? "" : session.HistoryLoading || session.SummaryLoading ? UiText.Get("native_share_loading") :
             session.HistoryFailure != null ? Message(session.HistoryFailure) : session.HistoryCapped ? Message("history_capped") :
             session.HistoryStarted && session.History.Length == 0 ? Message("history_empty") : "";

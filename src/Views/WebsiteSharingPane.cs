@@ -415,7 +415,7 @@ namespace Renmenia.Views
 			if (!Current || busy || state == null || (string)state["role"] == "member"
 				|| Interlocked.CompareExchange(ref invitationLease, 1, 0) != 0)
 			{
-				throw new NativeInvite.InviteFailure("membership_pending", 0);
+				throw new Globals.NativeInvite.InviteFailure("membership_pending", 0);
 			}
 			return Task.FromResult<IDisposable>(new Lease(() => Interlocked.Exchange(ref invitationLease, 0)));
 		}

@@ -8,4 +8,12 @@ namespace Renmenia.Globals.AccountSharing {
   internal string Code{get;private set;}
   internal int Status{get;private set;}
  }
+ internal interface ISharingProtection {
+  byte[] Protect(byte[] plain,byte[] entropy);
+  byte[] Unprotect(byte[] cipher,byte[] entropy);
+ }
+ internal interface ISharingStorage {
+  SharingSaved Read();
+  void Write(SharingSaved value,long expectedVersion);
+ }
 }

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
 using Renmenia.Globals.AccountSharing;
-using Renmenia.Globals.NativeProductSupport;
 namespace Renmenia.Globals.NativeInvite
 {
  /// <summary>
@@ -222,5 +221,12 @@ namespace Renmenia.Globals.NativeInvite
    // that are empty, longer than 4096 characters, equal to the account or IMEI, or a listed
    // reserved value are refused. The copy is cleared if the identity changed meanwhile.
    if(!current()||Global.LoggedUserId!=account||(Global.LoginStatus!=201&&Global.LoginStatus!=204)||(!Global.AuthenticatedGuest&&(string.IsNullOrWhiteSpace(Global.LoggedInUser)||string.IsNullOrWhiteSpace(Global.LoggedShowInUser)||Global.LoggedInUser==Global.IMEI||Global.LoggedShowInUser=="imei")))return null;try{ClientV2State session=ClientV2Session.Shared.State;if(session.Enrolled)return!Global.AuthenticatedGuest&&session.HasCredentials&&session.UserId==account?"device-auth-v2".ToCharArray():null;}catch{return null;}string value=Global.Password;if(string.IsNullOrEmpty(value)||value.Length>4096||value==account||value==Global.IMEI||new[]{"temp","imei","google","google_login","google_password"}.Contains(value,StringComparer.OrdinalIgnoreCase))return null;char[]copy=value.ToCharArray();if (current()&&Global.LoggedUserId==account)return copy; Array.Clear(copy,0,copy.Length);return null;}
+ }
+ /// <summary>
+ /// The invite tab works only when the login reply's show_invite is "1".
+ /// </summary>
+ internal static class NativeInviteConfiguration
+ {
+  internal static bool Enabled => Global.ShowInvite == "1";
  }
 }
