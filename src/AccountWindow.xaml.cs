@@ -73,8 +73,7 @@ namespace Renmenia
                 Loaded += async (_, __) =>
                 {
                     ClientV2Session.Shared.BeginManual(IsRemeber);
-                    string google = "GOOGLE_CLIENT_ID_PLACEHOLDER";
-                    await socialLogin.StartAsync(initialSocialProvider, google);
+                    await socialLogin.StartAsync(initialSocialProvider, Global.GOOGLE_DESKTOP_CLIENT_ID);
                 };
             }
             FileLogger.Log("Startup", "LG09 LoginWindow ctor finished");
@@ -646,8 +645,7 @@ namespace Renmenia
         {
             CancelLoginQr();
             ClientV2Session.Shared.BeginManual(IsRemeber);
-            string google = "GOOGLE_CLIENT_ID_PLACEHOLDER";
-            await socialLogin.StartAsync("google", google);
+            await socialLogin.StartAsync("google", Global.GOOGLE_DESKTOP_CLIENT_ID);
         }
 
         void VerifySocialAccount()
@@ -735,9 +733,73 @@ namespace Renmenia
         {
             try
             {
-                await ClientV2Session.Shared.CallAsync(Global.APP_API_URL, "auth_qr_cancel", new JObject { ["poll_secret"] = secret });
+                await ClientV2Session.Shared.CallAsync(Global.APP_API_URL, "auth_qr_cancel", new JObject { ["poll_secret"] = secret }, "POST", true);
             }
             catch { }
+        }
+
+        /// <summary>
+        /// Shows a sign-in QR code and polls until another device claims it, or it expires, is denied
+        /// or is cancelled. A code that is still valid is shown again unless a new one is asked for.
+        /// </summary>
+        private async Task StartLoginQrAsync(bool renew)
+        {
+            CancelLoginQr(renew);
+            var cancellation = loginQrCancellation = new CancellationTokenSource();
+            var token = cancellation.Token;
+            string origin = Global.APP_API_URL;
+            LoginQrImage.Source = null;
+            LoginQrLoading.Visibility = Visibility.Visible;
+            LoginQrStatus.Text = "";
+            try
+            {
+                var session = ClientV2Session.Shared;
+                if (string.IsNullOrEmpty(loginQrPollSecret) || loginQrExpires <= DateTimeOffset.UtcNow)
+                {
+                    JObject begin = await session.CallAsync(origin, "auth_qr_begin", session.NewQrMetadata(DeviceIdentity.GetImei()), "POST", true, token);
+                    if (string.IsNullOrEmpty((string)begin["poll_secret"]) || string.IsNullOrEmpty((string)begin["claim"]))
+                        throw new ClientV2Failure("TRANSPORT_INVALID_RESPONSE");
+                    loginQrPollSecret = (string)begin["poll_secret"];
+                    loginQrClaim = (string)begin["claim"];
+                    loginQrExpires = DateTimeOffset.UtcNow.AddSeconds((int?)begin["expires_in"] ?? 120);
+                    loginQrInterval = Math.Max(1, (int?)begin["interval"] ?? 3);
+                }
+                var image = new System.Windows.Media.Imaging.BitmapImage();
+                using (var stream = new MemoryStream(ClientQRCode.Png(loginQrClaim), false))
+                {
+                    image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit();
+                }
+                LoginQrImage.Source = image;
+                LoginQrLoading.Visibility = Visibility.Collapsed;
+                LoginQrStatus.Text = UiText.Get("auth_qr_scan");
+                while (true)
+                {
+                    if (loginQrExpires <= DateTimeOffset.UtcNow) throw new ClientV2Failure("QR_EXPIRED");
+                    await Task.Delay(TimeSpan.FromSeconds(loginQrInterval), token);
+                    JObject poll = await session.CallAsync(origin, "auth_qr_poll", new JObject { ["poll_secret"] = loginQrPollSecret }, "POST", true, token);
+                    var credentials = poll["credentials"] as JObject;
+                    if (credentials == null) continue;
+                    if (token.IsCancellationRequested)
+                    {
+                        await session.DiscardQrAsync(origin, credentials);
+                        return;
+                    }
+                    loginQrPollSecret = null;
+                    loginQrClaim = null;
+                    session.AcceptQr(credentials);
+                    LoginWithAccount("", "", false);
+                    return;
+                }
+            }
+            catch (Exception error)
+            {
+                if (token.IsCancellationRequested) return;
+                loginQrPollSecret = null;
+                loginQrClaim = null;
+                LoginQrImage.Source = null;
+                LoginQrLoading.Visibility = Visibility.Collapsed;
+                LoginQrStatus.Text = error is ClientV2Failure failure ? ClientAuthText.Message(failure.Code) : UiText.Get("auth_unavailable");
+            }
         }
 
         private void Window_Closed(object sender, EventArgs e)

@@ -81,7 +81,7 @@ namespace Renmenia.Globals
                 if (response.Type != "legacy-aes") { response.Json(); throw new ClientV2Failure("TRANSPORT_INVALID_RESPONSE"); }
                 try
                 {
-                    string plain = Communication.AesCbcDecryptBase64(response.Text, "<LEGACY_AES_KEY>", "<LEGACY_AES_IV>");
+                    string plain = Communication.AesCbcDecryptBase64(response.Text);
                     string username = (string)JObject.Parse(plain)["sys"]?[0]?["username"];
                     if (!String.IsNullOrEmpty(username)) { State.Username = username; store.Save(State); }
                 }
@@ -300,7 +300,7 @@ namespace Renmenia.Globals
                 // Legacy replies are decrypted before parsing. The error code comes from a
                 // top-level "code" or from the first legacy item's error_code. A missing or "OK"
                 // code counts as success.
-                JToken data = JToken.Parse(response.Type == "legacy-aes" ? Communication.AesCbcDecryptBase64(response.Text, "<LEGACY_AES_KEY>", "<LEGACY_AES_IV>") : response.Text);
+                JToken data = JToken.Parse(response.Type == "legacy-aes" ? Communication.AesCbcDecryptBase64(response.Text) : response.Text);
                 string code = null, message = null;
                 JObject raw = data as JObject;
                 if (raw != null && raw["code"] != null){ code = (string)raw["code"]; message = (string)raw["message"]; }
