@@ -14,6 +14,7 @@ using FontAwesome.WPF;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Renmenia.Globals;
+using Renmenia.Views;
 
 namespace Renmenia
 {

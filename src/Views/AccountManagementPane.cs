@@ -54,6 +54,7 @@ namespace Renmenia.Views
             core.Children.Add(global::Renmenia.Globals.ClientUi.Row(global::Renmenia.Globals.UiText.Get("transaction"),
                 () => global::Renmenia.Global.FilteredListviewModel.ShowRecordCommand.Execute(null), FontAwesome.WPF.FontAwesomeIcon.History, out value, out ignored));
             core.Children.Add(global::Renmenia.Globals.ClientUi.Row(global::Renmenia.Globals.UiText.Get("auth_devices"), ShowDevices, FontAwesome.WPF.FontAwesomeIcon.Desktop, out value, out ignored));
+            core.Children.Add(global::Renmenia.Globals.ClientUi.Row(global::Renmenia.Globals.UiText.Get("auth_my_tickets"), ShowTickets, FontAwesome.WPF.FontAwesomeIcon.Comments, out value, out ignored));
             System.Windows.Controls.Button signOut = global::Renmenia.Globals.ClientUi.Primary(
                 global::Renmenia.Globals.UiText.Get("auth_sign_out_current"), () => global::Renmenia.Globals.ClientUi.Confirm(owner,
                     global::Renmenia.Globals.UiText.Get("auth_sign_out_current"), global::Renmenia.Globals.UiText.Get("auth_confirm_sign_out"),
