@@ -146,6 +146,7 @@ namespace Renmenia {
         /// </summary>
         public void initLanguage()
         {
+            UiText.Initialize();
         }
 
 
