@@ -39,12 +39,11 @@ namespace Renmenia
             this.core = core; this.proxy = proxy; this.proxyIp = proxyIp; this.proxyRange = proxyRange;
             this.corePath = corePath; this.appDir = appDir; this.v2rayConfig = v2rayConfig; RequestId = requestId;
             Title = Global.GetTitle();
-            Width = 320;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Content = new TextBlock { Margin = new Thickness(24), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
                 Text = (string)Application.Current.Resources["connecting"] + "\n" + Global.ServerLocation?.Location };
+            // No close button: the attempt's budget ends the dialog.
+            ModernWindow.Apply(this, false, true);
             Loaded += async delegate { await ConnectAsync(); };
         }
 
@@ -143,8 +142,7 @@ namespace Renmenia
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            // The user cannot close the dialog while the attempt runs; the attempt's budget ends
-            // it.
+            // Alt+F4 does not end a running attempt either.
             if (!finished && !stale) e.Cancel = true;
             base.OnClosing(e);
         }
