@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -17,6 +16,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Renmenia.Globals;
 using Renmenia.Models;
+using Renmenia.ViewModels;
 using Renmenia.Views;
 using MessageBox = System.Windows.MessageBox;
 
@@ -194,6 +194,11 @@ namespace Renmenia
         public int apiCount;
         private Stopwatch stopWatch;
         private string UseServerTime;
+        // Ticks each second while connected: the connected time, and every HeartbeatSeconds the
+        // server's check_connect.
+        private readonly DispatcherTimer connectedTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        private const int HeartbeatSeconds = 60;
+        private int connectedTicks;
         public MainWindow()
         {
             FileLogger.Log("Startup", "MW00 MainWindow ctor entered");
@@ -209,6 +214,14 @@ namespace Renmenia
             }
             FileLogger.Log("Startup", "MW04 InitializeComponent begin");
             this.InitializeComponent();
+            // The server list is known once signed in, which is when this window is created.
+            Global.FilteredListviewModel = new FilteredListViewModel(Global.LocationDB);
+            SideMenu.DataContext = Global.FilteredListviewModel;
+            connectedTimer.Tick += (s, e) =>
+            {
+                ShowConnectedTime();
+                if (++connectedTicks % HeartbeatSeconds == 0) Communication.CheckUserHeartbeat(Global.LoggedUserId);
+            };
             houseAdvertisement = new HouseAdvertisement(this, ImgUrl, (Button)ImgUrl.Parent);
             IsVisibleChanged += (s, e) => { if (IsVisible) LoadAdvertisementAsync(); };
             ConfigureTicketUnread();
@@ -277,6 +290,7 @@ namespace Renmenia
                         FileLogger.Log("UI", $"MainWindow.Loaded: VM.LocationDataStore count={oldCount}, Global.LocationDB count={newCount}");
                         Global.FilteredListviewModel.LocationDataStore = Global.LocationDB;
                         try { LocationBox?.Items.Refresh(); } catch { }
+                        RefreshListView();
                     }
                     else
                     {
@@ -891,17 +905,19 @@ namespace Renmenia
                 // The saved id is compared as text against each location id. Nothing is restored
                 // if the id is missing or not found.
                 string savedId = RegistryTools.GetSetting("Zalrilio 20.20.0", "DefaultServerId", "")?.ToString();
-                if (!string.IsNullOrEmpty(savedId) && Global.Locations != null)
+                if (!string.IsNullOrEmpty(savedId) && Global.LocationDB?.LocationsList != null)
                 {
-                    var matched = Global.Locations.FirstOrDefault(l => l.Location_Id.ToString() == savedId);
+                    var matched = Global.LocationDB.LocationsList.FirstOrDefault(l => l.Location_Id.ToString() == savedId);
                     if (matched != null)
                     {
                         Global.ServerLocation = matched;
+                        LocationBox.SelectedItem = matched;
                         FileLogger.Log("UI", $"RefreshListView: restored last server={matched.Location} id={matched.Location_Id}");
                     }
                 }
                 UpdateServerButtonText();
             }
+            LocationBox.SelectionChanged += LocationBox_SelectionChanged;
         }
 
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -942,7 +958,7 @@ namespace Renmenia
                 UpdateConnectionActionLayout(automatic);
                 ServerButton.ToolTip = ServerButton.Content;
                 int? displayId = Global.IsConnect ? ConnectionLabel.ActualNodeId(Global.ConnectRequestId, Global.LoggedUserId, v2Ray, v2Ray.Sharing.CoreGeneration, v2Ray.IsRunning) : Global.ServerLocation?.Location_Id;
-                var node = displayId.HasValue ? Global.Locations?.FirstOrDefault(location => location.Location_Id == displayId.Value) : null;
+                var node = displayId.HasValue ? Global.LocationDB?.LocationsList?.FirstOrDefault(location => location.Location_Id == displayId.Value) : null;
                 ServerButton.Tag = null;
                 // A flag is attached only if the node has a flag URL. The URL is taken as
                 // relative; if it cannot be loaded, the error is ignored and Tag stays null.
@@ -951,6 +967,24 @@ namespace Renmenia
                     try { ServerButton.Tag = new BitmapImage(new Uri(node.FlagURL, UriKind.Relative)); } catch { }
                 }
             }
+        }
+
+        private void ConnectButton_Click(object sender, RoutedEventArgs e)
+        {
+            // While connecting this button reads "cancel".
+            if (Global.IsConnecting) Global.FilteredListviewModel.DisconnectCommand.Execute(null);
+            else if (Global.FilteredListviewModel.CanResumeAutomaticSelection) Global.FilteredListviewModel.ConnectAutomaticFromTray();
+            else Global.FilteredListviewModel.SelectLocationCommand.Execute(Global.ServerLocation);
+        }
+
+        private void DisconnectButton_Click(object sender, RoutedEventArgs e)
+        {
+            Global.FilteredListviewModel.DisconnectCommand.Execute(null);
+        }
+
+        private void RefreshBtn_Click(object sender, RoutedEventArgs e)
+        {
+            Communication.GetServerList(Global.LoggedInUser, Global.Password, Global.LocalIPAddress, DeviceIdentity.GetImei());
         }
 
         private void ServerButton_Click(object sender, RoutedEventArgs e)
@@ -1059,6 +1093,8 @@ namespace Renmenia
                 connectedCoreGeneration = v2Ray.Sharing.CoreGeneration;
                 connectedAccountId = Global.LoggedUserId;
                 stopWatch = Stopwatch.StartNew();
+                connectedTicks = 0;
+                connectedTimer.Start();
                 // Set before RenderSessionTraffic below. That way the first sample of this core's
                 // generation does not count as a new generation and restart the stopwatch.
                 trafficDisplayGeneration = v2Ray.Traffic.Generation;
@@ -1113,6 +1149,7 @@ namespace Renmenia
             // A null stopwatch stops ShowConnectedTime from updating. The -1 generation marks that
             // no session traffic is being shown.
             stopWatch = null;
+            connectedTimer.Stop();
             trafficDisplayGeneration = -1;
             ConnectionLabel.Clear();
             UpdateConnectionActionLayout(false);
@@ -1549,20 +1586,7 @@ namespace Renmenia
         }
 
 
-        internal static String GetUUIDCommand()
-        {
-            string outuuid = string.Empty;
-            ManagementClass managementClass = new ManagementClass("Win32_ComputerSystemProduct");
-            ManagementObjectCollection objectCollection = managementClass.GetInstances();
-            foreach (ManagementObject item in objectCollection)
-            {
-                // Takes the UUID of the first instance found. The result is empty if there is
-                // none, and a null UUID value throws.
-                outuuid = item.Properties["UUID"].Value.ToString();
-                break;
-            }
-            return outuuid;
-        }
+        internal static String GetUUIDCommand() => DeviceIdentity.GetImei();
 
 
         
