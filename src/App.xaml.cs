@@ -142,6 +142,15 @@ namespace Renmenia {
 
 
         /// <summary>
+        /// Another copy or a core is already running: tells the user, then ends this copy.
+        /// </summary>
+        internal void RejectStartup(string reason) {
+            FileLogger.Log("Startup", "Startup rejected reason=" + reason);
+            new Views.AlreadyRunningDialog().ShowDialog();
+            Shutdown();
+        }
+
+        /// <summary>
         /// 初始化语言
         /// </summary>
         public void initLanguage()

@@ -14,6 +14,7 @@ using FontAwesome.WPF;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Renmenia.Globals;
+using Renmenia.Views;
 
 namespace Renmenia
 {
@@ -91,7 +92,6 @@ namespace Renmenia
                 panel.Children.Add(contactFrame);
             }
             attach.Background = Brushes.Transparent; attach.Foreground = ClientUi.Blue; attach.BorderThickness = new Thickness(0); attach.Padding = new Thickness(0,7,4,7);
-            status.Visibility = Visibility.Collapsed;
             if (recovery || includeDiagnostics)
             {
                 Background = ClientUi.Red;
@@ -123,7 +123,7 @@ namespace Renmenia
                     SetEnabled(true);
                     // A failed lookup is ignored. verifiedEmail then stays null, and the success
                     // message falls back to the generic text.
-                    if (recovery) try { var me = await ClientV2Session.Shared.CallAsync(Global.APP_API_URL, "auth_me", new JObject(), "GET"); verifiedEmail = (string)me["account"]?["email"]; } catch { }
+                    if (!recovery) try { var me = await ClientV2Session.Shared.CallAsync(Global.APP_API_URL, "auth_me", new JObject(), "GET"); verifiedEmail = (string)me["account"]?["email"]; } catch { }
                     return;
                 }
                 preparing = true; SetEnabled(false);
@@ -241,7 +241,7 @@ namespace Renmenia
             // stop this one.
             cancellation?.Dispose(); cancellation = new CancellationTokenSource(); var token = cancellation.Token;
             sending = true; SetEnabled(false); RenderFiles(); email.Visibility = Visibility.Collapsed; progress.Visibility = Visibility.Visible; progress.Value = 0;
-            status.Visibility = Visibility.Collapsed; status.Foreground = Brushes.DimGray;
+            status.Visibility = Visibility.Visible; status.Foreground = Brushes.DimGray;
             try
             {
                 if (recovery)
