@@ -17,7 +17,7 @@ namespace Renmenia.Globals
         /// </summary>
         internal static void ShowForm(bool startup)
         {
-            var window = new Window { Title = UiText.Get("report_fault_title"), Width = BusinessWindowFrame.Width, Height = BusinessWindowFrame.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            var window = new Window { Title = UiText.Get("report_fault_title"), WindowStartupLocation = WindowStartupLocation.CenterScreen };
             window.Content = new FaultReportPane(null, startup, null, window.Close);
             ModernWindow.Apply(window, true, false);
             window.ShowDialog();

@@ -15,10 +15,7 @@ namespace Renmenia.Views
         internal AppNoticeWindow(AppNotice notice)
         {
             Title = notice.Title;
-            Width = BusinessWindowFrame.Width;
-            Height = BusinessWindowFrame.Height;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ResizeMode = ResizeMode.NoResize;
             var panel = new StackPanel { Margin = new Thickness(22, 16, 22, 18) };
             // published_at is in Unix seconds; it is shown in local time.
             panel.Children.Add(new TextBlock { Text = DateTimeOffset.FromUnixTimeSeconds(notice.Published).LocalDateTime.ToString("g"), FontSize = 12, Foreground = ClientUi.Secondary });

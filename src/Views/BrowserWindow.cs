@@ -25,6 +25,7 @@ namespace Renmenia.Views
             Height = 680;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Content = view;
+            Closed += (s, e) => view.Dispose();
             Loaded += async (s, e) =>
             {
                 try

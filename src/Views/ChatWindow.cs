@@ -24,8 +24,6 @@ namespace Renmenia.Views
         private ChatWindow()
         {
             Title = UiText.Get("chat_title");
-            Width = BusinessWindowFrame.Width;
-            Height = BusinessWindowFrame.Height;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             var panel = new StackPanel();
             panel.Children.Add(feed);

@@ -16,7 +16,6 @@ namespace Renmenia.Views
         {
             Title = Global.GetTitle();
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ResizeMode = ResizeMode.NoResize;
             var panel = new StackPanel { Margin = new Thickness(22, 12, 22, 18) };
             panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 14, Foreground = new SolidColorBrush(Color.FromRgb(0x1C, 0x1C, 0x1E)) });
             var ok = new Button { Content = actionText ?? UiText.Get("btn_close"), Height = 40, Margin = new Thickness(0, 20, 0, 0), IsDefault = true, IsCancel = okAction == null, Background = new SolidColorBrush(Color.FromRgb(0xF5, 0x59, 0x3D)), Foreground = Brushes.White };
