@@ -36,9 +36,11 @@ namespace Renmenia.Views
 
         internal static void Open()
         {
+            // Tickets need an account session; without one the support link opens in the browser.
             if (Global.AuthenticatedGuest || !ClientV2Session.Shared.State.HasCredentials)
             {
-                ClientFeedbackOverlay.Show(Application.Current.MainWindow, UiText.Get("auth_relogin"));
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Global.URL_SUPPORT) { UseShellExecute = true }); }
+                catch (Exception ex) { FileLogger.Error("Support", "Support link failed", ex); }
                 return;
             }
             if (current == null) { current = new ChatWindow(); current.Show(); }
