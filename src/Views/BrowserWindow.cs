@@ -41,6 +41,8 @@ namespace Renmenia.Views
                 catch (Exception ex)
                 {
                     FileLogger.Error("WebView", "Browser window failed; opening system browser", ex);
+                    // A window the user closed while it loaded stays closed.
+                    if (!IsVisible) return;
                     Close();
                     External(url);
                 }
