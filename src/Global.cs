@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows;
 using Renmenia.ViewModels;
 using Renmenia.Models;
+using Renmenia.Views;
 using Point = System.Windows.Point;
 
 namespace Renmenia
@@ -427,8 +428,6 @@ namespace Renmenia
 
         public static string SubscriptionType { get; internal set; }
         public static string SubscriptionStatement { get; internal set; }
-
-        public static NotifyIconViewModel NotifyIconViewModel { get; internal set; }
 
         public static bool IsSubScriptionCancelled = false;
         public static bool AccountInactive { get; internal set; } = false;
