@@ -13,16 +13,14 @@ using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Renmenia.Models;
-using Renmenia.Services;
 using Renmenia.Views;
-using zenmero.Globals;
 using System.Security.Cryptography;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 
 namespace Renmenia.Globals
 {
-    public class Communication
+    public partial class Communication
     {
         public const string _Exception_Prefix = "exception:";
         public const string _Get_Url = "/api/user.ashx?do=url&ser=2500&phone=windows";
@@ -606,7 +604,7 @@ namespace Renmenia.Globals
                                                 string tls = configObj["tls"].ToObject<string>();
                                                 int ping = 0;
                                                 string statusVisibility = "Hidden";
-                                                LocationData item = new LocationData() {
+                                                LocationData location = new LocationData() {
                                                     Location_Id = id,
                                                     Location = name,
                                                     ConfContent = ip,
@@ -620,7 +618,7 @@ namespace Renmenia.Globals
                                                     Ping = ping,
                                                     StatusVisibility = statusVisibility,
                                                 };
-                                                serverList.Add(item);
+                                                serverList.Add(location);
                                             }
                                             catch (Exception entryEx)
                                             {
@@ -662,7 +660,7 @@ namespace Renmenia.Globals
                                 string urlgooglepay = product["check_url_googlepay"].ToObject<string>();
                                 string priceDetail = product["price_detail"].ToObject<string>();
 
-                                ProductData item = new ProductData()
+                                ProductData product = new ProductData()
                                 {
                                     Title = title,
                                     MonthPriceUS = priceMonthUS,
@@ -681,7 +679,7 @@ namespace Renmenia.Globals
                                     URLGooglepay = urlgooglepay,
                                     PriceDetail = priceDetail
                                 };
-                                Global.ProductList.Add(item);
+                                Global.ProductList.Add(product);
                             }
 
                             if (serverList.Count == 0)
@@ -1521,7 +1519,7 @@ namespace Renmenia.Globals
                                 var serverdata = JObject.Parse(list.ToString());
                                 int id = serverdata["id"].ToObject<int>(); ;
                                 string area = serverdata["area"].ToObject<string>();
-                                string name = serverdata["name"].ToObject<string>();
+                                string name = serverdata["server_name"].ToObject<string>();
 
                                 string ip = serverdata["ip"].ToObject<string>();
                                 LocationData item1 = new LocationData()
@@ -2411,7 +2409,7 @@ namespace Renmenia.Globals
         {
             try
             {
-                const string DefaultEncApiList = "YOUR_ENCRYPTED_API_LIST";
+                const string DefaultEncApiList = Global.DEFAULT_API_LIST_ENC;
 
                 if (TryDecodeApiList(DefaultEncApiList) == null)
                 {
@@ -2530,6 +2528,7 @@ namespace Renmenia.Globals
         }
 
         public static void LoginWithAccount(string userName, string pwd, string deviceIp, string macAddr, bool manual = true) {
+            Global.IMEI = DeviceIdentity.GetImei();
             GetLogin(userName, pwd, deviceIp, macAddr, manual);
 
         }
