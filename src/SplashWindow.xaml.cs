@@ -1,7 +1,5 @@
 using FontAwesome.WPF;
 using Newtonsoft.Json;
-using Zalrilio.Globals;
-using Zalrilio.Views;
 using Renmenia.Globals;
 using Renmenia.Views;
 using System;
@@ -21,7 +19,6 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
-using Zalrilio;
 using System.Threading;
 
 namespace Renmenia
@@ -351,19 +348,7 @@ namespace Renmenia
         /// Only the first Win32_ComputerSystemProduct instance is read. With no instances the
         /// result is an empty string, and a null UUID value throws.
         /// </summary>
-        internal static string GetUUIDCommand()      //获取UUID
-        {
-            string diskResult = string.Empty;
-
-            ManagementClass mc1 = new ManagementClass("Win32_ComputerSystemProduct");
-
-            foreach (ManagementObject mo in mc1.GetInstances())
-            {
-                diskResult = mo.Properties["UUID"].Value.ToString();
-                break;
-            }
-            return diskResult;
-        }
+        internal static string GetUUIDCommand() => DeviceIdentity.GetImei();
 
         /// <summary>
         /// This picks the fastest interface whose address has at least 12 hex characters. On equal
