@@ -222,7 +222,7 @@ namespace Renmenia.Views
             BtnDelay7.IsEnabled = true;
             BtnDelay15.IsEnabled = true;
 
-            // 400 and 404 get their own hints. 500 and every other code show the generic failure
+            // 2 (bad format) and 404 get their own hints. 4 and every other code show the generic failure
             // hint.
             switch (result)
             {
@@ -236,7 +236,7 @@ namespace Renmenia.Views
                     Close();
                     break;
 
-                case 400:
+                case 2:
                     FileLogger.Log("UI", "EmailBindWindow: invalid email");
                     ShowHint(Res("email_dialog_hint_invalid"), isError: true);
                     TbEmail.Focus();
@@ -246,7 +246,7 @@ namespace Renmenia.Views
                     ShowHint(Res("email_dialog_hint_user_not_found"), isError: true);
                     break;
 
-                case 500:
+                case 4:
                     FileLogger.Log("UI", "EmailBindWindow: bind email server error");
                     ShowHint(Res("email_dialog_hint_failed"), isError: true);
                     break;
