@@ -100,7 +100,7 @@ namespace Renmenia
             try
             {
 				var result = await Communication.CallWebAPI(Global.APP_API_URL + "/api/user.ashx?enc=1&do=rating&userid=" + accountId + "&result=" + star.ToString(), "");
-				result = Communication.AesCbcDecryptBase64(result, "AES_KEY_PLACEHOLDER", "AES_IV_PLACEHOLDER");
+				result = Communication.AesCbcDecryptBase64(result);
 				// The account is checked again because it may have changed during the call.
 				if (star > 0 && Global.LoggedUserId == accountId)
                 {
