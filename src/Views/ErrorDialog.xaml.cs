@@ -35,6 +35,6 @@ namespace Renmenia.Views
         /// <summary>
         /// This Title hides Window.Title. It fills textTitle and leaves the window caption unset.
         /// </summary>
-        public string Title { get => title; set => title = value; }
+        public new string Title { get => title; set => title = value; }
     }
 }

@@ -14,8 +14,10 @@ namespace Renmenia.Views
         {
             InitializeComponent();
 
-            // Only the caption is set here. The window stays open after Support composes a report.
+            // The window stays open after Support composes a report.
             Title = Global.GetTitle();
+            textTitle.Text = Title;
+            textMessage.Text = UiText.Get("fault_api");
         }
 
         private void GoSupport(object sender, RoutedEventArgs e)
