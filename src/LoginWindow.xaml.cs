@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QRCoder;
 using Renmenia.Globals;
+using Renmenia.Views;
 
 namespace Renmenia
 {

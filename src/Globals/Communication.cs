@@ -660,7 +660,7 @@ namespace Renmenia.Globals
                                 string urlgooglepay = product["check_url_googlepay"].ToObject<string>();
                                 string priceDetail = product["price_detail"].ToObject<string>();
 
-                                ProductData product = new ProductData()
+                                ProductData productData = new ProductData()
                                 {
                                     Title = title,
                                     MonthPriceUS = priceMonthUS,
@@ -679,7 +679,7 @@ namespace Renmenia.Globals
                                     URLGooglepay = urlgooglepay,
                                     PriceDetail = priceDetail
                                 };
-                                Global.ProductList.Add(product);
+                                Global.ProductList.Add(productData);
                             }
 
                             if (serverList.Count == 0)
