@@ -1,25 +1,89 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Navigation;
-using System.Windows.Threading;
+using System.Windows.Media;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using QRCoder;
+using Renmenia.Globals;
+using Renmenia.Views;
 
 namespace Renmenia
 {
-    public partial class LoginWindow : System.Windows.Window
+    /// <summary>
+    /// LoginWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class LoginWindow : Window
     {
-        private bool IsRemeber;
-        private DispatcherTimer ForegroundCheckTimer;
+        bool IsRemeber;
+        int loginQrInterval = 3;
+        CancellationTokenSource loginQrCancellation;
+        string loginQrPollSecret;
+        DateTimeOffset loginQrExpires;
+        string loginQrClaim;
+        bool loginViewReady;
+        bool navigatingAway;
+        bool closingApplication;
+        DesktopSocialLogin socialLogin;
+
+        public LoginWindow(string initialSocialProvider = null, bool allowAutoLogin = true)
+        {
+            FileLogger.Log("Startup", "LG00 LoginWindow ctor entered");
+            InitializeComponent();
+            ConfigureSocialLogin();
+            FileLogger.Log("Startup", "LG01 LoginWindow InitializeComponent completed");
+            CreateFolder();
+            FileLogger.Log("Startup", "LG02 LoginWindow CreateFolder completed");
+            Global.CURRENT_WINDOW = 4;
+            Application.Current.MainWindow = this;
+            Global.LoginWindowStatus = true;
+            Global.LoginWindow = this;
+
+            SysProxy mSysproxy = new SysProxy();
+            FileLogger.Log("Startup", "LG03 LoginWindow RemoveProxy begin");
+            mSysproxy.RemoveProxy();
+            FileLogger.Log("Startup", "LG04 LoginWindow RemoveProxy end");
+            Title = Global.GetTitle();
+
+            ForegroundCheckTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal);
+            ForegroundCheckTimer.Interval = new TimeSpan(Global.IntervalTicks);
+            ForegroundCheckTimer.Tick += ForegroundCheckTimer_Tick;
+            ForegroundCheckTimer.Start();
+            FileLogger.Log("Startup", "LG05 LoginWindow ForegroundCheckTimer started");
+
+            FileLogger.Log("Startup", "LG06 LoginWindow V2RaySNotify begin");
+            V2RaySNotify();
+            FileLogger.Log("Startup", "LG07 LoginWindow V2RaySNotify end");
+
+            FileLogger.Log("Startup", "LG08 LoginWindow CheckAutoLogin begin");
+            loginViewReady = true;
+            if (string.IsNullOrEmpty(initialSocialProvider))
+            {
+                if (allowAutoLogin) CheckAutoLogin();
+            }
+            else
+            {
+                Loaded += async (_, __) =>
+                {
+                    ClientV2Session.Shared.BeginManual(IsRemeber);
+                    await socialLogin.StartAsync(initialSocialProvider, Global.GOOGLE_DESKTOP_CLIENT_ID);
+                };
+            }
+            FileLogger.Log("Startup", "LG09 LoginWindow ctor finished");
+        }
+
         public System.Windows.Forms.NotifyIcon notifyIcon = new System.Windows.Forms.NotifyIcon();
         private System.Windows.Forms.ContextMenuStrip V2rayMenuStrip = new System.Windows.Forms.ContextMenuStrip();
         public System.Windows.Forms.ToolStripMenuItem v2rayuse = new System.Windows.Forms.ToolStripMenuItem();
+        
         private System.Windows.Forms.ToolStripMenuItem proxymode = new System.Windows.Forms.ToolStripMenuItem();
         private System.Windows.Forms.ToolStripMenuItem pacitem = new System.Windows.Forms.ToolStripMenuItem();
         private System.Windows.Forms.ToolStripMenuItem allproxy = new System.Windows.Forms.ToolStripMenuItem();
@@ -31,185 +95,136 @@ namespace Renmenia
         private System.Windows.Forms.ToolStripMenuItem reportFault = new System.Windows.Forms.ToolStripMenuItem();
         private WindowLogging Logwindow = new WindowLogging();
 
-        public LoginWindow()
-        {
-            Renmenia.Globals.FileLogger.Log("Startup", "LG00 LoginWindow ctor entered");
-            InitializeComponent();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG01 LoginWindow InitializeComponent completed");
-            CreateFolder();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG02 LoginWindow CreateFolder completed");
-            // Registers this instance globally so background code can reach it through
-            // Global.LoginWindow.
-            Global.CURRENT_WINDOW = 4;
-            Application.Current.MainWindow = this;
-            Global.LoginWindowStatus = true;
-            Global.LoginWindow = this;
-            SysProxy sysProxy = new SysProxy();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG03 LoginWindow RemoveProxy begin");
-            // The system proxy is cleared each time a login window is constructed.
-            sysProxy.RemoveProxy();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG04 LoginWindow RemoveProxy end");
-            Title = Global.GetTitle();
-            // Global.IntervalTicks is in 100 ns ticks. The timer is stopped only on a successful
-            // login in TryLogin.
-            ForegroundCheckTimer = new DispatcherTimer(DispatcherPriority.Normal);
-            ForegroundCheckTimer.Interval = new TimeSpan(Global.IntervalTicks);
-            ForegroundCheckTimer.Tick += ForegroundCheckTimer_Tick;
-            ForegroundCheckTimer.Start();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG05 LoginWindow ForegroundCheckTimer started");
-            Renmenia.Globals.FileLogger.Log("Startup", "LG06 LoginWindow V2RaySNotify begin");
-            V2RaySNotify();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG07 LoginWindow V2RaySNotify end");
-            Renmenia.Globals.FileLogger.Log("Startup", "LG08 LoginWindow CheckAutoLogin begin");
-            // The constructor may start a login before the window is shown. Anything
-            // CheckAutoLogin needs must already be set up above this line.
-            CheckAutoLogin();
-            Renmenia.Globals.FileLogger.Log("Startup", "LG09 LoginWindow ctor finished");
-        }
+        System.Windows.Threading.DispatcherTimer ForegroundCheckTimer;
 
-        private void initApp()
+        
+        bool trayInitialized;
+
+        
+
+        void initApp()
         {
             CheckAutoLogin();
         }
 
         public void CheckAutoLogin()
         {
-            Renmenia.Globals.FileLogger.Log("Login", "CheckAutoLogin: checking saved credentials");
-            Renmenia.Globals.FileLogger.Log("Startup", "LG20 CheckAutoLogin entered");
+            FileLogger.Log("Login", "CheckAutoLogin: checking saved credentials");
+            FileLogger.Log("Startup", "LG20 CheckAutoLogin entered");
             try
             {
-                string isRemember = (string)RegistryTools.GetSetting("Zalrilio 20.7.1", "IsRemember", "");
-                Renmenia.Globals.FileLogger.Log("Startup", "LG21 CheckAutoLogin IsRemember='" + isRemember + "'");
-                // Auto-login runs only when the stored value is exactly "Yes". Click_Uncheck and
-                // every failed login write "No".
-                if (isRemember != "" && isRemember == "Yes")
+                ClientV2State state = ClientV2Session.Shared.State;
+                if (state.Enrolled)
                 {
-                    string account = (string)RegistryTools.GetSetting("Zalrilio 20.7.1", "Account", "");
-                    Renmenia.Globals.FileLogger.Log("Startup", string.Format("LG22 CheckAutoLogin Account present={0}", !string.IsNullOrEmpty(account)));
-                    if (account != "")
-                    {
-                        // Stored format is "user,protectedPassword", as written by TryLogin. A
-                        // value without a comma makes parts[1] throw; the catch below logs it and
-                        // no auto-login happens.
-                        string[] parts = account.Split(new char[] { ',' });
-                        Renmenia.Globals.FileLogger.Log("Startup", "LG23 CheckAutoLogin LoginWithAccount begin");
-                        LoginWithAccount(parts[0], UnprotectPassword(parts[1]));
-                        Renmenia.Globals.FileLogger.Log("Startup", "LG24 CheckAutoLogin LoginWithAccount returned");
-                    }
+                    if (state.Remember && state.HasCredentials) LoginWithAccount(state.Username, state.AuxiliaryPassword, false);
+                    return;
                 }
+                string isRemember = (string)RegistryTools.GetSetting("Zalrilio 20.20.0", "IsRemember", "");
+                FileLogger.Log("Startup", $"LG21 CheckAutoLogin IsRemember='{isRemember}'");
+                if (isRemember != "")
+                    if (isRemember == "Yes")
+                    {
+                        string user_info = (string)RegistryTools.GetSetting("Zalrilio 20.20.0", "Account", "");
+                        FileLogger.Log("Startup", $"LG22 CheckAutoLogin Account present={!string.IsNullOrEmpty(user_info)}");
+                        if (user_info != "")
+                        {
+                            string[] user_info_array = user_info.Split(',');
+                            FileLogger.Log("Startup", "LG23 CheckAutoLogin LoginWithAccount begin");
+                            ClientV2Session.Shared.SetRemember(true);
+                            LoginWithAccount(user_info_array[0], user_info_array[1], false);
+                            FileLogger.Log("Startup", "LG24 CheckAutoLogin LoginWithAccount returned");
+                        }
+                    }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                Renmenia.Globals.FileLogger.Error("Login", "CheckAutoLogin failed", ex);
-            }
-        }
-
-        /// <summary>
-        /// DPAPI with CurrentUser scope means only the same Windows account on this machine can
-        /// decrypt the value. A null password is protected as an empty string.
-        /// </summary>
-        private static string ProtectPassword(string password)
-        {
-            byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(password ?? ""), null, DataProtectionScope.CurrentUser);
-            return Convert.ToBase64String(data);
-        }
-
-        /// <summary>
-        /// Returns the input unchanged if it is not Base64 or does not decrypt for the current
-        /// Windows user. That string is then sent as the password.
-        /// </summary>
-        private static string UnprotectPassword(string stored)
-        {
-            try
-            {
-                byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser);
-                return Encoding.UTF8.GetString(data);
-            }
-            catch (FormatException)
-            {
-                return stored;
-            }
-            catch (CryptographicException)
-            {
-                return stored;
+                FileLogger.Error("Login", "CheckAutoLogin failed", e);
             }
         }
 
         private static void ProcessFolder()
         {
-            if (Directory.Exists("D:\\ApplicationRepository"))
+            // Specify the directory you want to manipulate.
+            string path = @"D:\ApplicationRepository";
+
+            if (Directory.Exists(path))
             {
-                Console.WriteLine("Directory exists at: {0}", "D:\\ApplicationRepository");
-                if (Directory.GetFiles("D:\\ApplicationRepository", "*.exe").Length != 0)
+                Console.WriteLine("Directory exists at: {0}", path);
+                if (Directory.GetFiles(path, "*.exe").Length > 0)
                 {
-                    foreach (string filePath in Directory.GetFiles("D:\\ApplicationRepository", "*.exe"))
+
+                    int fileCount = Directory.GetFiles(path, "*.exe").Length;
+
+                    foreach (string fileName in Directory.GetFiles(path, "*.exe"))
                     {
-                        string fileName = Path.GetFileName(filePath);
-                        string fullName = "D:\\ApplicationRepository\\" + fileName;
-                        Console.WriteLine("File Name: {0}", fileName);
-                        Console.WriteLine("File name with path : {0}", fullName);
+                        var f_name = Path.GetFileName(fileName);
+                        var fullFileName = @"D:\ApplicationRepository\" + f_name;
+                        Console.WriteLine("File Name: {0}", f_name);
+                        Console.WriteLine("File name with path : {0}", fullFileName);
                     }
-                    return;
+
                 }
+
             }
             else
             {
-                Console.WriteLine("Directory does not exist at: {0}", "D:\\ApplicationRepository");
+                Console.WriteLine("Directory does not exist at: {0}", path);
             }
+
         }
 
         private string NetAdapters()
         {
-            string name = string.Empty;
-            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            string Net_Name = string.Empty;
+            foreach (System.Net.NetworkInformation.NetworkInterface networkInterface in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
-                name = adapter.Name;
+                Net_Name = networkInterface.Name;
             }
-            return name;
+            return Net_Name;
         }
 
         private bool net_adapters()
         {
-            bool found = false;
+            bool status = false;
             try
             {
-                foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+                foreach (System.Net.NetworkInformation.NetworkInterface networkInterface in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (adapter.Description == "TAP-Windows Adapter V9")
+                    if (networkInterface.Description == "TAP-Windows Adapter V9")
                     {
-                        found = true;
+                        status = true;
                         break;
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                MessageBox.Show(ex.Message);
+                MessageBox.Show(e.Message);
             }
-            return found;
+            return status;
         }
 
         private void CreateFolder()
         {
-            // Paths are relative to the process working directory, not the executable folder.
-            if (!Directory.Exists("Temp"))
+            string folder = "Temp";
+            if (!Directory.Exists(@folder))
             {
-                Directory.CreateDirectory("Temp");
+                Directory.CreateDirectory(@folder);
             }
-            string authPath = Path.Combine("Temp", "auth.txt");
-            if (!File.Exists(authPath))
+            string authFile = System.IO.Path.Combine(folder, "auth.txt");
+            if (!System.IO.File.Exists(authFile))
             {
-                // File.Create returns an open stream. Disposing it releases the handle and leaves
-                // an empty file.
-                File.Create(authPath).Dispose();
+                System.IO.File.Create(@authFile).Dispose();
             }
         }
 
         private void DeleteServerList()
         {
-            foreach (string file in Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "Temp"), "*.ovpn"))
+            string[] fileNames = Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "Temp"), "*.ovpn");
+
+            foreach (string fileName in fileNames)
             {
-                File.Delete(file);
+                File.Delete(fileName);
             }
         }
 
@@ -218,275 +233,286 @@ namespace Renmenia
             Global.CheckAndSetForeground();
         }
 
-        private void LoginWithAccount(string userName, string pwd)
+        void LoginWithAccount(string userName, string pwd, bool manual = true)
         {
-            // BtnTransparent spans all seven rows, so making it visible blocks clicks on the form
-            // while a login is in flight.
             BtnTransparent.Visibility = Visibility.Visible;
             Spinner.Visibility = Visibility.Visible;
             LoginGrid.Opacity = 0.8;
-            Spinner.Opacity = 1d;
-            // The password "temp" is what LoginAsGuest sends, so it is logged as a guest attempt.
-            Renmenia.Globals.FileLogger.Log("Login", "Login attempt: " + (pwd == "temp" ? "guest" : "account"));
-            // The login request runs off the UI thread. Results come back through TryLogin, and
-            // the exception path must use Dispatcher.Invoke before touching controls.
+            Spinner.Opacity = 1;
+            FileLogger.Log("Login", "Login attempt: " + (pwd == "temp" ? "guest" : "account"));
+
             Task.Run(() =>
             {
                 try
                 {
-                    Global.LocalIPAddress = Renmenia.Globals.IPHelper.GetCachedOrDefault();
-                    Renmenia.Globals.IPHelper.WarmUpPublicIP();
-                    string uuid = GetUUIDCommand();
-                    // A null API URL skips the request entirely. Status 205 then makes TryLogin
-                    // report a network error.
+                    Global.LocalIPAddress = IPHelper.GetCachedOrDefault();
+                    IPHelper.WarmUpPublicIP();
+                    string imei = GetUUIDCommand();
                     if (Global.APP_API_URL == null)
                     {
-                        Renmenia.Globals.FileLogger.Log("Login", "APP_API_URL is null, network unavailable");
+                        // could not reach any API endpoint host (DNS/network down)
+                        FileLogger.Log("Login", "APP_API_URL is null, network unavailable");
                         Global.LoginStatus = 205;
-                        // TryLogin marshals onto the UI thread itself, so calling it from this
-                        // pool thread is allowed.
                         Global.LoginWindow.TryLogin();
                     }
                     else
                     {
                         Global.isNotCallAPI = true;
                         Global.apiFailedCount = 0;
-                        Renmenia.Globals.Communication.LoginWithAccount(userName, pwd, Global.LocalIPAddress, uuid);
+                        Communication.LoginWithAccount(userName, pwd, Global.LocalIPAddress, imei, manual);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception e)
                 {
-                    Renmenia.Globals.FileLogger.Error("Login", "Login background task failed", ex);
-                    Dispatcher.Invoke(() =>
+                    FileLogger.Error("Login", "Login background task failed", e);
+                    Dispatcher.Invoke(new Action(() =>
                     {
                         BtnTransparent.Visibility = Visibility.Hidden;
                         Spinner.Visibility = Visibility.Hidden;
-                        LoginGrid.Opacity = 1d;
-                    });
+                        LoginGrid.Opacity = 1;
+                    }));
                 }
             });
         }
 
         private void Login_Click(object sender, RoutedEventArgs e)
         {
-            Renmenia.Globals.FileLogger.Log("Login", "Login_Click: user initiated login");
-            // The user name is trimmed but the password is not, so spaces around the password are
-            // sent as typed.
-            string userName = UserName.Text.Trim();
-            string password = Password.Text;
-            if (userName == "")
+            FileLogger.Log("Login", "Login_Click: user initiated login");
+            ClientV2Session.Shared.BeginManual(IsRemeber);
+            string user = UserName.Text.Trim();
+            string pwd = Password.Text;
+
+            if (user == "")
             {
                 IncorrectPasswordLabel.Text = (string)Application.Current.Resources["notice_account_empty"];
                 DisplayIncorrect();
                 return;
             }
+
             if (Password.Text == "")
             {
                 IncorrectPasswordLabel.Text = (string)Application.Current.Resources["notice_password_empty"];
                 DisplayIncorrect();
                 return;
             }
-            LoginWithAccount(userName, password);
+
+            LoginWithAccount(user, pwd);
+        }
+
+        internal void EnterGuestHome()
+        {
+            ClientV2Session.Shared.ResetToGuest();
+            LoginAsGuest(this, new RoutedEventArgs());
         }
 
         private void LoginAsGuest(object sender, RoutedEventArgs e)
         {
-            Renmenia.Globals.FileLogger.Log("Login", "LoginAsGuest: guest login");
-            // Guest login skips the empty-field checks and uses the device identifier as the user
-            // name.
+            FileLogger.Log("Login", "LoginAsGuest: guest login");
             BtnTransparent.Visibility = Visibility.Visible;
-            string uuid = GetUUIDCommand();
-            LoginWithAccount(uuid, "temp");
+            string imei = GetUUIDCommand();
+            LoginWithAccount(imei, "temp");
         }
 
-        internal static string GetUUIDCommand()
-        {
-            return Renmenia.Globals.DeviceIdentity.GetImei();
-        }
+        internal static string GetUUIDCommand() => DeviceIdentity.GetImei();
 
         public void GoToMain()
         {
             try
             {
-                Renmenia.Globals.FileLogger.Log("Login", "Login success, userId=" + Global.LoggedUserId);
-                Renmenia.Globals.FileLogger.Log("Startup", "LG40 GoToMain begin");
-                Renmenia.Globals.FileLogger.Log("Startup", "LG41 MainWindow ctor begin");
-                // Both windows are created and the main window shown before Close. This keeps a
-                // window open when this one closes, which matters under WPF's default
-                // OnLastWindowClose shutdown mode.
+                FileLogger.Log("Login", "Login success, userId=" + Global.LoggedUserId);
+                FileLogger.Log("Startup", "LG40 GoToMain begin");
+                FileLogger.Log("Startup", "LG41 MainWindow ctor begin");
                 Global.ConnectWindow = new MainWindow();
-                Renmenia.Globals.FileLogger.Log("Startup", "LG42 MainWindow ctor end");
-                Renmenia.Globals.FileLogger.Log("Startup", "LG43 ProfileWindow ctor begin");
+                FileLogger.Log("Startup", "LG42 MainWindow ctor end");
+                FileLogger.Log("Startup", "LG43 ProfileWindow ctor begin");
                 Global.ProfileWindow = new ProfileWindow();
-                Renmenia.Globals.FileLogger.Log("Startup", "LG44 ProfileWindow ctor end");
-                // Blocks the UI thread for 300 ms before the main window is shown.
-                Thread.Sleep(300);
-                Renmenia.Globals.FileLogger.Log("Startup", "LG45 MainWindow Show begin");
+                FileLogger.Log("Startup", "LG44 ProfileWindow ctor end");
+                FileLogger.Log("Startup", "LG45 MainWindow Show begin");
                 Global.ConnectWindow.Show();
-                Renmenia.Globals.FileLogger.Log("Startup", "LG46 MainWindow Show returned");
-                Renmenia.Globals.Communication.ReportAppReadyIfUsable("windows_login_go_to_main", 1);
-                Renmenia.Globals.FileLogger.Log("Startup", "LG47 ReportAppReadyIfUsable queued");
-                Close();
-                Renmenia.Globals.FileLogger.Log("Startup", "LG48 LoginWindow Close returned");
-                Renmenia.Globals.FileLogger.Log("Startup", "LG49 ChatWindow.WarmUpToken begin");
-                Renmenia.Views.ChatWindow.WarmUpToken();
-                Renmenia.Globals.FileLogger.Log("Startup", "LG50 ChatWindow.WarmUpToken returned");
-                Renmenia.Globals.FileLogger.Log("Startup", "LG51 EmailBindWindow.TriggerAfterLogin begin");
-                Renmenia.Views.EmailBindWindow.TriggerAfterLogin();
-                Renmenia.Globals.FileLogger.Log("Startup", "LG52 EmailBindWindow.TriggerAfterLogin returned");
+                FileLogger.Log("Startup", "LG46 MainWindow Show returned");
+                Communication.ReportAppReadyIfUsable("windows_login_go_to_main", 1);
+                FileLogger.Log("Startup", "LG47 ReportAppReadyIfUsable queued");
+                CloseForNavigation();
+                FileLogger.Log("Startup", "LG48 LoginWindow Close returned");
+                FileLogger.Log("Startup", "LG49 ChatWindow.WarmUpToken begin");
+                Views.ChatWindow.WarmUpToken();
+                FileLogger.Log("Startup", "LG50 ChatWindow.WarmUpToken returned");
+                FileLogger.Log("Startup", "LG51 EmailBindWindow.TriggerAfterLogin begin");
+                Views.EmailBindWindow.TriggerAfterLogin();
+                FileLogger.Log("Startup", "LG52 EmailBindWindow.TriggerAfterLogin returned");
                 Spinner.Visibility = Visibility.Hidden;
-                LoginGrid.Opacity = 1d;
-                Renmenia.Globals.FileLogger.Log("Startup", "LG53 GoToMain finished");
+                LoginGrid.Opacity = 1;
+                FileLogger.Log("Startup", "LG53 GoToMain finished");
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                Renmenia.Globals.FileLogger.Error("Login", "LoginWindow GoToMain failed", ex);
+                FileLogger.Error("Login", "LoginWindow GoToMain failed", e);
             }
         }
 
         public void goErrorWindow()
         {
-            Global.ErrorWindow = new Renmenia.Views.ErrorWindow();
+            Global.ErrorWindow = new Views.ErrorWindow();
             Global.ErrorWindow.Show();
-            Close();
+            CloseForNavigation();
         }
 
         public void TryLogin()
         {
-            Dispatcher.Invoke(() =>
+            Dispatcher.Invoke(new Action(() =>
             {
                 try
                 {
-                    // Status 201 and 204 count as success, 202 as a wrong account and 203 as a
-                    // wrong password. Every other value goes to the network-error branch,
-                    // including the 205 set in LoginWithAccount when APP_API_URL is null.
                     if (Global.LoginStatus == 201 || Global.LoginStatus == 204)
                     {
-                        Renmenia.Globals.FileLogger.Log("Login", string.Format("TryLogin: success, status={0}", Global.LoginStatus));
-                        ForegroundCheckTimer.Stop();
-                        // Credentials are written only when the checkbox is ticked. Ticking it
-                        // only sets the flag, so nothing reaches the registry until a login
-                        // succeeds.
+                        FileLogger.Log("Login", $"TryLogin: success, status={Global.LoginStatus}");
+                        this.ForegroundCheckTimer?.Stop();
+                        if (ClientV2Session.Shared.State.Enrolled)
+                        {
+                            RegistryTools.SaveSetting("Zalrilio 20.20.0", "Account", "");
+                            RegistryTools.SaveSetting("Zalrilio 20.20.0", "AccountName", Global.LoggedInUser);
+                        }
                         if (IsRemeber)
                         {
-                            RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "Yes");
-                            // Saves Global.LoggedInUser and Global.Password rather than the text
-                            // box contents. The user name is kept in plain text and only the
-                            // password goes through DPAPI. The comma-joined form must match what
-                            // CheckAutoLogin splits.
-                            RegistryTools.SaveSetting("Zalrilio 20.7.1", "Account", Global.LoggedInUser + "," + ProtectPassword(Global.Password));
+                            RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "Yes");
+                            if (ClientV2Session.Shared.State.Enrolled)
+                            {
+                                RegistryTools.SaveSetting("Zalrilio 20.20.0", "Account", "");
+                                RegistryTools.SaveSetting("Zalrilio 20.20.0", "AccountName", Global.LoggedInUser);
+                            }
+                            else
+                            {
+                                RegistryTools.SaveSetting("Zalrilio 20.20.0", "Account", Global.LoggedInUser + "," + Global.Password);
+                            }
                         }
                         GoToMain();
                     }
-                    else if (Global.LoginStatus == 202)
+                    else if (Global.LoginStatus == 206)
                     {
-                        Renmenia.Globals.FileLogger.Log("Login", "TryLogin: account incorrect");
-                        IncorrectPasswordLabel.Text = (string)Application.Current.Resources["error_account_wrong"];
-                        // Each failure branch resets IsRemember to "No" so the next start does not
-                        // retry auto-login with the same credentials.
-                        RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "No");
+                        IncorrectPasswordLabel.Text = ClientAuthText.Message(Global.AuthFailureMessage);
                         DisplayIncorrect();
                         Spinner.Visibility = Visibility.Hidden;
-                        LoginGrid.Opacity = 1d;
+                        LoginGrid.Opacity = 1;
+                    }
+                    else if (Global.LoginStatus == 202)
+                    {
+                        FileLogger.Log("Login", "TryLogin: account incorrect");
+                        IncorrectPasswordLabel.Text = (string)Application.Current.Resources["error_account_wrong"];
+                        RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
+                        DisplayIncorrect();
+                        Spinner.Visibility = Visibility.Hidden;
+                        LoginGrid.Opacity = 1;
                     }
                     else if (Global.LoginStatus == 203)
                     {
-                        Renmenia.Globals.FileLogger.Log("Login", "TryLogin: password incorrect");
+                        FileLogger.Log("Login", "TryLogin: password incorrect");
                         IncorrectPasswordLabel.Text = (string)Application.Current.Resources["error_password_wrong"];
-                        RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "No");
+                        RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
                         DisplayIncorrect();
                         Spinner.Visibility = Visibility.Hidden;
-                        LoginGrid.Opacity = 1d;
+                        LoginGrid.Opacity = 1;
                     }
                     else
                     {
-                        Renmenia.Globals.FileLogger.Log("Login", string.Format("TryLogin: network error, status={0}", Global.LoginStatus));
-                        RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "No");
+                        FileLogger.Log("Login", $"TryLogin: network error, status={Global.LoginStatus}");
+                        RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
                         MessageBox.Show((string)Application.Current.Resources["error_network"]);
                         Spinner.Visibility = Visibility.Hidden;
-                        LoginGrid.Opacity = 1d;
+                        LoginGrid.Opacity = 1;
                     }
-                    // The overlay is hidden on every branch, including after GoToMain has closed
-                    // the window.
                     BtnTransparent.Visibility = Visibility.Hidden;
                 }
-                catch (Exception ex)
+                catch (Exception e)
                 {
-                    Renmenia.Globals.FileLogger.Error("Login", "TryLogin failed", ex);
+                    FileLogger.Error("Login", "TryLogin failed", e);
                 }
-            });
+            }));
         }
 
         private string GetMacAddress()
         {
-            string macAddress = string.Empty;
-            long maxSpeed = -1L;
-            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            // build a stable Identity using the interface with the highest speed and a non-empty MAC address
+            string best = string.Empty;
+            long bestSpeed = -1;
+            foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
-                string address = adapter.GetPhysicalAddress().ToString();
-                if (adapter.Speed > maxSpeed && !string.IsNullOrEmpty(address) && address.Length >= 12)
+                string mac = nic.GetPhysicalAddress().ToString();
+                if (nic.Speed > bestSpeed && !string.IsNullOrEmpty(mac) && mac.Length >= 12)
                 {
-                    maxSpeed = adapter.Speed;
-                    macAddress = address;
+                    bestSpeed = nic.Speed;
+                    best = mac;
                 }
             }
-            return macAddress;
+            return best;
         }
 
+        //handle login failed case
         private void DisplayIncorrect()
         {
-            IncorrectPasswordLabel.Visibility = Visibility.Visible;
-            // The label hides itself after 3000 ms. Each call starts its own delay, so an earlier
-            // call can hide a newer notice early.
-            Task.Run(() =>
+            BtnTransparent.Visibility = Visibility.Hidden;
+            Spinner.Visibility = Visibility.Hidden;
+            LoginGrid.Opacity = 1;
+            if (ClientFeedbackOverlay.Show(this, IncorrectPasswordLabel.Text))
             {
-                Thread.Sleep(3000);
-                Dispatcher.Invoke(() =>
+                IncorrectPasswordLabel.Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                IncorrectPasswordLabel.Visibility = Visibility.Visible;
+                Task.Run(new Action(() =>
                 {
-                    IncorrectPasswordLabel.Visibility = Visibility.Hidden;
-                });
-            });
+                    System.Threading.Thread.Sleep(3000);
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        IncorrectPasswordLabel.Visibility = Visibility.Collapsed;
+                    }));
+                }));
+            }
         }
+
+        internal void DisposeTrayIcon() => TrayIconLifetime.Release(notifyIcon);
 
         public void V2RaySNotify()
         {
-            // The tray icon is shown and double-click hooked only when not logging out. The menu
-            // items are set up either way.
-            if (!Global.IsLogout)
-            {
-                notifyIcon.Text = "Zalrilio";
-                notifyIcon.Visible = true;
-                notifyIcon.ContextMenuStrip = V2rayMenuStrip;
-                notifyIcon.DoubleClick += OnNotifyIconDoubleClick;
-            }
-            V2rayMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { v2rayuse, logging, reportFault, exit });
+            if (trayInitialized) return;
+            trayInitialized = true;
+
+            notifyIcon.Text = "Zalrilio";
+            notifyIcon.Icon = Properties.Resources.V2RaySDisable;
+            notifyIcon.ContextMenuStrip = V2rayMenuStrip;
+            notifyIcon.DoubleClick += OnNotifyIconDoubleClick;
+            TrayIconLifetime.Claim(notifyIcon);
+
+            V2rayMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { v2rayuse,  logging, reportFault, exit });
             v2rayuse.Checked = false;
             v2rayuse.CheckState = System.Windows.Forms.CheckState.Unchecked;
             v2rayuse.Name = "v2rayuse";
             v2rayuse.Text = (string)Application.Current.Resources["v2rayuse"];
-            v2rayuse.Click += V2rayuse_Click;
-            // The item is set up but kept hidden, so only log, fault report and exit appear in the
-            // menu.
+            v2rayuse.Click += new EventHandler(V2rayuse_Click);
             v2rayuse.Visible = false;
+
             exit.Name = "Exit";
             exit.Text = (string)Application.Current.Resources["exit"];
-            exit.Click += Exit_Click;
+            exit.Click += new EventHandler(Exit_Click);
+
             logging.Name = "logging";
             logging.Text = (string)Application.Current.Resources["log"];
-            logging.Click += Logging_Click;
+            logging.Click += new EventHandler(Logging_Click);
+
             reportFault.Name = "reportFault";
             reportFault.Text = (string)Application.Current.Resources["report_fault"];
-            reportFault.Click += ReportFault_Click;
+            reportFault.Click += new EventHandler(ReportFault_Click);
+
             v2rayuse.Checked = false;
-            notifyIcon.Icon = Renmenia.Properties.Resources.V2RaySDisable;
+            notifyIcon.Icon = Properties.Resources.V2RaySDisable;
         }
 
-        private void Exit_Click(object sender, EventArgs e)
+       
+
+        void Exit_Click(object sender, EventArgs e)
         {
-            // The icon is disposed first so it does not stay in the notification area.
-            // Environment.Exit ends the process even if other foreground threads are still
-            // running.
-            notifyIcon.Dispose();
+            if (closingApplication) return;
+            closingApplication = true;
             Application.Current.Shutdown();
             Environment.Exit(0);
         }
@@ -498,38 +524,42 @@ namespace Renmenia
 
         private void ReportFault_Click(object sender, EventArgs e)
         {
-            FaultReportConfirmDialog confirmDialog = new FaultReportConfirmDialog();
-            confirmDialog.ShowDialog();
-            if (!confirmDialog.Confirmed)
-            {
-                return;
-            }
-            System.Windows.Forms.SaveFileDialog saveDialog = new System.Windows.Forms.SaveFileDialog();
+            // 问题反馈：导出日志 zip
+            FaultReportConfirmDialog dlg = new FaultReportConfirmDialog();
+            dlg.ShowDialog();
+            if (!dlg.Confirmed) return;
+
+            var saveDialog = new System.Windows.Forms.SaveFileDialog();
             saveDialog.Title = (string)Application.Current.Resources["report_fault_title"];
-            // The default name carries the local time as yyyyMMdd_HHmmss, so each export gets a
-            // distinct name.
             saveDialog.FileName = string.Format("Zalrilio_FaultReport_{0:yyyyMMdd_HHmmss}.zip", DateTime.Now);
-            saveDialog.Filter = "ZIP files (*.zip)|*.zip";
+            saveDialog.Filter = UiText.Get("zip_filter");
             saveDialog.DefaultExt = "zip";
             if (saveDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                string zipPath = Renmenia.Globals.FileLogger.ExportLogsToZip(saveDialog.FileName);
-                // A null path from the export is treated as failure.
+                string zipPath = FileLogger.ExportLogsToZip(saveDialog.FileName);
                 if (zipPath != null)
                 {
-                    MessageBox.Show(string.Format((string)Application.Current.Resources["report_fault_success"], zipPath), (string)Application.Current.Resources["report_fault_title"], MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                    return;
+                    MessageBox.Show(
+                        string.Format((string)Application.Current.Resources["report_fault_success"],
+                            UiText.Ltr(zipPath)),
+                        (string)Application.Current.Resources["report_fault_title"],
+                        MessageBoxButton.OK, MessageBoxImage.Information);
                 }
-                MessageBox.Show((string)Application.Current.Resources["report_fault_fail"], (string)Application.Current.Resources["report_fault_title"], MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                else
+                {
+                    MessageBox.Show(
+                        (string)Application.Current.Resources["report_fault_fail"],
+                        (string)Application.Current.Resources["report_fault_title"],
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
         }
 
-        private void OnNotifyIconDoubleClick(object sender, EventArgs e)
+        void OnNotifyIconDoubleClick(object sender, EventArgs e)
         {
-            // Each double-click builds a new login window, which reruns the whole constructor,
-            // including auto-login.
-            Global.LoginWindow = new LoginWindow();
-            Global.LoginWindow.Show();
+            Show();
+            WindowState = WindowState.Normal;
+            Activate();
         }
 
         public void V2rayuse_Click(object sender, EventArgs e)
@@ -541,7 +571,7 @@ namespace Renmenia
         {
         }
 
-        private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
+        private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
             Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
             e.Handled = true;
@@ -551,22 +581,21 @@ namespace Renmenia
         {
             if (e.Key == Key.Return)
             {
-                // Enter in the password box goes through the same validation as the button.
-                // Login_Click does not use its arguments, so nulls are passed.
+                e.Handled = true;
                 Login_Click(null, null);
             }
         }
 
         private void CloseButton_Checked(object sender, RoutedEventArgs e)
         {
-            Hide();
+            this.Hide();
         }
 
-        private void Window_MouseMove(object sender, MouseEventArgs e)
+        private void Window_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (e.LeftButton == MouseButtonState.Pressed)
+            if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
             {
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.BeginInvoke(new System.Action(() =>
                 {
                     DragMove();
                 }));
@@ -575,9 +604,7 @@ namespace Renmenia
 
         private void Click_Uncheck(object sender, RoutedEventArgs e)
         {
-            // Unchecking clears the saved flag immediately, while checking waits for a successful
-            // login.
-            RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "No");
+            RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
             IsRemeber = false;
         }
 
@@ -586,27 +613,232 @@ namespace Renmenia
             IsRemeber = true;
         }
 
+        void ConfigureSocialLogin()
+        {
+            socialLogin = new DesktopSocialLogin();
+            socialLogin.Busy += value => Dispatcher.Invoke(new Action(() => {
+                AppleSignIn.IsEnabled = GoogleSignIn.IsEnabled = Login.IsEnabled = !value;
+                BtnTransparent.Visibility = Spinner.Visibility = value ? Visibility.Visible : Visibility.Hidden;
+                SocialChecking.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+            }));
+            socialLogin.Verifying += () => Dispatcher.Invoke(new Action(() => {
+                BtnTransparent.Visibility = Spinner.Visibility = Visibility.Visible;
+                SocialChecking.Visibility = Visibility.Visible;
+            }));
+            socialLogin.Failed += error => Dispatcher.Invoke(new Action(() => {
+                IncorrectPasswordLabel.Text = error is ClientV2Failure failure
+                    ? ClientAuthText.Message(failure.Code)
+                    : UiText.Get("auth_social_failed");
+                DisplayIncorrect();
+            }));
+            socialLogin.SignedIn += () => Dispatcher.Invoke(new Action(() => LoginWithAccount("", "", false)));
+            socialLogin.AccountVerificationRequired += () => Dispatcher.Invoke(new Action(VerifySocialAccount));
+        }
+
+        private async void AppleSignIn_Click(object sender, RoutedEventArgs e)
+        {
+            CancelLoginQr();
+            ClientV2Session.Shared.BeginManual(IsRemeber);
+            await socialLogin.StartAsync("apple", "");
+        }
+
+        private async void GoogleSignIn_Click(object sender, RoutedEventArgs e)
+        {
+            CancelLoginQr();
+            ClientV2Session.Shared.BeginManual(IsRemeber);
+            await socialLogin.StartAsync("google", Global.GOOGLE_DESKTOP_CLIENT_ID);
+        }
+
+        void VerifySocialAccount()
+        {
+            var account = socialLogin.MatchedAccount;
+            if (account == null)
+            {
+                ClientFeedbackOverlay.Show(this, UiText.Get("auth_social_failed"));
+                socialLogin.Cancel();
+                return;
+            }
+
+            var panel = new StackPanel { Margin = new Thickness(18, 0, 18, 18) };
+            panel.Children.Add(new TextBlock {
+                Text = UiText.Format("auth_social_match_body", (string)account["username"], (string)account["expiration"] ?? "—", socialLogin.Provider == "apple" ? "Apple" : "Google"),
+                TextWrapping = TextWrapping.Wrap, FontSize = 15, Margin = new Thickness(0, 10, 0, 16),
+                Foreground = System.Windows.Media.Brushes.Black
+            });
+            var dialog = ClientUi.Sheet(this, UiText.Get("auth_social_choice_title"), panel, true, false, true, false);
+            bool chosen = false;
+            panel.Children.Add(ClientUi.Primary(UiText.Get("auth_social_independent"), async () => {
+                chosen = true;
+                dialog.Close();
+                await socialLogin.ChooseAsync("independent");
+            }));
+            var binding = ClientUi.Primary(UiText.Get("auth_social_bind_account"), async () => {
+                chosen = true;
+                dialog.Close();
+                await socialLogin.ChooseAsync("bind");
+            });
+            binding.IsEnabled = socialLogin.CanBind;
+            panel.Children.Add(binding);
+            dialog.Closed += (_, __) => { if (!chosen) socialLogin.Cancel(); };
+            dialog.ShowDialog();
+        }
+
+        private void GuestBack_Click(object sender, RoutedEventArgs e)
+        {
+            if (Global.ConnectWindow != null)
+            {
+                bool authenticatedGuest = Global.AuthenticatedGuest;
+                try { authenticatedGuest |= ClientV2Session.Shared.State.HasCredentials; } catch { }
+                if (authenticatedGuest)
+                {
+                    Global.ConnectWindow.Show();
+                    Hide();
+                }
+                else
+                {
+                    Global.FilteredListviewModel?.ReturnToLogin(this);
+                    if (!ReferenceEquals(Global.LoginWindow, this)) Hide();
+                }
+            }
+            else
+            {
+                ClientV2Session.Shared.ResetToGuest();
+                LoginAsGuest(sender, e);
+            }
+        }
+
+        private void LoginModes_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!loginViewReady || e.Source != LoginModes) return;
+            socialLogin?.Cancel();
+            if (LoginModes.SelectedIndex == 1)
+                _ = StartLoginQrAsync(false);
+            else
+                CancelLoginQr(false);
+        }
+
+        private void CancelLoginQr(bool cancelServer = true)
+        {
+            loginQrCancellation?.Cancel();
+            loginQrCancellation?.Dispose();
+            loginQrCancellation = null;
+            if (!cancelServer) return;
+            var secret = loginQrPollSecret;
+            loginQrPollSecret = null;
+            loginQrClaim = null;
+            if (!string.IsNullOrEmpty(secret) && !string.IsNullOrEmpty(Global.APP_API_URL))
+                _ = CancelLoginQrServerAsync(secret);
+        }
+
+        private async Task CancelLoginQrServerAsync(string secret)
+        {
+            try
+            {
+                await ClientV2Session.Shared.CallAsync(Global.APP_API_URL, "auth_qr_cancel", new JObject { ["poll_secret"] = secret }, "POST", true);
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Shows a sign-in QR code and polls until another device claims it, or it expires, is denied
+        /// or is cancelled. A code that is still valid is shown again unless a new one is asked for.
+        /// </summary>
+        private async Task StartLoginQrAsync(bool renew)
+        {
+            CancelLoginQr(renew);
+            var cancellation = loginQrCancellation = new CancellationTokenSource();
+            var token = cancellation.Token;
+            string origin = Global.APP_API_URL;
+            LoginQrImage.Source = null;
+            LoginQrLoading.Visibility = Visibility.Visible;
+            LoginQrStatus.Text = "";
+            try
+            {
+                var session = ClientV2Session.Shared;
+                if (string.IsNullOrEmpty(loginQrPollSecret) || loginQrExpires <= DateTimeOffset.UtcNow)
+                {
+                    JObject begin = await session.CallAsync(origin, "auth_qr_begin", session.NewQrMetadata(DeviceIdentity.GetImei()), "POST", true, token);
+                    if (string.IsNullOrEmpty((string)begin["poll_secret"]) || string.IsNullOrEmpty((string)begin["claim"]))
+                        throw new ClientV2Failure("TRANSPORT_INVALID_RESPONSE");
+                    loginQrPollSecret = (string)begin["poll_secret"];
+                    loginQrClaim = (string)begin["claim"];
+                    loginQrExpires = DateTimeOffset.UtcNow.AddSeconds((int?)begin["expires_in"] ?? 120);
+                    loginQrInterval = Math.Max(1, (int?)begin["interval"] ?? 3);
+                }
+                var image = new System.Windows.Media.Imaging.BitmapImage();
+                using (var stream = new MemoryStream(ClientQRCode.Png(loginQrClaim), false))
+                {
+                    image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit();
+                }
+                LoginQrImage.Source = image;
+                LoginQrLoading.Visibility = Visibility.Collapsed;
+                LoginQrStatus.Text = UiText.Get("auth_qr_scan");
+                while (true)
+                {
+                    if (loginQrExpires <= DateTimeOffset.UtcNow) throw new ClientV2Failure("QR_EXPIRED");
+                    await Task.Delay(TimeSpan.FromSeconds(loginQrInterval), token);
+                    JObject poll = await session.CallAsync(origin, "auth_qr_poll", new JObject { ["poll_secret"] = loginQrPollSecret }, "POST", true, token);
+                    var credentials = poll["credentials"] as JObject;
+                    if (credentials == null) continue;
+                    if (token.IsCancellationRequested)
+                    {
+                        await session.DiscardQrAsync(origin, credentials);
+                        return;
+                    }
+                    loginQrPollSecret = null;
+                    loginQrClaim = null;
+                    session.AcceptQr(credentials);
+                    LoginWithAccount("", "", false);
+                    return;
+                }
+            }
+            catch (Exception error)
+            {
+                if (token.IsCancellationRequested) return;
+                loginQrPollSecret = null;
+                loginQrClaim = null;
+                LoginQrImage.Source = null;
+                LoginQrLoading.Visibility = Visibility.Collapsed;
+                LoginQrStatus.Text = error is ClientV2Failure failure ? ClientAuthText.Message(failure.Code) : UiText.Get("auth_unavailable");
+            }
+        }
+
         private void Window_Closed(object sender, EventArgs e)
         {
-            Close();
-            // Disposing the icon removes it from the notification area when this window closes.
-            notifyIcon.Dispose();
+            socialLogin?.Dispose();
+            CancelLoginQr();
+            ForegroundCheckTimer?.Stop();
+            DisposeTrayIcon();
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // DragMove throws unless the left button is down, so it is checked first.
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                DragMove();
+                this.DragMove();
             }
         }
 
-        private void MinimizeBtn_Click(object sender, RoutedEventArgs e)
+        private void CloseApplication_Click(object sender, RoutedEventArgs e)
         {
-            WindowState = WindowState.Minimized;
-            // The balloon shows for 2000 ms so minimizing is not mistaken for exiting.
-            notifyIcon.ShowBalloonTip(2000, "Zalrilio", "没有退出，我在这里 :)", System.Windows.Forms.ToolTipIcon.Info);
+            Exit_Click(sender, e);
+        }
+
+        internal void CloseForNavigation()
+        {
+            navigatingAway = true;
+            Close();
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            if (!navigatingAway && !closingApplication)
+            {
+                e.Cancel = true;
+                Exit_Click(this, EventArgs.Empty);
+                return;
+            }
+            base.OnClosing(e);
         }
     }
 }
