@@ -1,0 +1,4 @@
+namespace Renmenia
+{
+    public enum ConnectionStatus { Disconnected, Connecting, Connected }
+}

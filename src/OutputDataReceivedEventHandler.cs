@@ -1,0 +1,5 @@
+namespace Renmenia
+{
+    // One line of the proxy core's output.
+    public delegate void OutputDataReceivedEventHandler(string line);
+}
