@@ -11,7 +11,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using Renmenia.Pages;
 using System.Net.Http;
 
 namespace Renmenia {
