@@ -112,6 +112,7 @@ namespace Renmenia.ViewModels
         {
             if (Global.IsConnect || Global.IsConnecting) Global.ConnectWindow?.PerformForceDisconnect(null, false);
             UseManualSelection();
+            AppNoticeCenter.Retire();
             RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
             Global.Password = "";
             // The login window's constructor registers itself as Global.LoginWindow.
