@@ -61,6 +61,9 @@ namespace Renmenia
             MyProxy.RemoveProxy();
             FileLogger.Log("Startup", "SP04 SplashWindow RemoveProxy end");
             this.tbVersion.Text = UiText.Format("version_label", UiText.Ltr("20.20.0"));
+            FaultStartupTitle.Text = UiText.Get("fault_startup_action");
+            FaultFormButton.Content = UiText.Get("fault_form_button");
+            EmailFeedbackButton.Content = UiText.Get("fault_email_button");
             Title = Global.GetTitle();
             FileLogger.Log("Startup", "SP05 SplashWindow title/version set");
             // Pre-fetch IP info on a background thread so it's ready by the time
