@@ -35,6 +35,8 @@ namespace Renmenia.Views
             var address = service.CurrentAddress();
             var snapshot = service.Snapshot;
             SharingSwitch.IsChecked = snapshot.Enabled;
+            StatusText.Text = UiText.Get("lan_proxy_" + snapshot.State);
+            ReasonText.Text = snapshot.Reason == null ? "" : UiText.Get(snapshot.Reason);
             var port = snapshot.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
             AddressText.Text = address ?? UiText.Get("lan_proxy_not_connected");
             PortText.Text = port;
