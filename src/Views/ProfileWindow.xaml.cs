@@ -66,10 +66,11 @@ namespace Renmenia.Views
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // The window opens over the main window, so the tray returns there.
+            // Opening it hid the main window, so closing returns there.
             e.Cancel = true;
             Global.CURRENT_WINDOW = 0;
             Hide();
+            Global.ConnectWindow?.Show();
         }
     }
 }
