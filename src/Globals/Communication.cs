@@ -639,6 +639,7 @@ namespace Renmenia.Globals
 
                             //Recharge info products
                             var productList = JArray.Parse(JObject.FromObject(sysObj["product"])["productList"].ToString());
+                            Global.ProductList.Clear();
                             foreach (var plist in productList)
                             {
                                 var product = JObject.Parse(plist.ToString());
