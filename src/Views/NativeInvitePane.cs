@@ -459,7 +459,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
             // The copied entry lasts 2 seconds and is part of the presentation key. The delayed
             // Render redraws once it expires.
             try { Clipboard.SetText(value, TextDataFormat.UnicodeText); ClientFeedbackOverlay.Show(Window.GetWindow(this), UiText.Get("native_share_copied"), null); copied[key] = DateTime.UtcNow.AddSeconds(2); await Task.Delay(2000); if (!disposed) Render(); }
-            catch { feedback.Text = Message("copy_failed"); }
+            catch { feedback.Text = Message("copy_failed"); feedbackRow.Visibility = feedback.Visibility = Visibility.Visible; }
         });
         // When the row's Tag is its label inside a Grid, that label is replaced in column 1 by a
         // title plus the copied value.
@@ -518,7 +518,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
             { Source = ClientQRCode.Themed(image), Width = 280, Height = 280, Margin = new Thickness(20), Stretch = Stretch.Uniform }, true, false, false, false);
             qrWindow.Show();
         }
-        catch { feedback.Text = Message("invalid_response"); }
+        catch { feedback.Text = Message("invalid_response"); feedbackRow.Visibility = feedback.Visibility = Visibility.Visible; }
     }
     private async Task Authenticate()
     {
