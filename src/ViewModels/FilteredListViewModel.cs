@@ -191,7 +191,9 @@ namespace Renmenia.ViewModels
 
         private void ShowRecharge()
         {
-            if (Global.SubscrWindow == null) Global.SubscrWindow = new SubscriptionWindow();
+            // The sharing pane's plans dialog also registers itself and is closed with the share
+            // window that owns it; a closed window is no longer loaded and is created again.
+            if (Global.SubscrWindow == null || !Global.SubscrWindow.IsLoaded) Global.SubscrWindow = new SubscriptionWindow();
             Global.CURRENT_WINDOW = 2;
             Global.SubscrWindow.Show();
             Global.ConnectWindow?.Hide();
