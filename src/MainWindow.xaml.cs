@@ -716,6 +716,9 @@ namespace Renmenia
                     if (dialog.RetryRequested)
                     {
                         FileLogger.Log("VPN", "V2rayuse_do: auto-region retry requested by connect dialog");
+                        // The failed node's core is stopped now, as in FailConnectionAttempt; a stop
+                        // made for the next request would leave it running.
+                        ConnectionAttemptPolicy.Observe(StopConnectionCoreAsync(requestId));
                         // Returns if the next automatic server was started. Otherwise the retry is
                         // stopped and the method falls through to the success or failure handling
                         // below.
