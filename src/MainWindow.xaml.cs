@@ -751,6 +751,9 @@ namespace Renmenia
                         // The stop is started without waiting; Observe takes the task so its
                         // result is still handled.
                         ConnectionAttemptPolicy.Observe(StopConnectionCoreAsync(requestId));
+                        // The dialog has told the user; ending the attempt keeps its watcher from
+                        // failing it a second time when the node budget runs out.
+                        Global.ConnectionRound?.EndAttempt(requestId);
                         v2rayuse.Checked = false;
                         v2rayuse.CheckState = System.Windows.Forms.CheckState.Unchecked;
                         ShowDisconnectStatus();
