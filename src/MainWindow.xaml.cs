@@ -716,6 +716,9 @@ namespace Renmenia
                     if (dialog.RetryRequested)
                     {
                         FileLogger.Log("VPN", "V2rayuse_do: auto-region retry requested by connect dialog");
+                        // The failed node's core is stopped now, as in FailConnectionAttempt; a stop
+                        // made for the next request would leave it running.
+                        ConnectionAttemptPolicy.Observe(StopConnectionCoreAsync(requestId));
                         // Returns if the next automatic server was started. Otherwise the retry is
                         // stopped and the method falls through to the success or failure handling
                         // below.
@@ -748,6 +751,9 @@ namespace Renmenia
                         // The stop is started without waiting; Observe takes the task so its
                         // result is still handled.
                         ConnectionAttemptPolicy.Observe(StopConnectionCoreAsync(requestId));
+                        // The dialog has told the user; ending the attempt keeps its watcher from
+                        // failing it a second time when the node budget runs out.
+                        Global.ConnectionRound?.EndAttempt(requestId);
                         v2rayuse.Checked = false;
                         v2rayuse.CheckState = System.Windows.Forms.CheckState.Unchecked;
                         ShowDisconnectStatus();
