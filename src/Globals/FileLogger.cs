@@ -44,6 +44,7 @@ namespace Renmenia.Globals
                     using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
                     foreach (var file in Directory.Exists(LogDirectory) ? Directory.GetFiles(LogDirectory, "*.log").OrderBy(f => f) : Enumerable.Empty<string>())
                         zip.CreateEntryFromFile(file, Path.GetFileName(file));
+                    using (var writer = new StreamWriter(zip.CreateEntry("connection-history.txt").Open())) writer.Write(ConnectionHistory.GetReport());
                 }
                 return zipPath;
             }
