@@ -52,8 +52,9 @@ namespace Renmenia {
                 // running instance's window itself.
                 RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion", true);
                 key.SetValue("Show", 1);
-                Application.Current.Shutdown();
-                return;
+                // Ends at once: after Shutdown, OnExit would remove the system proxy and kill the
+                // running instance's core.
+                Environment.Exit(0);
             }
 
 
