@@ -352,9 +352,13 @@ namespace Renmenia
 
         public void goErrorWindow()
         {
-            Global.ErrorWindow = new Views.ErrorWindow();
-            Global.ErrorWindow.Show();
-            CloseForNavigation();
+            // Called from the login's background task once every API has failed.
+            Dispatcher.Invoke(new Action(() =>
+            {
+                Global.ErrorWindow = new Views.ErrorWindow();
+                Global.ErrorWindow.Show();
+                CloseForNavigation();
+            }));
         }
 
         public void TryLogin()
