@@ -313,6 +313,7 @@ namespace Renmenia
                 FaultStartupTitle.Visibility = Visibility.Visible;
                 tbNotice.Text = "";
                 tbNotice.Foreground = Brushes.White;
+                FaultStartupTitle.Foreground = Brushes.White;
                 tbSupportEmail.Foreground = Brushes.White;
                 tbVersion.Foreground = Brushes.White;
                 LoginGrid.Background = new SolidColorBrush(Color.FromRgb(246, 89, 61));
