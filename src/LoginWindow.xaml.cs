@@ -39,6 +39,11 @@ namespace Renmenia
             FileLogger.Log("Startup", "LG00 LoginWindow ctor entered");
             InitializeComponent();
             ConfigureSocialLogin();
+            Login.Content = UiText.Get("auth_account_signin");
+            AppleSignIn.Content = UiText.Get("auth_sign_in_apple");
+            GoogleSignIn.Content = UiText.Get("auth_sign_in_google");
+            LoginTemp_button.Content = UiText.Get("auth_guest");
+            SocialChecking.Text = UiText.Get("native_share_loading");
             FileLogger.Log("Startup", "LG01 LoginWindow InitializeComponent completed");
             CreateFolder();
             FileLogger.Log("Startup", "LG02 LoginWindow CreateFolder completed");
