@@ -2507,7 +2507,8 @@ namespace Renmenia.Globals
             FileLogger.Log("Auth", "Credential action refused: " + failure.Code);
             if (failure.RequiresLogin)
                 TicketUnreadState.Set(0);
-            if (Global.ConnectWindow != null && !failure.RequiresLogin)
+            // A login window opened from the main window (sign-in, logout) still awaits its reply.
+            if (Global.ConnectWindow != null && !failure.RequiresLogin && Global.CURRENT_WINDOW != Global.LOGIN_WIN)
                 return;
             Global.LoginStatus = failure.Code == "ACCOUNT_NOT_FOUND" ? 202 :
                 failure.Code == "PASSWORD_INCORRECT" ? 203 : 206;
