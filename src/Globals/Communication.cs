@@ -2513,7 +2513,10 @@ namespace Renmenia.Globals
             Global.LoginStatus = failure.Code == "ACCOUNT_NOT_FOUND" ? 202 :
                 failure.Code == "PASSWORD_INCORRECT" ? 203 : 206;
             Global.AuthFailureMessage = failure.Code;
-            Global.LoginWindow?.Dispatcher.BeginInvoke(new Action(() => Global.LoginWindow.TryLogin()));
+            if (Global.LoginWindowStatus)
+                Global.LoginWindow?.Dispatcher.BeginInvoke(new Action(() => Global.LoginWindow.TryLogin()));
+            else
+                Global.RegisterWindow?.CheckLogin();
             if (failure.RequiresLogin && Global.ConnectWindow != null)
             {
                 Global.ConnectWindow.Dispatcher.BeginInvoke(new Action(() =>
