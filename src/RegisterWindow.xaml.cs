@@ -336,6 +336,7 @@ namespace Renmenia
                 else if (Global.LoginStatus == Global.LOGIN_ACCOUNT_INCORRECT)  //Account Incorrect
                 {
                     FileLogger.Log("Login", "RegisterWindow CheckLogin: account incorrect");
+                    IncorrectPasswordLabel.Text = (string)Application.Current.Resources["error_account_wrong"];
                     DisplayIncorrect();
                     Spinner.Visibility = Visibility.Hidden;
                     LoginGrid.Opacity = 1;
