@@ -304,12 +304,6 @@ namespace Renmenia
             LoginWithAccount(user, pwd);
         }
 
-        private void Register_Click(object sender, RoutedEventArgs e)
-        {
-            new RegisterWindow().Show();
-            CloseForNavigation();
-        }
-
         internal void EnterGuestHome()
         {
             ClientV2Session.Shared.ResetToGuest();
