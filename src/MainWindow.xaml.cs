@@ -123,6 +123,8 @@ namespace Renmenia
                 var login = item("auth_account_signin", FontAwesome.WPF.FontAwesomeIcon.User);
                 login.Click += (s, a) =>
                 {
+                    // The main window made after sign-in refuses to start while a core runs.
+                    if (Global.IsConnect || Global.IsConnecting) PerformForceDisconnect(null, false);
                     Global.LoginWindow = new LoginWindow(null, true);
                     Global.LoginWindow.Show();
                     this.Hide();

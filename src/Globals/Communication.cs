@@ -2523,6 +2523,7 @@ namespace Renmenia.Globals
                 {
                     Global.ConnectWindow.ForceDisconnect("yes", failure.UserMessage);
                     RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
+                    AppNoticeCenter.Retire();
                     Global.Password = "";
                     Global.LoginWindow = new LoginWindow(null, true);
                     Global.LoginWindow.Show();
