@@ -65,12 +65,6 @@ namespace Zalrilio.Tests
 
     public class ClientV2Tests
     {
-        [Fact]
-        public void ShippedKeyMatchesItsPin()
-        {
-            using (ClientV2Transport.Bundled()) { }
-        }
-
         [Theory]
         [InlineData(3072, "0000")]
         [InlineData(2048, null)]

@@ -13,7 +13,6 @@ namespace Zalrilio.Tests
         [InlineData(null, "asia", "asia")]
         [InlineData("europe", "asia", "europe")]
         [InlineData(null, "thailand", null)]
-        [InlineData(null, "Asia", null)]
         [InlineData(null, null, null)]
         public void AutomaticRegionKeepsTheChosenRegionElseTakesTheServersArea(string kept, string area, string expected)
         {

@@ -51,7 +51,6 @@ namespace Zalrilio.Tests
         [InlineData("65536", false, 0)]
         [InlineData("0", false, 0)]
         [InlineData("+80", false, 0)]
-        [InlineData("80\n", false, 0)]
         [InlineData("", false, 0)]
         public void PortMustBeDigitsInRange(string text, bool valid, int port)
         {

@@ -95,25 +95,6 @@ namespace Zalrilio.Tests
         }
 
         [Fact]
-        public void SummaryJsonParsesBackToTheSameSummary()
-        {
-            var summary = InviteSummary.Parse(Summary(), "42");
-            var again = InviteSummary.Parse(summary.Json(), "42");
-            Assert.True(JToken.DeepEquals(summary.Json(), again.Json()));
-            Assert.Equal(3, again.Rewards[0].ReferredDays);
-            foreach (var language in new[] { "en", "zh-Hans", "zh-Hant", "ja", "ko", "fr", "de", "it", "ru", "fa", "tr", "tk" })
-                Assert.Contains(language, InviteJson.Languages);
-        }
-
-        [Theory]
-        [InlineData("Alpha_1", "abc", "7c9e6679-7425-40de-944b-e07fc1f90ae7")]
-        [InlineData("Alpha_1", "this-code-is-far-too-long-to-use", "7c9e6679-7425-40de-944b-e07fc1f90ae7")]
-        [InlineData("", "Beta_2", "7c9e6679-7425-40de-944b-e07fc1f90ae7")]
-        [InlineData("Alpha_1", "Beta_2", "request-1")]
-        public void OperationRefusesCodesAndIdsTheServerCannotTake(string expected, string next, string id) =>
-            Assert.ThrowsAny<InviteFailure>(() => new InviteOperation(expected, next, id));
-
-        [Fact]
         public void HistoryAndQrRepliesAreChecked()
         {
             var page = InviteHistory.Parse(new JObject

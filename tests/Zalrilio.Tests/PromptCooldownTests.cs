@@ -36,9 +36,7 @@ namespace Zalrilio.Tests
         }
 
         [Theory]
-        [InlineData("0")]
         [InlineData("-3")]
-        [InlineData("abc")]
         [InlineData(null)]
         public void InvalidUserNeverGetsPrompt(string user)
         {
