@@ -1484,7 +1484,9 @@ namespace Renmenia.Globals
                         }
                         else
                         {
-                            var dt = aa["expiration"].ToObject<DateTime>();
+                            // An account that never had a plan has an empty expiration, as in GetLogin.
+                            var noPlan = aa["expiration"].ToObject<string>().Equals("");
+                            var dt = noPlan ? DateTime.MinValue : aa["expiration"].ToObject<DateTime>();
                             if (DateTime.Now >= dt)
                             {
                                 Global.LoginStatus = 204;
@@ -1495,7 +1497,7 @@ namespace Renmenia.Globals
                             }
                             Global.LoggedInUser = aa["username"].ToObject<string>();
                             Global.Password = aa["password"].ToObject<string>(); ;
-                            Global.ExpiredDate = dt.ToString();
+                            Global.ExpiredDate = noPlan ? "" : dt.ToString();
                             Global.LoggedShowInUser = aa["username"].ToObject<string>(); ;
                             Global.LoggedUserPort = aa["port"].ToObject<string>(); ;
                             Global.LoggedUserId = aa["userid"].ToObject<string>(); ;
