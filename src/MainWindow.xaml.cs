@@ -226,6 +226,7 @@ namespace Renmenia
             };
             houseAdvertisement = new HouseAdvertisement(this, ImgUrl, (Button)ImgUrl.Parent);
             IsVisibleChanged += (s, e) => { if (IsVisible) LoadAdvertisementAsync(); };
+            IsVisibleChanged += (s, e) => { if (IsVisible) rtbNotice.Document = new System.Windows.Documents.FlowDocument(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(Global.Notice ?? ""))); };
             ConfigureTicketUnread();
             Activated += OnForegroundActivated;
             Application.Current.Activated += OnForegroundActivated;
@@ -332,6 +333,8 @@ namespace Renmenia
                 HideSideMenu();
                 foreach (var other in Application.Current.Windows.Cast<Window>().ToArray())
                     if (!ReferenceEquals(other, this) && other.IsVisible) other.Hide();
+                // The gate may come with another window's reply while this one is hidden.
+                if (IsLoaded && !IsVisible) Show();
                 IsEnabled = true;
                 _forceUpdateVisible = true;
                 ForceUpdateButton.Focus();
@@ -906,6 +909,8 @@ namespace Renmenia
         public void RefreshListView()
         {
             ApplyForcedUpdateGate();
+            // The list is bound to the view model's store; callers replace Global.LocationDB.
+            if (Global.FilteredListviewModel != null) Global.FilteredListviewModel.LocationDataStore = Global.LocationDB;
             LocationBox.SelectionChanged -= LocationBox_SelectionChanged;
             LocationBox.Items.Refresh();
             if (Global.ServerLocation == null)
