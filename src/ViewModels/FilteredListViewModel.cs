@@ -113,6 +113,7 @@ namespace Renmenia.ViewModels
             if (Global.IsConnect || Global.IsConnecting) Global.ConnectWindow?.PerformForceDisconnect(null, false);
             UseManualSelection();
             AppNoticeCenter.Retire();
+            ClientV2Session.Shared.ResetToGuest();
             RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
             Global.Password = "";
             // The login window's constructor registers itself as Global.LoginWindow.
@@ -225,11 +226,10 @@ namespace Renmenia.ViewModels
                 var session = ClientV2Session.Shared;
                 // Best effort, as in DiscardQrAsync: the local sign-out does not wait for it.
                 _ = session.DiscardQrAsync(Global.APP_API_URL, new JObject { ["access_token"] = session.State.AccessToken });
-                session.ResetToGuest();
             }
             catch (Exception ex)
             {
-                FileLogger.Error("Auth", "Logout: session reset failed", ex);
+                FileLogger.Error("Auth", "Logout: QR discard failed", ex);
             }
             ReturnToLogin(owner);
         }
