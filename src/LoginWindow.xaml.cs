@@ -796,6 +796,7 @@ namespace Renmenia
                     }
                     loginQrPollSecret = null;
                     loginQrClaim = null;
+                    session.BeginManual(IsRemeber);
                     session.AcceptQr(credentials);
                     LoginWithAccount("", "", false);
                     return;
