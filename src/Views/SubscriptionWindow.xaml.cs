@@ -24,8 +24,14 @@ namespace Renmenia.Views
 
             Title = UiText.Get("charge");
             RefreshButton.Content = UiText.Get("refresh");
-            foreach (ProductData product in Global.ProductList)
-                Plans.Children.Add(Plan(product));
+            // Built each time it shows: ShowRecharge keeps the window across sign-out and sign-in.
+            IsVisibleChanged += (s, e) =>
+            {
+                if (!IsVisible) return;
+                Plans.Children.Clear();
+                foreach (ProductData product in Global.ProductList)
+                    Plans.Children.Add(Plan(product));
+            };
             ModernWindow.Apply(this);
         }
 
