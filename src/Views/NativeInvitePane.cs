@@ -321,7 +321,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
         catch
         {
             // Failures are shown only if the pane is still on the same activation.
-            if (active && ticket == generation) feedback.Text = UiText.Get("native_share_invalid_response");
+            if (active && ticket == generation) { feedback.Text = UiText.Get("native_share_invalid_response"); feedbackRow.Visibility = feedback.Visibility = Visibility.Visible; }
         }
         if (disposed || !active || ticket != generation || !current()) return;
         await InitializeAccountSafetyAsync();
@@ -524,7 +524,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
     {
         if (!active || disposed || !current() || session.Busy) return;
         var proof = NativeInviteEntryAuthentication.Capture(accountId, current);
-        if (proof == null) { feedback.Text = UiText.Get("native_share_login_required"); return; }
+        if (proof == null) { feedback.Text = UiText.Get("native_share_login_required"); feedbackRow.Visibility = feedback.Visibility = Visibility.Visible; return; }
         try { await Run(() => session.AuthenticateAsync(proof)); }
         finally { Array.Clear(proof, 0, proof.Length); }
     }
