@@ -161,12 +161,17 @@ namespace Renmenia.Globals
                 if (gen != generation || owner != Global.LoggedUserId) return;
                 var page = ((JArray)data["items"]).Select(n => new AppNotice { Id=(string)n["id"], Title=(string)n["title"], Body=(string)n["body"], Published=(long)n["published_at"], Read=(bool)n["read"] || Read.Contains((string)n["id"]) }).ToList();
                 if (page.Count > 30 || page.Any(n => string.IsNullOrEmpty(n.Id) || !n.Id.All(char.IsDigit) || n.Title.Length > 240 || n.Body.Length > 24000)) throw new InvalidDataException();
-                if (!more) Items.Clear();
+                // A plain refresh replaces only the first page, so older pages already loaded stay.
+                if (!more) Items.RemoveAll(x => page.Any(n => n.Id == x.Id));
+                if (!more) Items.InsertRange(0, page.Where(n => Items.All(x => x.Id != n.Id)));
                 Items.AddRange(page.Where(n => Items.All(x => x.Id != n.Id)));
                 // The server's badge, less notices read locally that the server still reports as unread.
                 if (data["badge_count"] != null)
                     serverBadge = Math.Max(0, (int)data["badge_count"] - page.Count(n => !((bool?)((JArray)data["items"]).First(v => (string)v["id"] == n.Id)["read"] ?? false) && Read.Contains(n.Id)));
+                var older = cursor;
                 cursor = (string)data["next_cursor"]; refreshed = DateTime.UtcNow;
+                // Notices kept past the first page leave the cursor where the last older page ended.
+                if (!more && Items.Count > page.Count) cursor = older;
                 foreach (var n in page) if (Received.Add(n.Id) && !Pending.ContainsKey(n.Id)) Pending[n.Id] = "received";
                 Save(); Changed?.Invoke();
                 FileLogger.Log("Notifications", "Feed refreshed account=" + owner + " count=" + page.Count + " unread=" + UnreadCount);
@@ -310,6 +315,8 @@ namespace Renmenia.Globals
         private static string Limit(string value, int max)
         {
             value = value ?? "";
+            // The shell rejects an empty balloon text, so an empty body is shown as a blank.
+            if (value.Length == 0) return " ";
             return value.Length <= max ? value : value.Substring(0, max - 1) + "…";
         }
 

@@ -67,6 +67,8 @@ public static class BusinessWindowFrame {
             wrapper.Child = null;
         }
         if (content is not ScrollViewer) {
+            // The element is detached from the window before the ScrollViewer takes it.
+            window.Content = null;
             content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         }

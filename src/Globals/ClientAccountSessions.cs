@@ -90,11 +90,12 @@ namespace Renmenia.Globals
             csrf = null;
             // Redirects are not followed, so a 3xx reaches the status checks. Cookies live in this
             // client, so Reset also drops the site session.
+            // A caller-supplied handler keeps its own cookies and stays open when the old client goes.
             client = new HttpClient(handler ?? new HttpClientHandler
             {
                 AllowAutoRedirect = false, UseCookies = true,
                 CookieContainer = new CookieContainer(), UseDefaultCredentials = false
-            })
+            }, handler == null)
             {
                 // A body over 1,000,000 bytes fails the request instead of being buffered.
                 Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 1000000

@@ -195,7 +195,7 @@ namespace Renmenia.Globals
                     FileLogger.Log("Probe","report="+id+" node="+(string)outcome["addr"]+":"+(string)outcome["port"]+" status="+status+" elapsed_ms="+watch.Elapsed.TotalMilliseconds.ToString("F1",CultureInfo.InvariantCulture));
                     Persist();
                     // Expand only once. Do not wait for concurrent results.
-                    if((string)report["kind"]=="api_startup"&&(reply.Usable||((JArray)report["_plans"]).OfType<JObject>().All(p=>!Requests.ContainsKey(id+(string)p["key"])||(string)p["key"]==(string)plan["key"]||Requests[id+(string)p["key"]].IsCompleted)))
+                    if((string)report["kind"]=="api_startup"&&(reply.Usable||((JArray)report["_plans"]).OfType<JObject>().All(p=>!Requests.ContainsKey(id+(string)p["key"])||completed.OfType<JObject>().Any(r=>(string)r["key"]==(string)p["key"]))))
                     {
                         foreach(var next in ((JArray)report["_plans"]).OfType<JObject>()){Schedule(id,next);}
                     }
@@ -359,7 +359,8 @@ namespace Renmenia.Globals
                 // This keeps the newest 20 reports and drops any started more than 30 days ago.
                 // Ordinal comparison works because timestamps are fixed-width UTC text. A pruned
                 // report may still be uploading, so Flush checks that it still exists.
-                foreach(var stale in Reports.Properties().OrderByDescending(p=>(string)p.Value["started_at"]).Select((p,i)=>new{p,i}).Where(v=>v.i>=20||string.CompareOrdinal((string)v.p.Value["started_at"],cutoff)<0).ToList()){stale.p.Remove();}
+                // The active startup report is kept too, because RequestAPI still reads it.
+                foreach(var stale in Reports.Properties().Where(p=>p.Name!=Active).OrderByDescending(p=>(string)p.Value["started_at"]).Select((p,i)=>new{p,i}).Where(v=>v.i>=20||string.CompareOrdinal((string)v.p.Value["started_at"],cutoff)<0).ToList()){stale.p.Remove();}
                 Directory.CreateDirectory(Path.GetDirectoryName(StorePath));
                 string temporary=StorePath+".tmp";
                 // Writing to a temporary file first means a failed write leaves the previous store

@@ -54,6 +54,9 @@ namespace Renmenia.Globals
 
         internal async Task<string> LoginLegacyAsync(string origin, string email, string password, string ip, string imei, bool manual)
         {
+            // A manual login without both fields fails before the gate, so this input check never
+            // reaches the catch below that wipes an enrolled session's tokens.
+            if (manual && (String.IsNullOrEmpty(email) || String.IsNullOrEmpty(password))) throw new ClientV2Failure("AUTH_REQUIRED");
             await gate.WaitAsync().ConfigureAwait(false);
             try
             {
@@ -218,7 +221,8 @@ namespace Renmenia.Globals
                 }
                 throw new ClientV2Failure("SERVICE_UNAVAILABLE");
             }
-            catch (ClientV2Failure failure) { if (failure.RequiresLogin) Invalidate(failure.Code); throw; }
+            // Invalidate runs under the gate, so it cannot race a refresh that another call holds it for.
+            catch (ClientV2Failure failure) { if (failure.RequiresLogin) { await gate.WaitAsync().ConfigureAwait(false); try { Invalidate(failure.Code); } finally { gate.Release(); } } throw; }
         }
         internal JObject Identity(string imei) { return Metadata(imei); }
         internal JObject NewQrMetadata(string imei)

@@ -685,9 +685,9 @@ namespace Renmenia.Globals
 
                             if (serverList.Count == 0)
                             {
-                                FileLogger.Error("API", "GetLogin: 0 servers parsed, triggering fallback chain", null);
-                                StartAPIRetryRace(api => { GetAPIFromLogin(api, email, password, deviceIp, deviceSeries, manual); });
-                                return;
+                                // The endpoint answered, so a retry race would only re-run this login without
+                                // end; as GetServerList does, the existing list is kept and the login goes on.
+                                FileLogger.Error("API", "GetLogin: 0 servers parsed, keeping existing list", null);
                             }
                             else
                             {
@@ -2016,7 +2016,6 @@ namespace Renmenia.Globals
                     DateTime curTime = DateTime.Now;
 
                     Console.WriteLine("server url: " + url + " time:" + curTime.ToString());
-                    Console.ReadLine();
                     if (reply.Status == IPStatus.Success)
                     {
                         return true;
@@ -2112,14 +2111,21 @@ namespace Renmenia.Globals
                 aspx.Method = "GET";
                 aspx.ContentType = "text/html;charset=UTF-8";
                 HttpWebResponse bakc = (HttpWebResponse)aspx.GetResponse();
-                Stream stream = bakc.GetResponseStream();
-                StreamReader stream_reader = new StreamReader(stream, Encoding.GetEncoding("utf-8"));
-                stream_reader.ReadToEnd();
-                // End the stream reader operation for this request.
-                stream_reader.Close();
-                stream.Close();
-                bakc.Close();
-                return true;
+                // The usings close the response, and the reader with its stream, on a failed read too.
+                using (bakc)
+                {
+                    Stream stream = bakc.GetResponseStream();
+                    StreamReader stream_reader = new StreamReader(stream, Encoding.GetEncoding("utf-8"));
+                    using (stream_reader)
+                    {
+                        stream_reader.ReadToEnd();
+                        // End the stream reader operation for this request.
+                        stream_reader.Close();
+                        stream.Close();
+                        bakc.Close();
+                        return true;
+                    }
+                }
             }
             catch (Exception ex)
             {

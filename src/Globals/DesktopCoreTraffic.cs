@@ -97,6 +97,9 @@ namespace Renmenia.Globals
             var clone = (JObject)root.DeepClone();
             var inbounds = clone["inbounds"] as JArray;
             if (inbounds == null || inbounds.Count == 0) { return null; }
+            // A port given as a range or other text cannot be checked for a clash, so the config
+            // is left unmonitored.
+            if (inbounds.OfType<JObject>().Any(i => i["port"] != null && i["port"].Type == JTokenType.String && !int.TryParse((string)i["port"], NumberStyles.Integer, CultureInfo.InvariantCulture, out _))) { return null; }
             // The chosen port must not clash with an inbound that already listens on it.
             if (inbounds.OfType<JObject>().Any(i => (int?)i["port"] == port)) { return null; }
             // Inbound and outbound tags are both collected so that generated names never collide

@@ -46,6 +46,7 @@ namespace Renmenia.Globals
             if (working || attempt != null) return;
             cancellation = new CancellationTokenSource(TimeSpan.FromMinutes(10));
             var cancel = cancellation.Token;
+            var own = cancellation;
             Busy?.Invoke(true);
             working = true;
             try
@@ -109,6 +110,8 @@ namespace Renmenia.Globals
                 }
                 await ExchangeAsync(payload, null, cancel);
             }
+            // A start cancelled and replaced by a newer one leaves the newer attempt alone.
+            catch (Exception) when (!ReferenceEquals(cancellation, own)) { }
             catch (OperationCanceledException) { Cancel(); }
             catch (Exception exception) { Finish(exception); }
         }
@@ -119,6 +122,7 @@ namespace Renmenia.Globals
                 || (choice != "bind" && choice != "independent")
                 || (choice == "bind" && !CanBind)) return;
             working = true;
+            var own = cancellation;
             Busy?.Invoke(true);
             Verifying?.Invoke();
             try
@@ -128,6 +132,7 @@ namespace Renmenia.Globals
                 attempt.ExchangeId = Guid.NewGuid().ToString("N");
                 await ExchangeAsync(payload, null, cancellation.Token);
             }
+            catch (Exception) when (!ReferenceEquals(cancellation, own)) { }
             catch (OperationCanceledException) { Cancel(); }
             catch (Exception exception) { Finish(exception); }
         }

@@ -11,8 +11,10 @@ namespace Renmenia.Globals
         public static string GetImei()
         {
             using var products = new ManagementClass("Win32_ComputerSystemProduct");
-            foreach (ManagementObject item in products.GetInstances())
-                return item.Properties["UUID"].Value.ToString();
+            using var instances = products.GetInstances();
+            foreach (ManagementObject item in instances)
+                using (item)
+                    return item.Properties["UUID"].Value.ToString();
             return string.Empty;
         }
     }

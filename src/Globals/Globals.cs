@@ -219,6 +219,9 @@ namespace Renmenia.Globals
             string picked = result ?? "127.0.0.1";
             if (result == null)
                 Console.WriteLine("[IPHelper] 所有端点失败，兜底使用 127.0.0.1");
+            // The fallback is not cached, so a later call asks the endpoints again.
+            if (result == null)
+                return picked;
 
             lock (_lock)
             {

@@ -29,7 +29,7 @@ namespace Renmenia.Globals
             var blob = (string)outer["api_list"];
             // A "sha256:" prefix is optional and case is ignored. The stored value must be the
             // lowercase hex of the SHA-256 of the blob's UTF-8 bytes.
-            var expected = ((string)outer["checksum"] ?? "").Replace("sha256:", "").ToLowerInvariant();
+            var expected = ((string)outer["checksum"] ?? "").ToLowerInvariant().Replace("sha256:", "");
             string actual;
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 actual = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(blob ?? ""))).Replace("-", "").ToLowerInvariant();

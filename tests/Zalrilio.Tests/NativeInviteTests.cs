@@ -165,6 +165,32 @@ namespace Zalrilio.Tests
             Assert.Single(server.Seen);
         }
 
+        [Fact]
+        public async Task CappedHistoryReloadsFromTheFirstPageAfterASummaryRefresh()
+        {
+            string Ready(JObject data) => new JObject { ["ok"] = true, ["code"] = "ready", ["data"] = data }.ToString();
+            JObject Page(int id, string cursor) => new JObject { ["cursor"] = cursor, ["rows"] = new JArray(new JObject {
+                ["id"] = id, ["username"] = "bob", ["joined_at"] = "2026-01-02", ["status"] = "granted", ["paid"] = true, ["days"] = 7 }) };
+            var server = new Server { Reply = Ready(Summary()) };
+            var session = new NativeInviteSession("42", Client(server), new NativeInvitePendingStore("42", "alice", Folder(), new Plain()),
+                () => true, _ => Task.CompletedTask, () => Task.FromResult<IDisposable>(null));
+            session.Activate();
+            session.PrepareAuthentication("secret".ToCharArray());
+            await session.RefreshAsync();
+            for (int page = 1; page <= 5; page++)
+            {
+                server.Reply = Ready(Page(page, "c" + page));
+                await session.LoadHistoryAsync();
+            }
+            Assert.True(session.HistoryCapped);
+            server.Reply = Ready(Summary());
+            await session.RefreshAsync();
+            Assert.True(session.HistoryRefreshRequired);
+            server.Reply = Ready(Page(9, null));
+            await session.LoadHistoryAsync();
+            Assert.Equal("9", session.History.Single().Id);
+        }
+
         [Theory]
         [InlineData("summary", "temp", "", "reauthentication_required")]
         [InlineData("summary", "42", "", "reauthentication_required")]

@@ -93,7 +93,7 @@ namespace Renmenia.Globals.AccountSharing
                     saved = storage.Read();
                     // A record for another user is never used. Because storage_error is excluded
                     // below, nothing is written back in that case.
-                    if (saved.Username != username) throw new SharingFailure("storage_error", 0);
+                    if (saved.Username != username) { saved = null; throw new SharingFailure("storage_error", 0); }
                     client.RestoreCooldown(saved.RetryAt);
                     await work().ConfigureAwait(false);
                 } catch (System.Exception exception) {
@@ -228,7 +228,7 @@ namespace Renmenia.Globals.AccountSharing
                 Confirmation = null;
                 Failure = new SharingFailure("auth_required", 0);
                 saved = storage.Read();
-                if (saved.Username != username) throw new SharingFailure("storage_error", 0);
+                if (saved.Username != username) { saved = null; throw new SharingFailure("storage_error", 0); }
                 Save(null, saved.Pending, saved.Pending != null);
             } finally {
                 serial.Release();
@@ -383,8 +383,9 @@ namespace Renmenia.Globals.AccountSharing
         {
             try {
                 await WorkAsync(async () => {
+                    // A local check sends nothing, so it carries no 401 and WorkAsync keeps the token.
                     if (string.IsNullOrWhiteSpace(username) || username == "imei" || credential == null || credential.Length == 0)
-                        throw new SharingFailure("invalid_credentials", 401);
+                        throw new SharingFailure("invalid_credentials", 0);
                     SharingOperation operation = saved.Pending;
                     // With nothing pending, this succeeds without a request.
                     if (operation == null) return;
