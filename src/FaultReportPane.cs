@@ -113,7 +113,7 @@ namespace Renmenia
             email.Click += (s, e) => Mail();
             Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             // Loaded can fire again when the control is re-attached, so the diagnostic zip is
-            // built only on the first load.
+            // built only on the first load after each Cleanup.
             Loaded += async (s, e) =>
             {
                 if (initialized) return;
@@ -338,6 +338,8 @@ namespace Renmenia
         private void Cleanup()
         {
             if (preserveDiagnostics) return;
+            // The zip is deleted below, so a later re-attach builds it again.
+            initialized = false;
             // The temp directory is removed only when empty, and any file-system error is ignored.
             try { if (diagnosticPath != null && File.Exists(diagnosticPath)) File.Delete(diagnosticPath); if (Directory.Exists(tempDirectory) && Directory.GetFileSystemEntries(tempDirectory).Length == 0) Directory.Delete(tempDirectory); } catch { }
         }

@@ -398,7 +398,7 @@ namespace Renmenia
             // "Show" works as a one-shot signal: a value of 1 is reset to 0 before the main window
             // is shown, so each write fires once. The cast expects a DWORD; a value of any other
             // type throws.
-            RegistryKey rkey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion", true);
+            using RegistryKey rkey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion", true);
             if (rkey.GetValue("Show") != null)
             {
                 int iLevel = (int)rkey.GetValue("Show");

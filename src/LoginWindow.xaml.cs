@@ -282,6 +282,9 @@ namespace Renmenia
 
         private void Login_Click(object sender, RoutedEventArgs e)
         {
+            // The overlay stops only the mouse; Enter in the password box still reaches here
+            // while a login is in flight.
+            if (BtnTransparent.Visibility == Visibility.Visible) return;
             FileLogger.Log("Login", "Login_Click: user initiated login");
             ClientV2Session.Shared.BeginManual(IsRemeber);
             string user = UserName.Text.Trim();

@@ -390,9 +390,13 @@ namespace Renmenia
             ManagementClass mcProduct = new ManagementClass("Win32_ComputerSystemProduct");
             ManagementObjectCollection moc = mcProduct.GetInstances();
 
+            // The class, the collection and the object read hold WMI handles, so each is disposed.
+            using (mcProduct)
+            using (moc)
             foreach (ManagementObject mo in moc)
             {
                 uuid = mo.Properties["UUID"].Value.ToString();
+                mo.Dispose();
 
                 break;
             }

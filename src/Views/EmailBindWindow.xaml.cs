@@ -231,6 +231,9 @@ namespace Renmenia.Views
                     // After a successful bind the prompt is postponed 30 days. The success hint
                     // stays for 1.8 s before closing.
                     PromptCooldown.Shared.Postpone(PromptKind.Email, _accountId, 30);
+                    // The buttons stay disabled until the window closes, so nothing is resent or
+                    // postponed again during the delay.
+                    BtnPrimary.IsEnabled = BtnDelay7.IsEnabled = BtnDelay15.IsEnabled = false;
                     ShowHint(Res("email_dialog_hint_success"), isError: false);
                     await System.Threading.Tasks.Task.Delay(1800);
                     Close();

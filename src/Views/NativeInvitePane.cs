@@ -481,7 +481,7 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
         if (session.CanCopy(expected))
         {
             try { Clipboard.SetText(value, TextDataFormat.UnicodeText); }
-            catch { feedback.Text = Message("copy_failed"); }
+            catch { feedback.Text = Message("copy_failed"); feedbackRow.Visibility = feedback.Visibility = Visibility.Visible; }
         }
         return Task.CompletedTask;
     }

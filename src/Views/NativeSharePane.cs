@@ -93,6 +93,7 @@ namespace Renmenia.Views
                 // The pane may have been disposed during the await.
                 if (closed) return;
                 await account.StartAsync();
+                if (closed) return;
                 account.UpdateSafety();
                 updateGate();
             };

@@ -87,6 +87,7 @@ namespace Renmenia.Views
             if (principal != key)
             {
                 principal = key; generation++; busy = false; usage = null; fetched = retry = DateTime.MinValue;
+                amount.ToolTip = null;
                 try
                 {
                     var cache = JObject.Parse(File.ReadAllText(CachePath(key)));
@@ -122,6 +123,7 @@ namespace Renmenia.Views
                 if (ticket != generation || CurrentIdentity() != key) return;
                 if (!Valid(result)) throw new InvalidOperationException();
                 usage = result; fetched = DateTime.UtcNow; retry = DateTime.MinValue;
+                amount.ToolTip = null;
                 try
                 {
                     var path = CachePath(key); Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -417,7 +417,9 @@ namespace Renmenia.Views
 			{
 				throw new Globals.NativeInvite.InviteFailure("membership_pending", 0);
 			}
-			return Task.FromResult<IDisposable>(new Lease(() => Interlocked.Exchange(ref invitationLease, 0)));
+			// The release may come from a pool thread; the pane re-renders so the buttons drawn
+			// disabled under the lease are enabled again.
+			return Task.FromResult<IDisposable>(new Lease(() => { Interlocked.Exchange(ref invitationLease, 0); Dispatcher.BeginInvoke(new Action(() => { if (Current) Render(); })); }));
 		}
 		internal void UpdateSafety() { if (!Current) { Dispose(); } }
 
