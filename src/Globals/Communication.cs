@@ -37,7 +37,7 @@ namespace Renmenia.Globals
 
         public const string _Get_Config = "/api/user.ashx?do=server&id=";
 
-        public const string _Get_Account = "/api/user.ashx?do=get_connect&ser=2500&phone=windows&userid=";
+        public const string _Get_Connect = "/api/user.ashx?do=get_connect&ser=2500&phone=windows&userid=";
         public const string _Check_Connect = "/api/user.ashx?do=check_connect&ser=2500&id=";
 
         private const int StartupApiTimeoutMs = 3000;
@@ -586,12 +586,12 @@ namespace Renmenia.Globals
                                     }
                                     else
                                     {
-                                        var sdfc = JArray.Parse(serverListToken.ToString());
-                                        foreach (var list in sdfc)
+                                        var serverArray = JArray.Parse(serverListToken.ToString());
+                                        foreach (var serverEntry in serverArray)
                                         {
                                             try
                                             {
-                                                var serverdata = JObject.Parse(list.ToString());
+                                                var serverdata = JObject.Parse(serverEntry.ToString());
                                                 int id = serverdata["id"].ToObject<int>();
                                                 string area = serverdata["area"].ToObject<string>();
                                                 string name = serverdata["server_name"].ToObject<string>();
@@ -626,7 +626,7 @@ namespace Renmenia.Globals
                                             }
                                         }
                                         if (serverList.Count > 0)
-                                            SaveServerListToRegistry(sdfc.ToString());
+                                            SaveServerListToRegistry(serverArray.ToString());
                                     }
                                 }
                             }
@@ -806,7 +806,7 @@ namespace Renmenia.Globals
                     FileLogger.Log("API", "GetConnectConfig skipped: no selected server");
                     return;
                 }
-                var connectQuery = _Get_Account + userid +
+                var connectQuery = _Get_Connect + userid +
                     "&lei=" + protocol + "&imei=" + imei +
                     "&serverid=" + requestedServerId +
                     "&routing=" + Global.user_routing_mode +
@@ -1213,10 +1213,10 @@ namespace Renmenia.Globals
                 }
 
                 var result = "";
-                string loginAPI = Global.APP_API_URL + _Check_Connect + userid
+                string checkConnectUrl = Global.APP_API_URL + _Check_Connect + userid
                                   + "&imei=" + Global.IMEI + "&serverid=" + Global.ServerLocation.Location_Id;
-                Console.WriteLine("API URL: " + loginAPI);
-                await Task.Run(() => result = CallWebAPI(loginAPI).Result);
+                Console.WriteLine("API URL: " + checkConnectUrl);
+                await Task.Run(() => result = CallWebAPI(checkConnectUrl).Result);
                 if (!result.Contains(_Exception_Prefix))
                 {
                     string decrypted = AesCbcDecryptBase64(result.ToString());
@@ -1227,23 +1227,23 @@ namespace Renmenia.Globals
                     }
 
                     var parsed = JToken.Parse(decrypted);
-                    var akjdlkjfa = parsed as JArray;
-                    if (akjdlkjfa == null && parsed is JObject)
+                    var rows = parsed as JArray;
+                    if (rows == null && parsed is JObject)
                     {
-                        akjdlkjfa = new JArray(parsed);
+                        rows = new JArray(parsed);
                     }
-                    if (akjdlkjfa == null)
+                    if (rows == null)
                     {
                         RegisterHeartbeatFailure("response is not array/object");
                         return;
                     }
 
                     Global.HeartbeatFailCount = 0;
-                    foreach (var item in akjdlkjfa)
+                    foreach (var item in rows)
                     {
-                        var aaa = JObject.Parse(item.ToString());
-                        string stop_connect = GetStringField(aaa, "stop_connect");
-                        string notice = GetStringField(aaa, "notice");
+                        var row = JObject.Parse(item.ToString());
+                        string stop_connect = GetStringField(row, "stop_connect");
+                        string notice = GetStringField(row, "notice");
                         Console.WriteLine("Use all data amount: " + stop_connect);
                         if (stop_connect == "yes")
                         {
@@ -1352,18 +1352,18 @@ namespace Renmenia.Globals
             try
             {
                 var result = "";
-                string loginAPI = Global.APP_API_URL + _Get_Register + Uri.EscapeDataString(username) + "&psw=" + Uri.EscapeDataString(password)
+                string registerUrl = Global.APP_API_URL + _Get_Register + Uri.EscapeDataString(username) + "&psw=" + Uri.EscapeDataString(password)
                                   + "&email=" + Uri.EscapeDataString(email) + "&mobile=" + Uri.EscapeDataString(mobile)
                                   + "&code=" + Uri.EscapeDataString(code)
                                   + "&imei=" + Uri.EscapeDataString(deviceSeries)
                                   + "&ip=" + Uri.EscapeDataString(deviceIp);
-                if (registrationMode == "email") loginAPI += "&registration_mode=email";
-                await Task.Run(() => result = CallWebAPI(loginAPI).Result);
+                if (registrationMode == "email") registerUrl += "&registration_mode=email";
+                await Task.Run(() => result = CallWebAPI(registerUrl).Result);
                 if (!result.Contains(_Exception_Prefix))
                 {
                     var sysObj = JObject.Parse(AesCbcDecryptBase64(result.ToString()));
-                    var akjdlkjfa = JArray.Parse(sysObj["sys"].ToString());
-                    foreach (var item in akjdlkjfa)
+                    var accounts = JArray.Parse(sysObj["sys"].ToString());
+                    foreach (var item in accounts)
                     {
                         var username_reg = item["username"].ToObject<string>();
 
@@ -1602,7 +1602,7 @@ namespace Renmenia.Globals
         }
 
         // 签到
-        public static async void GetQiandDao(string port)
+        public static async void GetQianDao(string port)
         {
             FileLogger.Log("API", "GetQiandao: port=" + port);
             try
@@ -1661,7 +1661,7 @@ namespace Renmenia.Globals
                         Global.isNotCallAPI = false;
                         Global.APP_API_URL = url;
                         Global.apiFailedCount = 0;
-                        GetQiandDao(port);
+                        GetQianDao(port);
                     }
                 }
                 else
@@ -1695,16 +1695,16 @@ namespace Renmenia.Globals
                 await Task.Run(() => result = CallWebAPI(Global.APP_API_URL + _Get_Record_Url + userid + "&page=1").Result);
                 if (!result.Contains(_Exception_Prefix))
                 {
-                    var akjdlkjfa = JArray.Parse(AesCbcDecryptBase64(result));
+                    var rows = JArray.Parse(AesCbcDecryptBase64(result));
                     Global.RecordsData = new List<RecordData>();
-                    foreach (var item in akjdlkjfa)
+                    foreach (var item in rows)
                     {
-                        var aa = JObject.Parse(item.ToString());
-                        ForceUpdatePolicy.Accept(aa);
-                        string title = aa["name"].ToObject<string>();
-                        string content = aa["trade_no"].ToObject<string>();
+                        var row = JObject.Parse(item.ToString());
+                        ForceUpdatePolicy.Accept(row);
+                        string title = row["name"].ToObject<string>();
+                        string content = row["trade_no"].ToObject<string>();
 
-                        string time_start = aa["time_start"].ToObject<string>();
+                        string time_start = row["time_start"].ToObject<string>();
                         RecordData record = new RecordData()
                         {
                             title = title,
@@ -1821,12 +1821,12 @@ namespace Renmenia.Globals
                 if (!result.Contains(_Exception_Prefix))
                 {
                     var sysObj = AccountPayload.Parse(result);
-                    var akjdlkjfa = JArray.Parse(sysObj["sys"].ToString());
-                    foreach (var item in akjdlkjfa)
+                    var accounts = JArray.Parse(sysObj["sys"].ToString());
+                    foreach (var item in accounts)
                     {
-                        var aa = JObject.Parse(item.ToString());
-                        ForceUpdatePolicy.Accept(aa);
-                        var username = aa["username"].ToObject<string>();
+                        var account = JObject.Parse(item.ToString());
+                        ForceUpdatePolicy.Accept(account);
+                        var username = account["username"].ToObject<string>();
                         if (username == "user_erro")
                         {
                             FileLogger.Log("API", "GetServerList: account incorrect");
@@ -1841,9 +1841,9 @@ namespace Renmenia.Globals
 
                         var serverList = JArray.Parse(JObject.FromObject(sysObj["server"])["serverList"].ToString());
                         var locationList = new List<LocationData>();
-                        foreach (var list in serverList)
+                        foreach (var serverEntry in serverList)
                         {
-                            var serverdata = JObject.Parse(list.ToString());
+                            var serverdata = JObject.Parse(serverEntry.ToString());
                             int id = serverdata["id"].ToObject<int>();
                             string area = serverdata["area"].ToObject<string>();
                             string addr = serverdata["addr"].ToObject<string>();
@@ -1860,7 +1860,7 @@ namespace Renmenia.Globals
                             int ping = 0;
                             string statusVisibility = "Hidden";
                             string availableVisibility = "Visible";
-                            LocationData item1 = new LocationData()
+                            LocationData location = new LocationData()
                             {
                                 Location_Id = id,
                                 Addr = addr,
@@ -1879,7 +1879,7 @@ namespace Renmenia.Globals
                                 StatusVisibility = statusVisibility,
                                 AvailableVisibility = availableVisibility,
                             };
-                            locationList.Add(item1);
+                            locationList.Add(location);
                         }
                         if (locationList.Count > 0)
                             SaveServerListToRegistry(serverList.ToString());
@@ -2107,14 +2107,14 @@ namespace Renmenia.Globals
         {
             try
             {
-                var aspx = (HttpWebRequest)WebRequest.Create(url);
-                aspx.Method = "GET";
-                aspx.ContentType = "text/html;charset=UTF-8";
-                HttpWebResponse bakc = (HttpWebResponse)aspx.GetResponse();
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                request.Method = "GET";
+                request.ContentType = "text/html;charset=UTF-8";
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 // The usings close the response, and the reader with its stream, on a failed read too.
-                using (bakc)
+                using (response)
                 {
-                    Stream stream = bakc.GetResponseStream();
+                    Stream stream = response.GetResponseStream();
                     StreamReader stream_reader = new StreamReader(stream, Encoding.GetEncoding("utf-8"));
                     using (stream_reader)
                     {
@@ -2122,7 +2122,7 @@ namespace Renmenia.Globals
                         // End the stream reader operation for this request.
                         stream_reader.Close();
                         stream.Close();
-                        bakc.Close();
+                        response.Close();
                         return true;
                     }
                 }
@@ -2176,12 +2176,12 @@ namespace Renmenia.Globals
 
             var urlMatch = System.Text.RegularExpressions.Regex.Match(raw, @"https?://\S+", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             var extractedUrl = urlMatch.Success ? urlMatch.Value : string.Empty;
-            var desc2 = System.Text.RegularExpressions.Regex.Replace(raw, @"https?://\S+", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            desc2 = System.Text.RegularExpressions.Regex.Replace(desc2, @"\s+", " ").Trim();
+            var description = System.Text.RegularExpressions.Regex.Replace(raw, @"https?://\S+", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            description = System.Text.RegularExpressions.Regex.Replace(description, @"\s+", " ").Trim();
 
             Global.SHARE_URL = extractedUrl;
-            Global.SHARE_DESC = desc2;
-            Global.SHARE_TEXT = ComposeShareText(desc2, extractedUrl, raw);
+            Global.SHARE_DESC = description;
+            Global.SHARE_TEXT = ComposeShareText(description, extractedUrl, raw);
         }
 
         private static string ComposeShareText(string desc, string url, string fallback)
@@ -2541,14 +2541,14 @@ namespace Renmenia.Globals
             }
         }
 
-        public static void LoginWithAccount(string userName, string pwd, string deviceIp, string macAddr, bool manual = true) {
+        public static void LoginWithAccount(string userName, string pwd, string deviceIp, string deviceSeries, bool manual = true) {
             Global.IMEI = DeviceIdentity.GetImei();
-            GetLogin(userName, pwd, deviceIp, macAddr, manual);
+            GetLogin(userName, pwd, deviceIp, deviceSeries, manual);
 
         }
 
-        public static void RegisterUserAccount(string username, string pwd, string email, string mobile, string code, string macAddr, string deviceIp, string registrationMode = "") {
-            TryRegister(username, pwd, email, mobile, code, macAddr,deviceIp, registrationMode);
+        public static void RegisterUserAccount(string username, string pwd, string email, string mobile, string code, string deviceSeries, string deviceIp, string registrationMode = "") {
+            TryRegister(username, pwd, email, mobile, code, deviceSeries,deviceIp, registrationMode);
         }
 
         public static void FetchRechargeRecords(string userid) {
@@ -2824,12 +2824,12 @@ namespace Renmenia.Globals
             }
 
             // 国内 IP 直连
-            bool hasCCnIp = HasRule(rules, "ip", "geoip:cn");
+            bool hasCnIp = HasRule(rules, "ip", "geoip:cn");
             bool hasPrivateIp = HasRule(rules, "ip", "geoip:private");
 
-            if (!hasCCnIp || !hasPrivateIp)
+            if (!hasCnIp || !hasPrivateIp)
             {
-                if (!hasCCnIp && !hasPrivateIp)
+                if (!hasCnIp && !hasPrivateIp)
                 {
                     rules.Add(new JObject
                     {
@@ -2841,7 +2841,7 @@ namespace Renmenia.Globals
                 }
                 else
                 {
-                    if (!hasCCnIp)
+                    if (!hasCnIp)
                     {
                         rules.Add(new JObject
                         {

@@ -48,7 +48,7 @@ namespace Renmenia.Views
         internal void ShowNotice(AppNotice notice) => AppNoticeCenter.Show(this, notice);
 
         /// <summary>
-        /// The daily check-in result: Communication.GetQiandDao has stored the server's text.
+        /// The daily check-in result: Communication.GetQianDao has stored the server's text.
         /// </summary>
         public void ShowQianDao() => ClientFeedbackOverlay.Show(this, Global.NOTICE_TEXT);
 
