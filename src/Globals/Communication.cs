@@ -492,12 +492,12 @@ namespace Renmenia.Globals
                         if (username == "user_erro")// 账号不正确
                         {
                             FileLogger.Log("API", "GetLogin: account incorrect (user_erro)");
-                            Global.LoginStatus = 202;
+                            Global.LoginStatus = Global.LOGIN_ACCOUNT_INCORRECT;
                         }
                         else if (username == "erro")// 密码输入不正确
                             {
                             FileLogger.Log("API", "GetLogin: password incorrect (erro)");
-                            Global.LoginStatus = 203;
+                            Global.LoginStatus = Global.LOGIN_PASSWORD_INCORRECT;
                         }
                         else
                         {
@@ -1334,7 +1334,7 @@ namespace Renmenia.Globals
                     var response = await ClientV2Session.Shared.RegisterAsync(
                         Global.APP_API_URL, email.Trim(), password, code, deviceSeries, deviceIp);
                     var sign = (string)JObject.Parse(response)["sys"][0]["username"];
-                    Global.LoginStatus = sign == "bad" ? 202 : sign == "erro" ? 203 : 201;
+                    Global.LoginStatus = sign == "bad" ? Global.LOGIN_ACCOUNT_INCORRECT : sign == "erro" ? Global.LOGIN_PASSWORD_INCORRECT : Global.LOGIN_SUCCESS;
                     Global.RegisterWindow.ShowStatus(email.Trim(), password);
                 }
                 catch (ClientV2Failure failure)
@@ -1370,17 +1370,17 @@ namespace Renmenia.Globals
                         if (username_reg == "bad")
                         {
                             FileLogger.Log("API", "TryRegister: account bad");
-                            Global.LoginStatus = 202;
+                            Global.LoginStatus = Global.LOGIN_ACCOUNT_INCORRECT;
                         }
                         else if (username_reg == "erro")
                         {
                             FileLogger.Log("API", "TryRegister: password error");
-                            Global.LoginStatus = 203;
+                            Global.LoginStatus = Global.LOGIN_PASSWORD_INCORRECT;
                         }
                         else
                         {
                             FileLogger.Log("API", "TryRegister: success");
-                            Global.LoginStatus = 201;
+                            Global.LoginStatus = Global.LOGIN_SUCCESS;
                         }
                         Global.RegisterWindow.ShowStatus(username, password);
                     }
@@ -1830,12 +1830,12 @@ namespace Renmenia.Globals
                         if (username == "user_erro")
                         {
                             FileLogger.Log("API", "GetServerList: account incorrect");
-                            Global.LoginStatus = 202;
+                            Global.LoginStatus = Global.LOGIN_ACCOUNT_INCORRECT;
                             continue;
                         }
                         if (username == "erro")
                         {
-                            Global.LoginStatus = 203;
+                            Global.LoginStatus = Global.LOGIN_PASSWORD_INCORRECT;
                             continue;
                         }
 
@@ -2518,8 +2518,8 @@ namespace Renmenia.Globals
             // A login window opened from the main window (sign-in, logout) still awaits its reply.
             if (Global.ConnectWindow != null && !failure.RequiresLogin && Global.CURRENT_WINDOW != Global.LOGIN_WIN)
                 return;
-            Global.LoginStatus = failure.Code == "ACCOUNT_NOT_FOUND" ? 202 :
-                failure.Code == "PASSWORD_INCORRECT" ? 203 : 206;
+            Global.LoginStatus = failure.Code == "ACCOUNT_NOT_FOUND" ? Global.LOGIN_ACCOUNT_INCORRECT :
+                failure.Code == "PASSWORD_INCORRECT" ? Global.LOGIN_PASSWORD_INCORRECT : Global.LOGIN_AUTH_REQUIRED;
             Global.AuthFailureMessage = failure.Code;
             if (Global.LoginWindowStatus)
                 Global.LoginWindow?.Dispatcher.BeginInvoke(new Action(() => Global.LoginWindow.TryLogin()));
