@@ -72,16 +72,16 @@ namespace Renmenia
                 record.ServerPort = (int?)server?["port"] ?? 0;
                 int port = FreePort();
                 record.LocalPort = port;
-                record.Step1Ok = true;
+                record.PortOk = true;
                 UpdatedV2rayJson = new ConfigV2RayJson(v2rayConfig);
                 string json = UpdatedV2rayJson.SetPortInMemory(port);
                 message = (string)Application.Current.Resources["notice_download_v2ray"];
-                record.Step2Ok = await round.AwaitAsync(Global.ConnectionCore.StartAsync(RequestId, () => Global.IsLiveConnectRequest(RequestId),
+                record.XrayOk = await round.AwaitAsync(Global.ConnectionCore.StartAsync(RequestId, () => Global.IsLiveConnectRequest(RequestId),
                     () => core.StartV2ray(corePath, json), () => { proxy.RemoveProxy(); core.KillV2ray(); }), RequestId);
-                if (!record.Step2Ok) throw new InvalidOperationException("core did not start");
+                if (!record.XrayOk) throw new InvalidOperationException("core did not start");
                 message = UiText.Get("connect_err_google_unreachable");
-                record.Step3Ok = await round.AwaitAsync(ProbeAsync(port, round.Token(RequestId)), RequestId);
-                if (!record.Step3Ok) throw new InvalidOperationException("probe failed");
+                record.GoogleOk = await round.AwaitAsync(ProbeAsync(port, round.Token(RequestId)), RequestId);
+                if (!record.GoogleOk) throw new InvalidOperationException("probe failed");
                 if (stale || !Global.IsLiveConnectRequest(RequestId)) throw new OperationCanceledException();
                 if (proxyRange == "PAC") proxy.SetPacProxy("http://" + proxyIp + ":" + port + "/");
                 else proxy.SetAllProxy(proxyIp + ":" + port);

@@ -5,7 +5,7 @@ using System.Text;
 namespace Renmenia.Globals
 {
     /// <summary>
-    /// One connection attempt. Step1Ok..Step3Ok are printed as Port, xray and Google in the report.
+    /// One connection attempt. PortOk..GoogleOk are printed as Port, xray and Google in the report.
     /// </summary>
     public class ConnectionRecord
     {
@@ -16,9 +16,9 @@ namespace Renmenia.Globals
         public int ServerPort { get; set; }
         public int LocalPort { get; set; }
         public bool RoutingEnabled { get; set; }
-        public bool Step1Ok { get; set; }
-        public bool Step2Ok { get; set; }
-        public bool Step3Ok { get; set; }
+        public bool PortOk { get; set; }
+        public bool XrayOk { get; set; }
+        public bool GoogleOk { get; set; }
         public bool Succeeded { get; set; }
         public string FailReason { get; set; }
         public TimeSpan Duration { get; set; }
@@ -66,7 +66,7 @@ namespace Renmenia.Globals
                     sb.AppendLine(string.Format("Addr      : {0}:{1}", r.ServerAddr, r.ServerPort));
                     sb.AppendLine(string.Format("LocalPort : {0}", r.LocalPort));
                     sb.AppendLine("Routing   : " + (r.RoutingEnabled ? "ON" : "OFF"));
-                    sb.AppendLine("Steps     : Port=" + Yn(r.Step1Ok) + "  xray=" + Yn(r.Step2Ok) + "  Google=" + Yn(r.Step3Ok));
+                    sb.AppendLine("Steps     : Port=" + Yn(r.PortOk) + "  xray=" + Yn(r.XrayOk) + "  Google=" + Yn(r.GoogleOk));
                     // One decimal place: 2.345 s prints as "2.3s".
                     sb.AppendLine(string.Format("Outcome   : {0} ({1:F1}s)",
                         r.Succeeded ? "SUCCESS" : "FAILED",
