@@ -84,14 +84,14 @@ namespace Renmenia.Globals
                     {
                         Task<string> done = await Task.WhenAny(tasks).ConfigureAwait(false);
                         tasks.Remove(done);
-                        string ok = await done.ConfigureAwait(false);
-                        if (ok != null)
+                        string selected = await done.ConfigureAwait(false);
+                        if (selected != null)
                         {
                             stop.Cancel();
                             cancel.ThrowIfCancellationRequested();
-                            Global.APP_API_URL = ok;
+                            Global.APP_API_URL = selected;
                             FileLogger.Log("Auth", "Credential IP route selected");
-                            return ok;
+                            return selected;
                         }
                     }
                 }

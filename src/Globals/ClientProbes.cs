@@ -160,17 +160,17 @@ namespace Renmenia.Globals
         internal sealed class Reply{internal string Body; internal bool Usable;}
         static async System.Threading.Tasks.Task<Reply> MeasureAPI(string id,JObject plan)
         {
-            var watch=System.Diagnostics.Stopwatch.StartNew(); string at=Now(); var reply=new Reply(); string status="connect_error",proof="",error=""; int httpStatus=0;
+            var watch=System.Diagnostics.Stopwatch.StartNew(); string at=Now(); var reply=new Reply(); string status="connect_error",observation="",error=""; int httpStatus=0;
             try
             {
-                using(var re=await Transport.GetAsync((string)plan["base"]+"/api/user.ashx?do=url&ser=2500&phone=windows&diag_v=2&diag_id="+(string)plan["key"]).ConfigureAwait(false))
+                using(var response=await Transport.GetAsync((string)plan["base"]+"/api/user.ashx?do=url&ser=2500&phone=windows&diag_v=2&diag_id="+(string)plan["key"]).ConfigureAwait(false))
                 {
-                    httpStatus=(int)re.StatusCode;
-                    System.Collections.Generic.IEnumerable<string> values; if(re.Headers.TryGetValues("X-Zalrilio-Observation",out values)){proof=values.FirstOrDefault()??"";}
-                    reply.Body=await re.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    httpStatus=(int)response.StatusCode;
+                    System.Collections.Generic.IEnumerable<string> values; if(response.Headers.TryGetValues("X-Zalrilio-Observation",out values)){observation=values.FirstOrDefault()??"";}
+                    reply.Body=await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     // Redirects are disabled, so a 3xx is an http_error. A 2xx without a usable
                     // body is invalid_response.
-                    status=!re.IsSuccessStatusCode?"http_error":Usable(reply.Body)?"success":"invalid_response";
+                    status=!response.IsSuccessStatusCode?"http_error":Usable(reply.Body)?"success":"invalid_response";
                     reply.Usable=status=="success";
                 }
             }
@@ -179,7 +179,7 @@ namespace Renmenia.Globals
             watch.Stop();
             var outcome=(JObject)plan.DeepClone();
             outcome.Remove("base");
-            outcome["status"]=status; outcome["elapsed_ms"]=watch.Elapsed.TotalMilliseconds; outcome["measured_at"]=at; outcome["http_status"]=httpStatus; outcome["error_code"]=error; outcome["observation"]=proof;
+            outcome["status"]=status; outcome["elapsed_ms"]=watch.Elapsed.TotalMilliseconds; outcome["measured_at"]=at; outcome["http_status"]=httpStatus; outcome["error_code"]=error; outcome["observation"]=observation;
             lock(Gate)
             {
                 var report=Reports[id] as JObject;
@@ -210,7 +210,7 @@ namespace Renmenia.Globals
             lock(Gate)
             {
                 string id=Guid.NewGuid().ToString();
-                var account=Metadata();
+                var report=Metadata();
                 var planned=new JArray();
                 foreach(var target in targets.OfType<JObject>())
                 {
@@ -218,7 +218,7 @@ namespace Renmenia.Globals
                     var plan=(JObject)target.DeepClone();
                     plan["key"]=Guid.NewGuid().ToString(); plan["target_type"]="vpn_access"; plan["method"]="tcp_tls"; planned.Add(plan);
                 }
-                account["report_id"]=id; account["kind"]="server_refresh"; account["started_at"]=Now(); account["results"]=new JArray(); account["_plans"]=planned; account["_source_done"]=true;
+                report["report_id"]=id; report["kind"]="server_refresh"; report["started_at"]=Now(); report["results"]=new JArray(); report["_plans"]=planned; report["_source_done"]=true;
                 Uri apiUri;
                 if(Uri.TryCreate(Global.APP_API_URL,UriKind.Absolute,out apiUri))
                 {
@@ -226,9 +226,9 @@ namespace Renmenia.Globals
                     var apiPlan=new JObject{{"key",Guid.NewGuid().ToString()},{"target_type","api"},{"addr",apiUri.Host},{"port",apiUri.Port},{"sni",apiUri.Scheme=="https"?apiUri.Host:""},{"method","http_api"},{"base",Global.APP_API_URL}};
                     // _source_done stays false only while an API probe is outstanding. The report
                     // is registered before scheduling so the result has a report to land in.
-                    planned.Add(apiPlan); account["_source_done"]=false; Reports[id]=account; Schedule(id,apiPlan);
+                    planned.Add(apiPlan); report["_source_done"]=false; Reports[id]=report; Schedule(id,apiPlan);
                 }
-                else{Reports[id]=account;}
+                else{Reports[id]=report;}
                 Persist(); return id;
             }
         }
@@ -394,15 +394,15 @@ namespace Renmenia.Globals
                 {
                     request.Content=new StringContent(payload.ToString(Formatting.None),System.Text.Encoding.UTF8,"application/json");
                     request.Headers.Add("X-Zalrilio-Probe-Schema","2");
-                    using(var re=await Transport.SendAsync(request).ConfigureAwait(false))
+                    using(var response=await Transport.SendAsync(request).ConfigureAwait(false))
                     {
                         // These statuses mark the payload itself as unacceptable, so the report is
                         // parked instead of retried.
-                        if(new[]{400,409,413,415,422}.Contains((int)re.StatusCode)){rejected=(int)re.StatusCode;}
-                        var reply=JObject.Parse(await re.Content.ReadAsStringAsync().ConfigureAwait(false));
+                        if(new[]{400,409,413,415,422}.Contains((int)response.StatusCode)){rejected=(int)response.StatusCode;}
+                        var reply=JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                         // The reply must echo this report id and the exact number of rows sent.
                         // Any partial store counts as not accepted and is retried.
-                        accepted=re.IsSuccessStatusCode&&(bool?)reply["accepted"]==true&&(string)reply["report_id"]==id&&(int?)reply["stored_results"]==((JArray)payload["results"]).Count;
+                        accepted=response.IsSuccessStatusCode&&(bool?)reply["accepted"]==true&&(string)reply["report_id"]==id&&(int?)reply["stored_results"]==((JArray)payload["results"]).Count;
                     }
                 }
             }catch{}

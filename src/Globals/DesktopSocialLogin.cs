@@ -53,8 +53,8 @@ namespace Renmenia.Globals
             {
                 if (provider != "apple" && provider != "google")
                     throw new ClientV2Failure("SOCIAL_PROVIDER_UNAVAILABLE");
-                var client = ClientV2Session.Shared;
-                JObject identity = client.Identity(DeviceIdentity.GetImei());
+                var session = ClientV2Session.Shared;
+                JObject identity = session.Identity(DeviceIdentity.GetImei());
                 string origin = Global.APP_API_URL;
                 string proof = DesktopSocialProtocol.Proof(), verifier = DesktopSocialProtocol.Proof(), redirect = "";
                 JObject begin = (JObject)identity.DeepClone();
@@ -72,7 +72,7 @@ namespace Renmenia.Globals
                 {
                     begin["flow"] = "web_callback";
                 }
-                JObject data = await client.CallAsync(origin, "auth_social_begin", begin, "POST", true, CancellationToken.None);
+                JObject data = await session.CallAsync(origin, "auth_social_begin", begin, "POST", true, CancellationToken.None);
                 cancel.ThrowIfCancellationRequested();
                 string id = (string)data["challenge_id"], nonce = (string)data["nonce"];
                 if (id == null || !Regex.IsMatch(id, "^[a-f0-9]{32}$")

@@ -126,7 +126,7 @@ namespace Renmenia.Globals
                 // failure shows the generic text.
                 if (error is ClientV2Failure failure && failure.Code == "CONTACT_EMAIL_REQUIRED") message = UiText.Get("fault_invalid_email");
                 ClientFeedbackOverlay.Show(owner, message);
-                FileLogger.Log("Support", "Automatic report failed type=" + error.GetType().Name + (error is ClientV2Failure f3 ? " code=" + f3.Code : ""));
+                FileLogger.Log("Support", "Automatic report failed type=" + error.GetType().Name + (error is ClientV2Failure clientFailure ? " code=" + clientFailure.Code : ""));
             }
             finally
             {

@@ -363,12 +363,12 @@ namespace Renmenia.Globals
         }
         private static void Load(object sender, RoutedEventArgs e) { Update((FrameworkElement)sender); }
         private static void Resize(object sender, SizeChangedEventArgs e) { Update((FrameworkElement)sender); }
-        private static void Update(FrameworkElement e)
+        private static void Update(FrameworkElement element)
         {
             // Zero-sized elements are skipped; Loaded and SizeChanged apply the clip once a size
             // exists. A radius of 0 still clips to the plain bounds.
-            if (e.ActualWidth > 0 && e.ActualHeight > 0)
-                e.Clip = new System.Windows.Media.RectangleGeometry(new Rect(0,0,e.ActualWidth,e.ActualHeight), GetRadius(e), GetRadius(e));
+            if (element.ActualWidth > 0 && element.ActualHeight > 0)
+                element.Clip = new System.Windows.Media.RectangleGeometry(new Rect(0,0,element.ActualWidth,element.ActualHeight), GetRadius(element), GetRadius(element));
         }
     }
     internal static class UiLoadDeadline

@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Drawing = System.Drawing;
-using IoDiagnostics = System.Diagnostics;
+using Diagnostics = System.Diagnostics;
 
 namespace Renmenia.Globals {
     internal sealed class HouseAdvertisement : IDisposable {
@@ -88,7 +88,7 @@ namespace Renmenia.Globals {
             if (media == null || disposed) return;
             // Every Reset increments revision. Awaited work and media events compare against this
             // captured value and drop their results once a newer load or a Reset has happened.
-            int token = revision;
+            int loadRevision = revision;
             state = "loading";
             string ext = Path.GetExtension(media.AbsolutePath).ToLowerInvariant();
             // When the extension is unknown, a HEAD probe checks for a video content type. Probe
@@ -111,7 +111,7 @@ namespace Renmenia.Globals {
                     if (ReferenceEquals(loading, probeCancellation)) loading = null;
                     probeCancellation.Dispose();
                 }
-                if (disposed || token != revision) return;
+                if (disposed || loadRevision != revision) return;
             }
             if (ext == ".mp4" || ext == ".m4v" || ext == ".mov") {
                 kind = "video";
@@ -130,17 +130,17 @@ namespace Renmenia.Globals {
                 video.MediaOpened += (s, e) =>
                 {
                     // The banner becomes clickable only after the media has actually opened.
-                    if (!disposed && token == revision) { videoReady = true; state = "ready"; DisplayedLink = target; button.IsEnabled = true; LayoutMute(); UpdatePlayback(); }
+                    if (!disposed && loadRevision == revision) { videoReady = true; state = "ready"; DisplayedLink = target; button.IsEnabled = true; LayoutMute(); UpdatePlayback(); }
                 };
                 video.MediaEnded += (s, e) =>
                 {
                     // Looping rewinds the video and counts a loop. Playback resumes only if
                     // CanPlay is still true.
-                    if (!disposed && token == revision) { loops++; video.Position = TimeSpan.Zero; UpdatePlayback(); }
+                    if (!disposed && loadRevision == revision) { loops++; video.Position = TimeSpan.Zero; UpdatePlayback(); }
                 };
                 video.MediaFailed += (s, e) =>
                 {
-                    if (!disposed && token == revision) { state = "failed"; videoReady = false; DisplayedLink = null; button.IsEnabled = false; video.Close(); video.Source = null; }
+                    if (!disposed && loadRevision == revision) { state = "failed"; videoReady = false; DisplayedLink = null; button.IsEnabled = false; video.Close(); video.Source = null; }
                 };
                 surface.Children.Add(video);
                 muted = true;
@@ -178,7 +178,7 @@ namespace Renmenia.Globals {
                         }
                         data = output.ToArray();
                     }
-                    if (disposed || token != revision || cancellation.IsCancellationRequested) return;
+                    if (disposed || loadRevision != revision || cancellation.IsCancellationRequested) return;
                     // The first three bytes spell "GIF", so GIF content is detected even when the
                     // URL has another extension or none.
                     if (data.Length > 6 && data[0] == 'G' && data[1] == 'I' && data[2] == 'F') {
@@ -207,13 +207,13 @@ namespace Renmenia.Globals {
                             // ImageAnimator raises frame events off the UI thread. drawingQueued
                             // lets at most one draw wait on the dispatcher, and extra ticks are
                             // dropped.
-                            if (disposed || token != revision || Interlocked.Exchange(ref drawingQueued, 1) != 0) return;
+                            if (disposed || loadRevision != revision || Interlocked.Exchange(ref drawingQueued, 1) != 0) return;
                             image.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 // This is checked again on the UI thread, because a Reset may have
                                 // run after the tick was queued. The finally block clears the flag
                                 // even when the draw is skipped.
-                                try { if (token == revision && CanPlay && gif != null) { Drawing.ImageAnimator.UpdateFrames(gif); DrawGif(); } }
+                                try { if (loadRevision == revision && CanPlay && gif != null) { Drawing.ImageAnimator.UpdateFrames(gif); DrawGif(); } }
                                 finally { Interlocked.Exchange(ref drawingQueued, 0); }
                             }));
                         };
@@ -244,7 +244,7 @@ namespace Renmenia.Globals {
                 // This catch also handles timeouts and the size limits. Only the current load is
                 // allowed to record a failure. The signature is restored along with the "failed"
                 // state, so a later call for the same media retries.
-                if (token == revision && !disposed) { Reset(); signature = next; state = "failed"; }
+                if (loadRevision == revision && !disposed) { Reset(); signature = next; state = "failed"; }
             }
             finally {
                 if (ReferenceEquals(loading, cancellation)) loading = null;
@@ -297,7 +297,7 @@ namespace Renmenia.Globals {
             // Only http and https links are opened. Any other scheme returns false.
             if (!string.Equals(link.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(link.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) return false;
-            try { IoDiagnostics.Process.Start(new IoDiagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true, Verb = "open" }); return true; }
+            try { Diagnostics.Process.Start(new Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true, Verb = "open" }); return true; }
             catch (Exception) { return false; }
         }
         internal void Reset() {

@@ -295,7 +295,7 @@ namespace Renmenia.Globals
                 long expected, listenerRevision;
                 LanCoreInbounds target;
                 long refreshRevision;
-                bool hadPreference;
+                bool installedDefault;
                 bool? preference;
                 LanNetwork candidate;
                 string firewallResult;
@@ -305,7 +305,7 @@ namespace Renmenia.Globals
                     if (disposed) return;
                     refreshRevision = controlRevision;
                 }
-                preference = ReadEnabledPreference(out hadPreference);
+                preference = ReadEnabledPreference(out installedDefault);
                 lock (gate)
                 {
                     if (disposed) return;
@@ -314,10 +314,10 @@ namespace Renmenia.Globals
                     if (controlRevision != refreshRevision) return;
                     if (preference == false) unsavedOptOut = false;
                     // A failed read (null) changes nothing. While an opt-out is unsaved, a
-                    // leftover "1" in the file cannot re-enable sharing. hadPreference means the
+                    // leftover "1" in the file cannot re-enable sharing. installedDefault means the
                     // file was just recreated with the default, which forces a fresh session.
                     if (preference.HasValue && (!unsavedOptOut || !preference.Value)
-                        && (enabled != preference.Value || hadPreference))
+                        && (enabled != preference.Value || installedDefault))
                     {
                         controlRevision++;
                         bool restored = !enabled && preference.Value;

@@ -99,15 +99,15 @@ namespace Renmenia.Globals
                 try
                 {
                     testing();
-                    bool done;
-                    try { done = await probe(cancellation.Token); }
+                    bool succeeded;
+                    try { succeeded = await probe(cancellation.Token); }
                     catch (OperationCanceledException) { return; }
-                    catch { done = false; }
+                    catch { succeeded = false; }
                     if (ticket != generation || !isCurrent()) return;
                     // Testing is cleared before the callbacks, so a callback can start the next
                     // test.
                     Testing = false;
-                    if (done) success(); else failure();
+                    if (succeeded) success(); else failure();
                 }
                 finally
                 {
@@ -348,8 +348,8 @@ namespace Renmenia.Globals
             if (httpPort < 1 || socksPort < 1 || httpPort == socksPort) throw new ArgumentException();
             // The parsed input is kept untouched as the reference for the round-trip check below.
             // All edits go to the deep clone.
-            var clone = JObject.Parse(json);
-            var updated = (JObject)clone.DeepClone();
+            var original = JObject.Parse(json);
+            var updated = (JObject)original.DeepClone();
             var inbounds = updated["inbounds"] as JArray;
             if (inbounds == null || inbounds.Count == 0) throw new FormatException();
 
@@ -381,7 +381,7 @@ namespace Renmenia.Globals
             // Removing the last index twice drops exactly the two appended inbounds. With N
             // entries after the additions, index N-1 goes first, then index N-2, which is now
             // last.
-            if (!JToken.DeepEquals(clone, restoredJson)) throw new System.InvalidOperationException();
+            if (!JToken.DeepEquals(original, restoredJson)) throw new System.InvalidOperationException();
             return new LanCoreInbounds { HttpPort = httpPort, SocksPort = socksPort, Config = updated.ToString() };
         }
 
