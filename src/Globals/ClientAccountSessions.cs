@@ -314,7 +314,7 @@ namespace Renmenia.Globals
                     shown = revision;
                     var panel = new StackPanel { Margin = new Thickness(22) };
                     panel.Children.Add(new TextBlock { Text = UiText.Get("auth_password_setup_prompt"), TextWrapping = TextWrapping.Wrap, FontSize = 14 });
-                    var dialog = new Window { Owner = owner, Title = UiText.Get("auth_set_password"), Width = 644, Height = 584, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
+                    var dialog = new Window { Owner = owner, Title = UiText.Get("auth_set_password"), Width = BusinessWindowFrame.Width, Height = BusinessWindowFrame.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel };
                     var set = new Button { Content = UiText.Get("auth_set_password_now"), Height = 40, Margin = new Thickness(0,18,0,10), Background = new SolidColorBrush(Color.FromRgb(246,89,61)), Foreground = Brushes.White, IsDefault = true };
                     var later = new Button { Content = UiText.Get("auth_later"), Height = 40, Background = Brushes.White, Foreground = new SolidColorBrush(Color.FromRgb(28,28,30)), IsCancel = true };
                     set.Click += (s,e) => { dialog.DialogResult = true; };

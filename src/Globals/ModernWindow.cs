@@ -40,7 +40,7 @@ namespace Renmenia.Globals
                 // The clip is rebuilt on every resize so the corners stay rounded.
                 surface.Clip = new RectangleGeometry(new Rect(0, 0, surface.ActualWidth, surface.ActualHeight),
                 15, 15); };
-            surface.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50) });
+            surface.RowDefinitions.Add(new RowDefinition { Height = new GridLength(BusinessWindowFrame.HeaderHeight) });
             // An Auto row lets compact windows size to their content.
             surface.RowDefinitions.Add(new RowDefinition { Height = compact ? GridLength.Auto
                 : new GridLength(1, GridUnitType.Star) });

@@ -74,7 +74,7 @@ internal static class UiText {
         // A window sized exactly 644x584, the page size, is treated as a page so placement handles
         // it as one.
         if (!BusinessWindowFrame.GetCompact(window) && !BusinessWindowFrame.GetMainFlow(window)
-            && Math.Abs(window.Width - 644) < 0.1 && Math.Abs(window.Height - 584) < 0.1) {
+            && Math.Abs(window.Width - BusinessWindowFrame.Width) < 0.1 && Math.Abs(window.Height - BusinessWindowFrame.Height) < 0.1) {
             BusinessWindowFrame.SetPage(window, true);
         }
         DesktopWindowMetrics.Apply(window);
