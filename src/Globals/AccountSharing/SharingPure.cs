@@ -330,7 +330,7 @@ internal static class SharingResolution
             throw SharingJson.Invalid();
         copy["ok"] = SharingJson.Flag(response, "ok");
         copy["code"] = state == "applied" ? "operation_resolved" : "operation_cancelled";
-        copy["result"] = ((JToken)response).DeepClone();
+        copy["result"] = response.DeepClone();
         return Validate(copy, operation);
     }
     internal static Dictionary<string, string> Form(SharingOperation operation)
