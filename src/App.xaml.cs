@@ -18,7 +18,7 @@ namespace Renmenia {
         public const string appName = "Zalrilio 20.7.1";
         public const string appVersion = "20.7.1";
 
-        private static Mutex m;
+        private static Mutex instanceMutex;
 
         [DllImport("user32.dll", EntryPoint = "FindWindow")]
         public static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
@@ -39,13 +39,13 @@ namespace Renmenia {
             FileLogger.Log("Startup", "S01 ServicePointManager configured");
             
             // 生成一个Mutex互斥体
-            Boolean createNew;
+            Boolean createdNew;
             // The mutex name includes the version, so only copies with the same appName block each
             // other. The static field keeps the mutex handle alive for the whole process.
-            m = new Mutex(true, App.appName, out createNew);
-            FileLogger.Log("Startup", string.Format("S02 Mutex acquired first={0}, appName={1}", createNew, App.appName));
+            instanceMutex = new Mutex(true, App.appName, out createdNew);
+            FileLogger.Log("Startup", string.Format("S02 Mutex acquired first={0}, appName={1}", createdNew, App.appName));
             // 当生成Mutex不为true的时候说明已有实例在运行
-            if (!createNew) {
+            if (!createdNew) {
                 // --- 只允许单实例 ---
                 FileLogger.Log("Startup", "S03 Existing instance detected; setting Show flag and shutting down");
                 // A second copy only sets the Show value and shuts down. It never touches the
@@ -120,13 +120,13 @@ namespace Renmenia {
 
             // The recheck also finds cores that started during the kill loop.
             if (!ok || GetCoreProcesses().Length > 0) {
-                var r = MessageBox.Show(
+                var answer = MessageBox.Show(
                     "检测到上次残留的 xray-win7.exe/xray.exe 进程仍在运行，无法自动结束。\n\n请打开任务管理器（Ctrl+Shift+Esc），找到 xray-win7.exe 或 xray.exe 并结束它，然后点击[确定]。\n或点击[取消]退出程序。",
                     App.appName,
                     MessageBoxButton.OKCancel,
                     MessageBoxImage.Exclamation);
 
-                if (r == MessageBoxResult.Cancel) {
+                if (answer == MessageBoxResult.Cancel) {
                     // Environment.Exit ends the process here, before any window exists, so OnExit
                     // and Close_App never run.
                     Environment.Exit(1);
@@ -164,8 +164,8 @@ namespace Renmenia {
             Console.WriteLine("Close App Event====Default");
             FileLogger.Log("App", "=== Application exiting ===");
             ManageConnection.WhenCloseDisconnect();
-            foreach (Process pp in GetCoreProcesses()) {
-                try { pp.Kill(); } catch { }
+            foreach (Process core in GetCoreProcesses()) {
+                try { core.Kill(); } catch { }
             }
             // 给 xray 一点时间释放 listener 再退出
             Thread.Sleep(1000);
@@ -177,8 +177,8 @@ namespace Renmenia {
         private void Close_App(Object sender, ExitEventArgs e) {
             Console.WriteLine("Close App Event===Defined");
             ManageConnection.WhenCloseDisconnect();
-            foreach (Process pp in GetCoreProcesses()) {
-                try { pp.Kill(); } catch { }
+            foreach (Process core in GetCoreProcesses()) {
+                try { core.Kill(); } catch { }
             }
             Thread.Sleep(1000);
         }

@@ -125,7 +125,7 @@ namespace Renmenia
             {
                 // Each part must parse as a number from 0 to 255; "256" or "x" rejects the whole
                 // host.
-                if (!int.TryParse(part, out int num) || num < 0 || num > 255)
+                if (!int.TryParse(part, out int octet) || octet < 0 || octet > 255)
                     return false;
             }
             return true;
@@ -401,8 +401,8 @@ namespace Renmenia
             using RegistryKey rkey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion", true);
             if (rkey.GetValue("Show") != null)
             {
-                int iLevel = (int)rkey.GetValue("Show");
-                if (iLevel == 1)
+                int showFlag = (int)rkey.GetValue("Show");
+                if (showFlag == 1)
                 {
                     rkey.SetValue("Show", 0);
                     ShowMainWindow();
