@@ -195,7 +195,7 @@ namespace Renmenia
         private DesktopTrafficPresentation trafficPresentation;
         public int apiCount;
         private Stopwatch stopWatch;
-        private string UseServerTime;
+        private string connectedTimeText;
         // Ticks each second while connected: the connected time, and every HeartbeatSeconds the
         // server's check_connect.
         private readonly DispatcherTimer connectedTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -378,9 +378,9 @@ namespace Renmenia
                 return;
             }
             if (!Global.IsConnect || stopWatch == null) return;
-            var tempMinute = stopWatch.Elapsed;
-            UseServerTime = ForegroundNetworkCheck.FormatElapsed(tempMinute);
-            try { ShowConnectedTime(UseServerTime); } catch { }
+            var elapsed = stopWatch.Elapsed;
+            connectedTimeText = ForegroundNetworkCheck.FormatElapsed(elapsed);
+            try { ShowConnectedTime(connectedTimeText); } catch { }
         }
 
 
@@ -488,7 +488,7 @@ namespace Renmenia
         public int RunningInstance()
         {
             using var self = Process.GetCurrentProcess();
-            int tagResult = 0;
+            int result = 0;
             Process[] instanceProcesses = Process.GetProcesses();
             for (int index = 0; index < instanceProcesses.Length; index++)
             {
@@ -501,12 +501,12 @@ namespace Renmenia
                     }
                     if (process.ProcessName == self.ProcessName)
                     {
-                        tagResult = 1;
+                        result = 1;
                     }
-                    else if (tagResult != 1)
+                    else if (result != 1)
                     {
                         if (process.ProcessName == "xray-win7" || process.ProcessName == "xray" || process.ProcessName == "v2ray")
-                            tagResult = 2;
+                            result = 2;
                     }
                 }
                 catch (InvalidOperationException)
@@ -519,7 +519,7 @@ namespace Renmenia
                     process.Dispose();
                 }
             }
-            return tagResult;
+            return result;
         }
 
 
@@ -528,12 +528,12 @@ namespace Renmenia
         {
         }
 
-        private void Writelog(string Data)
+        private void Writelog(string line)
         {
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                Data += "\r";
-                Logwindow.V2RayLog.AppendText(Data);
+                line += "\r";
+                Logwindow.V2RayLog.AppendText(line);
                 Logwindow.V2RayLog.ScrollToEnd();
             }));
         }
@@ -1544,12 +1544,12 @@ namespace Renmenia
                     // The node that actually failed goes into the tried set so automatic selection
                     // skips it. A value of 0 or less means no node was recorded and nothing is
                     // added.
-                    int at = round.ActualNode(requestId);
-                    if (at > 0) Global.AutoConnectTriedServerIds.Add(at);
+                    int failedNodeId = round.ActualNode(requestId);
+                    if (failedNodeId > 0) Global.AutoConnectTriedServerIds.Add(failedNodeId);
                     // Moves to the next automatic server only if the round still has time left and
                     // a next server was started. Otherwise it falls through and ends the whole
                     // round.
-                    if (allowNextNode && at > 0 && round.RoundRemainingMilliseconds > 0 && (Global.FilteredListviewModel?.TryNextAutoRegionServer() ?? false)) return;
+                    if (allowNextNode && failedNodeId > 0 && round.RoundRemainingMilliseconds > 0 && (Global.FilteredListviewModel?.TryNextAutoRegionServer() ?? false)) return;
                 }
                 round.Cancel();
                 Global.FilteredListviewModel?.StopAutoRegionRetry();
