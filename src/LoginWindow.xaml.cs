@@ -47,7 +47,7 @@ namespace Renmenia
             FileLogger.Log("Startup", "LG01 LoginWindow InitializeComponent completed");
             CreateFolder();
             FileLogger.Log("Startup", "LG02 LoginWindow CreateFolder completed");
-            Global.CURRENT_WINDOW = 4;
+            Global.CURRENT_WINDOW = Global.LOGIN_WIN;
             Application.Current.MainWindow = this;
             Global.LoginWindowStatus = true;
             Global.LoginWindow = this;
@@ -257,7 +257,7 @@ namespace Renmenia
                     {
                         // could not reach any API endpoint host (DNS/network down)
                         FileLogger.Log("Login", "APP_API_URL is null, network unavailable");
-                        Global.LoginStatus = 205;
+                        Global.LoginStatus = Global.LOGIN_NETWORK_ERROR;
                         Global.LoginWindow.TryLogin();
                     }
                     else
@@ -399,14 +399,14 @@ namespace Renmenia
                         }
                         GoToMain();
                     }
-                    else if (Global.LoginStatus == 206)
+                    else if (Global.LoginStatus == Global.LOGIN_AUTH_REQUIRED)
                     {
                         IncorrectPasswordLabel.Text = ClientAuthText.Message(Global.AuthFailureMessage);
                         DisplayIncorrect();
                         Spinner.Visibility = Visibility.Hidden;
                         LoginGrid.Opacity = 1;
                     }
-                    else if (Global.LoginStatus == 202)
+                    else if (Global.LoginStatus == Global.LOGIN_ACCOUNT_INCORRECT)
                     {
                         FileLogger.Log("Login", "TryLogin: account incorrect");
                         IncorrectPasswordLabel.Text = (string)Application.Current.Resources["error_account_wrong"];
@@ -415,7 +415,7 @@ namespace Renmenia
                         Spinner.Visibility = Visibility.Hidden;
                         LoginGrid.Opacity = 1;
                     }
-                    else if (Global.LoginStatus == 203)
+                    else if (Global.LoginStatus == Global.LOGIN_PASSWORD_INCORRECT)
                     {
                         FileLogger.Log("Login", "TryLogin: password incorrect");
                         IncorrectPasswordLabel.Text = (string)Application.Current.Resources["error_password_wrong"];

@@ -263,7 +263,7 @@ namespace Renmenia
             FileLogger.Log("Startup", "MW18 Title set");
             Application.Current.MainWindow = this;
             // Slot 0 is the value OnNotifyIconDoubleClick maps to Global.ConnectWindow.
-            Global.CURRENT_WINDOW = 0;
+            Global.CURRENT_WINDOW = Global.MAIN_WIN;
             FileLogger.Log("Startup", "MW19 CurrentWindow assigned");
             Renmenia.Views.ChatWindow.UnreadChanged += OnChatUnreadChanged;
             ChatPollManager.UnreadChanged += OnChatUnreadChanged;
@@ -808,11 +808,11 @@ namespace Renmenia
         {
             Window target = null;
             // Window slots 0 to 4 map to the windows below; any other value shows nothing.
-            if (Global.CURRENT_WINDOW == 0) target = Global.ConnectWindow;
-            else if (Global.CURRENT_WINDOW == 1) target = Global.ProfileWindow;
-            else if (Global.CURRENT_WINDOW == 2) target = Global.SubscrWindow;
-            else if (Global.CURRENT_WINDOW == 3) target = Global.RecordWindow;
-            else if (Global.CURRENT_WINDOW == 4)
+            if (Global.CURRENT_WINDOW == Global.MAIN_WIN) target = Global.ConnectWindow;
+            else if (Global.CURRENT_WINDOW == Global.SETTING_WIN) target = Global.ProfileWindow;
+            else if (Global.CURRENT_WINDOW == Global.SUBSCR_WIN) target = Global.SubscrWindow;
+            else if (Global.CURRENT_WINDOW == Global.RECORD_WIN) target = Global.RecordWindow;
+            else if (Global.CURRENT_WINDOW == Global.LOGIN_WIN)
             {
                 // A login window that was closed is no longer loaded and is created again.
                 if (Global.LoginWindow == null || !Global.LoginWindow.IsLoaded) Global.LoginWindow = new LoginWindow(null, true);

@@ -196,7 +196,7 @@ namespace Renmenia.ViewModels
             // The sharing pane's plans dialog also registers itself and is closed with the share
             // window that owns it; a closed window is no longer loaded and is created again.
             if (Global.SubscrWindow == null || !Global.SubscrWindow.IsLoaded) Global.SubscrWindow = new SubscriptionWindow();
-            Global.CURRENT_WINDOW = 2;
+            Global.CURRENT_WINDOW = Global.SUBSCR_WIN;
             Global.SubscrWindow.Show();
             Global.ConnectWindow?.Hide();
             Global.ProfileWindow?.Hide();
@@ -205,7 +205,7 @@ namespace Renmenia.ViewModels
         private void ViewProfile()
         {
             if (Global.ProfileWindow == null) Global.ProfileWindow = new ProfileWindow();
-            Global.CURRENT_WINDOW = 1;
+            Global.CURRENT_WINDOW = Global.SETTING_WIN;
             Global.ProfileWindow.Show();
             Global.ConnectWindow?.Hide();
         }

@@ -19,7 +19,7 @@ namespace Renmenia.Views
             InitializeComponent();
             account = new AccountManagementPane(this);
             ShowAccountManagement();
-            IsVisibleChanged += delegate { if (IsVisible) Global.CURRENT_WINDOW = 1; };
+            IsVisibleChanged += delegate { if (IsVisible) Global.CURRENT_WINDOW = Global.SETTING_WIN; };
             ModernWindow.Apply(this);
         }
 
@@ -68,7 +68,7 @@ namespace Renmenia.Views
         {
             // Opening it hid the main window, so closing returns there.
             e.Cancel = true;
-            Global.CURRENT_WINDOW = 0;
+            Global.CURRENT_WINDOW = Global.MAIN_WIN;
             Hide();
             Global.ConnectWindow?.Show();
         }

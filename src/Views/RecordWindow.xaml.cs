@@ -18,7 +18,7 @@ namespace Renmenia.Views
             FetchRechargeRecords();
 
             Global.RecordWindow = this;
-            Global.CURRENT_WINDOW = 3;
+            Global.CURRENT_WINDOW = Global.RECORD_WIN;
 
             Title = Global.GetTitle();
         }
@@ -70,14 +70,14 @@ namespace Renmenia.Views
             // for profile, 0 for connect).
             if (Global.IsFromSetting)
             {
-                Global.CURRENT_WINDOW = 1;
+                Global.CURRENT_WINDOW = Global.SETTING_WIN;
                 Global.ProfileWindow.Show();
                 Global.RecordWindow.Close();
             }
             else
             {
                 Application.Current.MainWindow = Global.ConnectWindow;
-                Global.CURRENT_WINDOW = 0;
+                Global.CURRENT_WINDOW = Global.MAIN_WIN;
                 Global.ConnectWindow.Show();
                 Global.RecordWindow.Close();
             }

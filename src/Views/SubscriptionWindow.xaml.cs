@@ -20,7 +20,7 @@ namespace Renmenia.Views
             InitializeComponent();
 
             Global.SubscrWindow = this;
-            Global.CURRENT_WINDOW = 2;
+            Global.CURRENT_WINDOW = Global.SUBSCR_WIN;
 
             Title = UiText.Get("charge");
             RefreshButton.Content = UiText.Get("refresh");
@@ -108,7 +108,7 @@ namespace Renmenia.Views
             // payment check still running. The main window's menu set PlusReturnToHome: return there.
             e.Cancel = true;
             Hide();
-            if (Global.CURRENT_WINDOW == 2) Global.CURRENT_WINDOW = 0;
+            if (Global.CURRENT_WINDOW == Global.SUBSCR_WIN) Global.CURRENT_WINDOW = Global.MAIN_WIN;
             if (Global.PlusReturnToHome)
             {
                 Global.PlusReturnToHome = false;
