@@ -15,7 +15,7 @@ namespace Renmenia
 {
     public partial class LoginWindow : System.Windows.Window
     {
-        private bool IsRemeber;
+        private bool IsRemember;
         private DispatcherTimer ForegroundCheckTimer;
         public System.Windows.Forms.NotifyIcon notifyIcon = new System.Windows.Forms.NotifyIcon();
         private System.Windows.Forms.ContextMenuStrip V2rayMenuStrip = new System.Windows.Forms.ContextMenuStrip();
@@ -367,7 +367,7 @@ namespace Renmenia
                         // Credentials are written only when the checkbox is ticked. Ticking it
                         // only sets the flag, so nothing reaches the registry until a login
                         // succeeds.
-                        if (IsRemeber)
+                        if (IsRemember)
                         {
                             RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "Yes");
                             // Saves Global.LoggedInUser and Global.Password rather than the text
@@ -578,12 +578,12 @@ namespace Renmenia
             // Unchecking clears the saved flag immediately, while checking waits for a successful
             // login.
             RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "No");
-            IsRemeber = false;
+            IsRemember = false;
         }
 
         private void Click_Check(object sender, RoutedEventArgs e)
         {
-            IsRemeber = true;
+            IsRemember = true;
         }
 
         private void Window_Closed(object sender, EventArgs e)

@@ -23,7 +23,7 @@ namespace Renmenia
     /// </summary>
     public partial class LoginWindow : Window
     {
-        bool IsRemeber;
+        bool IsRemember;
         int loginQrInterval = 3;
         CancellationTokenSource loginQrCancellation;
         string loginQrPollSecret;
@@ -78,7 +78,7 @@ namespace Renmenia
             {
                 Loaded += async (_, __) =>
                 {
-                    ClientV2Session.Shared.BeginManual(IsRemeber);
+                    ClientV2Session.Shared.BeginManual(IsRemember);
                     await socialLogin.StartAsync(initialSocialProvider, Global.GOOGLE_DESKTOP_CLIENT_ID);
                 };
             }
@@ -286,7 +286,7 @@ namespace Renmenia
             // while a login is in flight.
             if (BtnTransparent.Visibility == Visibility.Visible) return;
             FileLogger.Log("Login", "Login_Click: user initiated login");
-            ClientV2Session.Shared.BeginManual(IsRemeber);
+            ClientV2Session.Shared.BeginManual(IsRemember);
             string user = UserName.Text.Trim();
             string pwd = Password.Text;
 
@@ -384,7 +384,7 @@ namespace Renmenia
                             RegistryTools.SaveSetting("Zalrilio 20.20.0", "Account", "");
                             RegistryTools.SaveSetting("Zalrilio 20.20.0", "AccountName", Global.LoggedInUser);
                         }
-                        if (IsRemeber)
+                        if (IsRemember)
                         {
                             RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "Yes");
                             if (ClientV2Session.Shared.State.Enrolled)
@@ -617,12 +617,12 @@ namespace Renmenia
         private void Click_Uncheck(object sender, RoutedEventArgs e)
         {
             RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
-            IsRemeber = false;
+            IsRemember = false;
         }
 
         private void Click_Check(object sender, RoutedEventArgs e)
         {
-            IsRemeber = true;
+            IsRemember = true;
         }
 
         void ConfigureSocialLogin()
@@ -650,14 +650,14 @@ namespace Renmenia
         private async void AppleSignIn_Click(object sender, RoutedEventArgs e)
         {
             CancelLoginQr();
-            ClientV2Session.Shared.BeginManual(IsRemeber);
+            ClientV2Session.Shared.BeginManual(IsRemember);
             await socialLogin.StartAsync("apple", "");
         }
 
         private async void GoogleSignIn_Click(object sender, RoutedEventArgs e)
         {
             CancelLoginQr();
-            ClientV2Session.Shared.BeginManual(IsRemeber);
+            ClientV2Session.Shared.BeginManual(IsRemember);
             await socialLogin.StartAsync("google", Global.GOOGLE_DESKTOP_CLIENT_ID);
         }
 
@@ -799,7 +799,7 @@ namespace Renmenia
                     }
                     loginQrPollSecret = null;
                     loginQrClaim = null;
-                    session.BeginManual(IsRemeber);
+                    session.BeginManual(IsRemember);
                     session.AcceptQr(credentials);
                     LoginWithAccount("", "", false);
                     return;

@@ -35,7 +35,7 @@ namespace Renmenia
 {
     public partial class SplashWindow : Window
     {
-        private bool IsRemeber = false;
+        private bool IsRemember = false;
         public SplashWindow()
         {
             Globals.FileLogger.Log("Startup", "SP00 SplashWindow ctor entered");
@@ -468,12 +468,12 @@ namespace Renmenia
         private void Click_Uncheck(object sender, RoutedEventArgs e)
         {
             RegistryTools.SaveSetting("Zalrilio 20.7.1", "IsRemember", "No");
-            IsRemeber = false;
+            IsRemember = false;
         }
 
         private void Click_Check(object sender, RoutedEventArgs e)
         {
-            IsRemeber = true;
+            IsRemember = true;
         }
 
         public void GoToLogin()
@@ -550,7 +550,7 @@ namespace Renmenia
                         AddRaceApiUrl(url, "B");
                     }
                 }
-                EnsureFinalUrlCrFallback();
+                EnsureFinalFallbackUrl();
             }
             catch (Exception)
             {
@@ -581,7 +581,7 @@ namespace Renmenia
             }
         }
 
-        private void EnsureFinalUrlCrFallback()
+        private void EnsureFinalFallbackUrl()
         {
             while (Global.apiFallbackURLList.Contains("https://fallback-api.example"))
             {

@@ -31,7 +31,7 @@ namespace Renmenia
         private Views.FirstRunOnboarding onboarding;
         private bool onboardingAPIReady;
         private bool transitioned;
-        private bool IsRemeber = false;
+        private bool IsRemember = false;
         private const string EmergencyApiListUrl = "https://downloads.example/api_list.json";
         private const string EmergencySupportEmail = "info@support.example";
         private const bool EmergencyApiBlindTest = false;
@@ -274,7 +274,7 @@ namespace Renmenia
             // Install only after payload integrity and decode checks pass.
             Communication.SaveEncApiListToRegistry(apiList);
             BuildApiUrlList(decoded);
-            // After any successful parse, EnsureFinalUrlCrFallback leaves at least the final host
+            // After any successful parse, EnsureFinalFallbackUrl leaves at least the final host
             // in the fallback list, so this is true whenever the decoded text parses as JSON.
             return Global.apiURLList.Count > 0 || Global.apiFallbackURLList.Count > 0;
         }
@@ -424,13 +424,13 @@ namespace Renmenia
         private void Click_Uncheck(object sender, RoutedEventArgs e)
         {
             RegistryTools.SaveSetting("Zalrilio 20.20.0", "IsRemember", "No");
-            IsRemeber = false;
+            IsRemember = false;
 
         }
 
         private void Click_Check(object sender, RoutedEventArgs e)
         {
-            IsRemeber = true;
+            IsRemember = true;
         }
 
         private void FinishOnboarding()
@@ -540,7 +540,7 @@ namespace Renmenia
                     }
                 }
 
-                EnsureFinalUrlCrFallback();
+                EnsureFinalFallbackUrl();
             }
             catch (Exception)
             {
@@ -573,7 +573,7 @@ namespace Renmenia
         }
 
         // Keep the final fallback host as the last entry and avoid duplicates
-        private void EnsureFinalUrlCrFallback()
+        private void EnsureFinalFallbackUrl()
         {
             // Every copy is removed before one is appended, so the final host appears exactly once
             // and always last.
