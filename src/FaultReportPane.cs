@@ -43,7 +43,7 @@ namespace Renmenia
         /// </summary>
         private readonly Dictionary<string, string> uploaded = new Dictionary<string, string>();
         private readonly Dictionary<string, string> uploadRequests = new Dictionary<string, string>();
-        private readonly Button attach = Action("auth_attach_files"), send = Action("auth_send"), email = Action("fault_email_button");
+        private readonly Button attach = ActionButton("auth_attach_files"), send = ActionButton("auth_send"), email = ActionButton("fault_email_button");
         private CancellationTokenSource cancellation;
         private bool initialized, preparing, sending, accepted, preserveDiagnostics;
         /// <summary>
@@ -146,7 +146,7 @@ namespace Renmenia
             Unloaded += (s, e) => { cancellation?.Cancel(); if (!sending && !preparing) Cleanup(); };
         }
         private static TextBlock Label(string key) => new TextBlock { Text = UiText.Get(key), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 7), Foreground = Brushes.DimGray, FontSize = 13 };
-        private static Button Action(string key) => new Button { Content = UiText.Get(key), MinHeight = 42, Margin = new Thickness(0, 8, 0, 4), Background = new SolidColorBrush(Color.FromRgb(0,122,255)), Foreground = Brushes.White };
+        private static Button ActionButton(string key) => new Button { Content = UiText.Get(key), MinHeight = 42, Margin = new Thickness(0, 8, 0, 4), Background = new SolidColorBrush(Color.FromRgb(0,122,255)), Foreground = Brushes.White };
         /// <summary>
         /// accepted overrides enabled, so nothing can be edited or resent after a successful send.
         /// </summary>

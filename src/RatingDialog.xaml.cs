@@ -75,11 +75,11 @@ namespace Renmenia
         private void UpdateStarDisplay()
         {
             var starButtons = StarPanel.Children.OfType<Button>();
-            foreach (var sbtn in starButtons)
+            foreach (var starButton in starButtons)
             {
-                int v = Convert.ToInt32(sbtn.Tag);
+                int star = Convert.ToInt32(starButton.Tag);
                 // Stars up to the chosen one are filled, e.g. rating 3 fills tags 1 to 3.
-                sbtn.Content = v <= selectedRating ? "★" : "☆";
+                starButton.Content = star <= selectedRating ? "★" : "☆";
             }
         }
 

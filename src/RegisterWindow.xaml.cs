@@ -86,20 +86,20 @@ namespace Renmenia
         /// </summary>
         private string GetMacAddress()
         {
-            string MACAddress = string.Empty;
-            long MaxSpeed = -1;
-            foreach (NetworkInterface NetworkInterface in NetworkInterface.GetAllNetworkInterfaces())
+            string macAddress = string.Empty;
+            long maxSpeed = -1;
+            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                string tempMac = NetworkInterface.GetPhysicalAddress().ToString();
-                if (NetworkInterface.Speed > MaxSpeed &&
+                string tempMac = adapter.GetPhysicalAddress().ToString();
+                if (adapter.Speed > maxSpeed &&
                      !string.IsNullOrEmpty(tempMac) &&
                     tempMac.Length >= 12)
                 {
-                    MaxSpeed = NetworkInterface.Speed;
-                    MACAddress = tempMac;
+                    maxSpeed = adapter.Speed;
+                    macAddress = tempMac;
                 }
             }
-            return MACAddress;
+            return macAddress;
         }
 
         //--------------------------------------  login  -------------------------------
@@ -246,11 +246,11 @@ namespace Renmenia
                     FileLogger.Log("Login", "RegisterWindow: Register_Click starting registration");
                     Global.LocalIPAddress = IPHelper.GetCachedOrDefault();
                     IPHelper.WarmUpPublicIP();
-                    var result = GetUUIDCommand();
+                    var imei = GetUUIDCommand();
                     Global.isNotCallAPI = true;
                     // Starts the API failure count from zero for this request.
                     Global.apiFailedCount = 0;
-                    Communication.RegisterUserAccount(userName, pwd, email, mobile, code, result, Global.LocalIPAddress, "email");
+                    Communication.RegisterUserAccount(userName, pwd, email, mobile, code, imei, Global.LocalIPAddress, "email");
                 }
                 catch (Exception ex)
                 {
@@ -294,10 +294,10 @@ namespace Renmenia
                     FileLogger.Log("Login", "RegisterWindow ShowStatus: registration success, calling LoginWithAccount");
                     Global.LocalIPAddress = IPHelper.GetCachedOrDefault();
                     IPHelper.WarmUpPublicIP();
-                    var result = GetUUIDCommand();
+                    var imei = GetUUIDCommand();
                     Global.isNotCallAPI = true;
                     Global.apiFailedCount = 0;
-                    Communication.LoginWithAccount(username, password, Global.LocalIPAddress, result, true);
+                    Communication.LoginWithAccount(username, password, Global.LocalIPAddress, imei, true);
                 }
                 else if (Global.LoginStatus == Global.LOGIN_ACCOUNT_INCORRECT)  //Account Incorrect
                 {
