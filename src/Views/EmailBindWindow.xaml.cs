@@ -327,9 +327,9 @@ namespace Renmenia.Views
         private static string GetLang()
         {
             // "zh" for any Chinese culture (zh-CN, zh-TW), "en" for every other culture.
-            var cultureName = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            var languageCode = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             // 中文返回 "zh",其他统一 "en"
-            return cultureName == "zh" ? "zh" : "en";
+            return languageCode == "zh" ? "zh" : "en";
         }
 
 

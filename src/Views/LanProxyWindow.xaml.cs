@@ -129,9 +129,9 @@ namespace Renmenia.Views
             string legacyId = Global.LoggedUserId;
             // Expects the first child of SharingHost to be the status panel from the XAML. That
             // panel is moved into the native pane.
-            var label = (UIElement)SharingHost.Children[0];
+            var statusPanel = SharingHost.Children[0];
             SharingHost.Children.Clear();
-            sharePane = new NativeSharePane(label, username, legacyId,
+            sharePane = new NativeSharePane(statusPanel, username, legacyId,
                 () => Global.LoggedShowInUser == username && Global.LoggedInUser == legacyIdentity && Global.LoggedUserId == legacyId);
             SharingHost.Children.Add(sharePane);
         }

@@ -335,13 +335,13 @@ internal sealed class NativeInvitePane : ScrollViewer, IDisposable
         // whenever a refresh is flagged. It is not retried while a history failure stands.
         if (session.SummaryConfirmed && session.Summary != null &&
             (!session.HistoryStarted || session.HistoryRefreshRequired) && session.HistoryFailure == null)
-            sessionHistory(ticket);
+            LoadHistory(ticket);
     }
     /// <summary>
     /// This is fire-and-forget, so every exception is swallowed here to keep it from escaping the
     /// async void.
     /// </summary>
-    private async void sessionHistory(int ticket)
+    private async void LoadHistory(int ticket)
     {
         try { await Task.Run(session.LoadHistoryAsync); }
         catch { }

@@ -74,7 +74,7 @@ namespace Renmenia.Views
                 if (e.Source != tabs) return;
                 updateGate();
                 // Leaving the LAN tab retries a failed account load unless one is already running.
-                if (tabs.SelectedIndex != 0 && account.Failed && !account.Busy) awaitAccountRefresh();
+                if (tabs.SelectedIndex != 0 && account.Failed && !account.Busy) RefreshAccount();
             };
             Children.Add(tabs);
             identityTimer.Tick += (s, e) =>
@@ -99,7 +99,7 @@ namespace Renmenia.Views
             };
         }
 
-        private async void awaitAccountRefresh() => await account.Refresh(true);
+        private async void RefreshAccount() => await account.Refresh(true);
 
         private static TabItem Tab(string key, UIElement content)
         {

@@ -91,11 +91,11 @@ namespace Renmenia.Views
                 try
                 {
                     var cache = JObject.Parse(File.ReadAllText(CachePath(key)));
-                    var as_of = (DateTime)cache["fetched_at"];
+                    var fetchedAt = (DateTime)cache["fetched_at"];
                     var value = cache["usage"] as JObject;
                     // Rejects cache timestamps later than now. Any read or parse failure leaves
                     // usage null and falls through to a fetch.
-                    if (as_of <= start && Valid(value)) { usage = value; fetched = as_of; }
+                    if (fetchedAt <= start && Valid(value)) { usage = value; fetched = fetchedAt; }
                 }
                 catch { }
             }

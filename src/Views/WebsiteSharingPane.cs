@@ -351,14 +351,14 @@ namespace Renmenia.Views
 			if (members.Count == 0) memberRows.Add(Text(T("no_members")));
 			foreach (var memberRef in members)
 			{
-				var selected = (JObject)memberRef;
-				bool enabled = (bool?)selected["enabled"] == true;
+				var member = (JObject)memberRef;
+				bool enabled = (bool?)member["enabled"] == true;
 				// Builds a new dictionary on every call, because Mutate and the pause toggle both
 				// add keys to it.
 				Func<Dictionary<string, string>> fields = () => new Dictionary<string, string>
-				{ ["relation_id"] = (string)selected["relation_id"], ["revision"] = (string)selected["revision"] };
-				memberRows.Add(Text(Identity(selected["account"]) + "\n" + T(enabled ? "active" : "paused")));
-				var usageText = Text(Usage(selected["usage"]));
+				{ ["relation_id"] = (string)member["relation_id"], ["revision"] = (string)member["revision"] };
+				memberRows.Add(Text(Identity(member["account"]) + "\n" + T(enabled ? "active" : "paused")));
+				var usageText = Text(Usage(member["usage"]));
 				usageText.Foreground = System.Windows.Media.Brushes.RoyalBlue;
 				memberRows.Add(usageText);
 				// Sends the opposite of the rendered value: "0" pauses an enabled member and "1"
@@ -366,7 +366,7 @@ namespace Renmenia.Views
 				memberRows.Add(Command(enabled ? "pause" : "resume", () => { var values = fields(); values["enabled"] = enabled ? "0" : "1"; return Mutate("set_member_enabled", values); }));
 				memberRows.Add(Command("remove", async () =>
 				{
-					if (Confirm("remove", Identity(selected["account"])))
+					if (Confirm("remove", Identity(member["account"])))
 					{
 						await Mutate("remove", fields());
 					}
