@@ -426,9 +426,9 @@ namespace Renmenia.Globals
                     return false;
                 SaveEncApiListToRegistry(verified.Encrypted);
                 Global.apiURLList.Clear();
-                Global.apiURLList.AddRange((System.Collections.ICollection)verified.Ips);
+                Global.apiURLList.AddRange(verified.Ips);
                 Global.apiFallbackURLList.Clear();
-                Global.apiFallbackURLList.AddRange((System.Collections.ICollection)verified.Domains);
+                Global.apiFallbackURLList.AddRange(verified.Domains);
                 FileLogger.Log("API", "Connection OSS list verified; same round will re-race current endpoints");
                 return true;
             }

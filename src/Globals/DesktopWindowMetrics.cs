@@ -52,8 +52,8 @@ internal static class DesktopWindowMetrics {
         }
         try {
             using var key = Registry.CurrentUser.CreateSubKey(PositionKey)!;
-            key.SetValue("X", (int)bounds.Left, RegistryValueKind.DWord);
-            key.SetValue("Y", (int)bounds.Top, RegistryValueKind.DWord);
+            key.SetValue("X", bounds.Left, RegistryValueKind.DWord);
+            key.SetValue("Y", bounds.Top, RegistryValueKind.DWord);
         } catch (Exception exception) {
             FileLogger.Error("Layout", "Saving main window position failed", exception);
         }

@@ -369,15 +369,15 @@ namespace Renmenia.Globals
             {
                 var inlet = new JObject { ["listen"] = "127.0.0.1", ["port"] = protocol == "http" ? httpPort : socksPort,
                     ["protocol"] = protocol, ["tag"] = "zalrilio-lan-" + protocol,
-                    ["settings"] = protocol == "socks" ? (JObject)JObject.Parse(@"{""auth"":""noauth"",""udp"":false,""ip"":""127.0.0.1""}")
+                    ["settings"] = protocol == "socks" ? JObject.Parse(@"{""auth"":""noauth"",""udp"":false,""ip"":""127.0.0.1""}")
                         : new JObject { ["allowTransparent"] = false } };
                 if (source["sniffing"] != null) inlet["sniffing"] = source["sniffing"].DeepClone();
                 inbounds.Add(inlet);
             }
             // Verify the original is recovered once the two added inbounds are removed.
             var restoredJson = (JObject)updated.DeepClone();
-            ((JArray)restoredJson["inbounds"]).RemoveAt(((JContainer)inbounds).Count - 1);
-            ((JArray)restoredJson["inbounds"]).RemoveAt(((JContainer)inbounds).Count - 2);
+            ((JArray)restoredJson["inbounds"]).RemoveAt(inbounds.Count - 1);
+            ((JArray)restoredJson["inbounds"]).RemoveAt(inbounds.Count - 2);
             // Removing the last index twice drops exactly the two appended inbounds. With N
             // entries after the additions, index N-1 goes first, then index N-2, which is now
             // last.
