@@ -28,8 +28,8 @@ namespace Renmenia {
         protected override void OnStartup(StartupEventArgs e) {
             FileLogger.Log("Startup", "S00 OnStartup entered");
             // === 启用 TLS 1.2 / TLS 1.3 ===
-            System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)(
-                System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13);
+            System.Net.ServicePointManager.SecurityProtocol =
+                System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13;
             
             // 禁用 Expect-100 Continue
             System.Net.ServicePointManager.Expect100Continue = false;
