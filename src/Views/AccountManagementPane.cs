@@ -168,9 +168,8 @@ namespace Renmenia.Views
                 panel.Children.Add(global::Renmenia.Globals.ClientUi.Group(group));
                 // A missing or non-array "devices" value is treated as an empty list, which leads
                 // to the auth_empty text below.
-                foreach (Newtonsoft.Json.Linq.JToken source in (payload["devices"] as Newtonsoft.Json.Linq.JArray) ?? new Newtonsoft.Json.Linq.JArray())
+                foreach (Newtonsoft.Json.Linq.JToken device in (payload["devices"] as Newtonsoft.Json.Linq.JArray) ?? new Newtonsoft.Json.Linq.JArray())
                 {
-                    Newtonsoft.Json.Linq.JToken device = source;
                     // Name fallback order: device_name, then platform, then the fixed label.
                     string title = (string)device["device_name"] ?? (string)device["platform"] ?? "Zalrilio";
                     bool current = (bool?)device["current"] ?? false;
@@ -279,9 +278,8 @@ namespace Renmenia.Views
                 panel.Children.Add(global::Renmenia.Globals.ClientUi.Group(group));
                 Newtonsoft.Json.Linq.JArray tickets = (result["tickets"] as Newtonsoft.Json.Linq.JArray) ?? new Newtonsoft.Json.Linq.JArray();
                 if (tickets.Count == 0) panel.Children.Add(Text(global::Renmenia.Globals.UiText.Get("auth_no_tickets")));
-                foreach (Newtonsoft.Json.Linq.JToken source in tickets)
+                foreach (Newtonsoft.Json.Linq.JToken ticket in tickets)
                 {
-                    Newtonsoft.Json.Linq.JToken ticket = source;
                     System.Windows.Controls.TextBlock title_ui;
                     System.Windows.Controls.Border border;
                     System.Windows.Controls.Button row = global::Renmenia.Globals.ClientUi.Row((string)ticket["subject"], () => ShowTicket((string)ticket["id"]),

@@ -325,9 +325,8 @@ namespace Renmenia.Views
 				// Captured at render time. If the query text changes afterwards, confirming a
 				// match discards the stale results instead of binding.
 				string expectedQuery = searchValue;
-				foreach (var selectedRef in matches)
+				foreach (var selected in matches)
 				{
-					var selected = selectedRef;
 					searchRows.Add(Text(Identity(selected)));
 					searchRows.Add(Command("confirm_bind", async () =>
 					{
