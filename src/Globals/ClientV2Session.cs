@@ -249,9 +249,9 @@ namespace Renmenia.Globals
                 // The account and device are captured before the call, since a refresh inside
                 // Authenticated rewrites the state they are compared against.
                 string account = State.UserId, device = State.DeviceId;
-                JObject p = new JObject { ["new_password"] = password, ["keep_current_session"] = "1" };
-                if (!initial) p["old_password"] = oldPassword;
-                JObject data = (await Authenticated(origin, initial ? "auth_social_set_password" : "auth_change_password", p, "POST").ConfigureAwait(false)).Json();
+                JObject parameters = new JObject { ["new_password"] = password, ["keep_current_session"] = "1" };
+                if (!initial) parameters["old_password"] = oldPassword;
+                JObject data = (await Authenticated(origin, initial ? "auth_social_set_password" : "auth_change_password", parameters, "POST").ConfigureAwait(false)).Json();
                 JObject credentials = data["credentials"] as JObject;
                 // A password change is accepted only if the server reports a rotated session for
                 // the same account. The device check is skipped when no device id is stored.
